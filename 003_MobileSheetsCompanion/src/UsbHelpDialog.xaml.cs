@@ -1,0 +1,35 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+
+namespace MobileSheetsCompanion
+{
+    /// <summary>
+    /// Help dialog for USB requirements
+    /// </summary>
+    public partial class UsbHelpDialog : Window
+    {
+        /// <summary>
+        /// Constructor. Just initializes window.
+        /// </summary>
+        public UsbHelpDialog()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Handles hyperlinks, which launch an external browser on whatever link the users clicked.
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+        {
+            // On .NET Framework, ProcessStartInfo uses the shell by default, so the link opens in
+            // the default browser.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+            // Marking it handled stops the hyperlink from attempting its own navigation.
+            e.Handled = true;
+        }
+    }
+}

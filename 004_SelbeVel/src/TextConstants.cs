@@ -1,0 +1,20 @@
+namespace SelbeVel {
+    /// <summary>
+    /// Spacing and line strings used in text layout.
+    /// </summary>
+    public class TextConstants {
+        public const string SPACE = " ";
+        public const string THIN_SPACE = "\u2009";
+        public const string HAIR_SPACE = "\u200A";
+        public const string DASH = "-";
+        public const string BOX_LINE = "─";
+
+        /// <summary>
+        /// Single-char forms of the strings above, for char comparisons.
+        /// </summary>
+        public static char SPACE_CHAR = SPACE[0];
+        public static char THIN_SPACE_CHAR = THIN_SPACE[0];
+        public static char DASH_CHAR = DASH[0];
+        public static char BOX_LINE_CHAR = BOX_LINE[0];
+    }
+}
