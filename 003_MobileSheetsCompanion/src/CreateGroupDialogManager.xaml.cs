@@ -1,5 +1,4 @@
 using SelbeVel;
-using Ookii.Dialogs.Wpf;
 using System;
 using System.Windows;
 namespace MobileSheetsCompanion

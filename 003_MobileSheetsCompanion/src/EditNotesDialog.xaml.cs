@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ViewUtils;
-using BackupUtils;
 using SelbeVel;
 
 namespace MobileSheetsCompanion

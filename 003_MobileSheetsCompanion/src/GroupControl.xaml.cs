@@ -1,11 +1,8 @@
 using SelbeVel;
-using SelbeVel.Importers;
-using SelbeVel.Transfer;
 using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Input;
-using SelbeVel.Database;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.ComponentModel;

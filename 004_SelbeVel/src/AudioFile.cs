@@ -242,7 +242,7 @@ namespace SelbeVel
       /// </summary>
       public bool Exists
       {
-         get { return (IsFromTablet == false || TransferComplete == true) && File.Exists(_localPath) == true; }
+         get { return (IsFromTablet == false || TransferComplete == true) && System.IO.File.Exists(_localPath) == true; }
       }
 
       #endregion

@@ -9,7 +9,7 @@ namespace SelbeVel {
     public partial class AutoCompleteMultiInputBox : UserControl, AutoCompleteRemovableItem.RemovableItemListener {
         private List<string> _sourceList;
         private List<string> _delimitChars = new List<string>();
-        private List<Key> _delimitKeys = new List<Key>();
+        private List<System.Windows.Input.Key> _delimitKeys = new List<System.Windows.Input.Key>();
         private AutoCompleteManager _manager;
         private bool _wasEmpty = false;
         private List<AutoCompleteRemovableItem> _items = new List<AutoCompleteRemovableItem>();
@@ -20,7 +20,7 @@ namespace SelbeVel {
 
         public AutoCompleteMultiInputBox() {
             InitializeComponent();
-            _delimitKeys.Add(Key.Return);
+            _delimitKeys.Add(System.Windows.Input.Key.Return);
             Initialize();
         }
 
@@ -90,7 +90,7 @@ namespace SelbeVel {
             // Backspace in an empty box selects the last item. _wasEmpty is recorded on key down,
             // before the box changes, so a Backspace that removes the last character does not
             // select it as well.
-            if (e.Key == Key.Back && _wasEmpty) {
+            if (e.Key == System.Windows.Input.Key.Back && _wasEmpty) {
                 if (_items.Count > 0)
                     _items[_items.Count - 1].Select(this);
                 e.Handled = true;
@@ -106,14 +106,14 @@ namespace SelbeVel {
             // An emptied key list falls back to Return so entries can still be committed; the key
             // press that restores it is swallowed.
             if (_delimitKeys.Count == 0) {
-                _delimitKeys.Add(Key.Return);
+                _delimitKeys.Add(System.Windows.Input.Key.Return);
                 e.Handled = true;
             }
             if (_delimitKeys.Contains(e.Key)) {
                 string text = tbInput.Text.Trim();
                 // Return on blank text falls through without being handled, so the text box still
                 // sees it.
-                if (e.Key == Key.Return && text.Length <= 0)
+                if (e.Key == System.Windows.Input.Key.Return && text.Length <= 0)
                     return;
                 if (this.CheckForDuplicate(text)) {
                     e.Handled = true;
@@ -123,11 +123,11 @@ namespace SelbeVel {
                 if (tbInput.Text.Length > 0)
                     tbInput.Text = "";
                 e.Handled = true;
-            } else if (e.Key == Key.Left && tbInput.Text.Length == 0) {
+            } else if (e.Key == System.Windows.Input.Key.Left && tbInput.Text.Length == 0) {
                 if (_items.Count > 0)
                     _items[_items.Count - 1].Select(this);
                 e.Handled = true;
-            } else if (e.Key == Key.Back) {
+            } else if (e.Key == System.Windows.Input.Key.Back) {
                 _wasEmpty = tbInput.Text.Length == 0;
             }
         }

@@ -4,11 +4,7 @@ using System.Text;
 using System.Collections.Generic;
 using Microsoft.Win32;
 
-using GenericUtils;
-using OsJanus;
 using SelbeVel.Annotations;
-using SelbeVel.Scroll;
-using CommonUtils;
 using Utility;
 using System.Linq;
 

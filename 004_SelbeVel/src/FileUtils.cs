@@ -154,9 +154,9 @@ namespace SelbeVel
         {
             try
             {
-                string converted = OpenSong_to_ChordPro.ConvertSong(File.ReadAllText(path));
+                string converted = OpenSong_to_ChordPro.ConvertSong(System.IO.File.ReadAllText(path));
                 string newPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MobileSheetsProCompanion", CommonUtils.GetFileNameWithoutExtension(path) + ".cho");
-                File.WriteAllText(newPath, converted);
+                System.IO.File.WriteAllText(newPath, converted);
                 return newPath;
             }
             catch (Exception e)
@@ -265,7 +265,7 @@ namespace SelbeVel
                 int counter = 1;
                 string filename = CommonUtils.GetFileNameWithoutExtension(CommonUtils.GetFileName(path)) + ".png";
 
-                while (File.Exists(savePath + "\\" + filename))
+                while (System.IO.File.Exists(savePath + "\\" + filename))
                 {
                     // The suffix is added to the name that already carries one, so the second try
                     // gives "x(1)(2).png" rather than "x(2).png".

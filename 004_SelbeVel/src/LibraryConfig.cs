@@ -1,5 +1,3 @@
-using SelbeVel.Common;
-using SelbeVel.Methods;
 using System;
 using System.Collections.Generic;
 using Utility;

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Resources;
 using SelbeVel.Annotations;
-using MSNet;
-using SpinningWheel;
 using Utility;
 
 namespace SelbeVel

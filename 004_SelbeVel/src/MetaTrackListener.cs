@@ -5,9 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using Microsoft.Shell;
 using SelbeVel;
-using Tablet_Reader;
 using Microsoft.Win32;
 using System.IO;
 using System.Collections;
@@ -15,7 +13,6 @@ using System.Windows.Controls;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Runtime;
-using SpinningWheel;
 using System.Threading;
 
 
@@ -878,11 +875,11 @@ namespace SelbeVel
             {
                 string fn = CommonUtils.GetFileName(replaced);
                 string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Cynonix\\MobileSheetsProCompanion", fn);
-                if (!File.Exists(file))
+                if (!System.IO.File.Exists(file))
                 {
                     try
                     {
-                        File.Copy(fileName, file);
+                        System.IO.File.Copy(fileName, file);
                     }
                     catch (Exception) {
                         return fileName;

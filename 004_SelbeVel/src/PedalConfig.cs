@@ -1,5 +1,3 @@
-using SelbeVel.Common;
-using SelbeVel.Methods;
 using Utility;
 
 namespace SelbeVel

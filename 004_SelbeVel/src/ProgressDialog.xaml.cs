@@ -56,7 +56,7 @@ namespace SelbeVel
 		/// return keeps the dialog open.
 		/// </summary>
 		private void Window_PreviewKeyUp(object sender, KeyEventArgs e) {
-			if (_cancelable && e.Key == Key.Escape && _onCancel != null && _onCancel())
+			if (_cancelable && e.Key == System.Windows.Input.Key.Escape && _onCancel != null && _onCancel())
 				this.Close();
 		}
 	}

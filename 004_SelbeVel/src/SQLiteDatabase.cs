@@ -68,7 +68,7 @@ using System.Data;
         public bool OpenOrCreateDatabase(string path, int version, bool isNook)
         {
             // This must be checked before CreateFile, which makes the file exist.
-            bool runCreateSql = !File.Exists(path);
+            bool runCreateSql = !System.IO.File.Exists(path);
             try
             {
                 if (runCreateSql)

@@ -208,7 +208,7 @@ namespace SelbeVel
 		/// A tablet file counts as present only once its transfer has finished, even if a partial
 		/// file already sits at LocalPath.
 		/// </summary>
-		public bool Exists => (!IsFromTablet || TransferComplete) && File.Exists(LocalPath);
+		public bool Exists => (!IsFromTablet || TransferComplete) && System.IO.File.Exists(LocalPath);
 
 		public string LastModifiedStr
 		{

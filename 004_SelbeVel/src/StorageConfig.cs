@@ -1,4 +1,3 @@
-using SelbeVel.Methods;
 using Utility;
 
 namespace SelbeVel

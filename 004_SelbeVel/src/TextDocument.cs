@@ -8,10 +8,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 
-using MSCommon;
 using SelbeVel.Text;
 
-using Ude;
 
 #endregion
 

@@ -216,7 +216,7 @@ namespace SelbeVel
             surface.LayoutTransform = null;
             Size size = new Size(width, height);
             surface.Measure(size);
-            surface.Arrange(new Rect(size));
+            surface.Arrange(new System.Windows.Rect(size));
             // Rendering needs Pbgra32; the result is then converted to Rgb24 for the other
             // helpers.
             RenderTargetBitmap renderBitmap = new RenderTargetBitmap(

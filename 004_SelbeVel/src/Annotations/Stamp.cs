@@ -1,5 +1,4 @@
 using System;
-using SelbeVel.Database;
 using System.Windows;
 using System.Windows.Media;
 
