@@ -293,11 +293,11 @@ namespace MobileSheetsCompanion
                     {
                         string remotePath = "";
                         if (StorageConfig.CreateSubdirectories)
-                            remotePath = FileUtils.PrepareFilename(((SongGroup)song).Title.Trim());
+                            remotePath = FileUtils.PrepareFilename(song.Title.Trim());
                         // OnTrackPaths reads this field, so only one song's tracks may be in
                         // flight at a time.
                         this._songWithAudio = song;
-                        this._handler.SendTracks(song, ((SongGroup)song).Id, 1, remotePath, (TrackSendListener)this);
+                        this._handler.SendTracks(song, song.Id, 1, remotePath, (TrackSendListener)this);
                         // Waits up to a second at a time for OnTrackPaths, so a cancel or a lost
                         // connection is noticed while a send hangs.
                         while (!this._audioWaitEvent.WaitOne(1000))
@@ -413,7 +413,7 @@ namespace MobileSheetsCompanion
             {
                 // A false result from ImportFile stops this folder and skips EndOfDirectory and
                 // any subfolders.
-                if (this._cancelled || !this._importer.ImportFile(new SelbeVel.File(fileName), dataHolder, (Action<Song>)null))
+                if (this._cancelled || !this._importer.ImportFile(new SelbeVel.File(fileName), dataHolder, (string)null))
                     return;
             }
             // EndOfDirectory is given the same holder as every file in this folder, so per-folder
@@ -490,69 +490,55 @@ namespace MobileSheetsCompanion
 
         protected void PopulateListFromDirs(GroupAddList list, string path, int depth, Song song)
         {
-            string[] strArray = path.Split(new char[2]
-            {
-        '/',
-        '\\'
-            }, StringSplitOptions.RemoveEmptyEntries);
-            int length = strArray.Length;
             // Depth caps how many trailing path parts are used, so a song in the top folder (depth
             // 0) gets no metadata from folder names.
-            int val1_1 = Math.Min(this._formatFields.Count, depth);
-            int num1 = length - val1_1;
-            if (num1 < 0)
-                num1 = 0;
-            int index = 0;
-            // Maps the deepest folder names onto the last format fields. Example: path
-            // "\Rock\Queen\Live" (3 parts), depth 3 and 2 fields: val1_1 = 2, num1 = 1, so "Queen"
-            // feeds field 0 and "Live" feeds field 1.
-            for (int index1 = num1; index1 < length; ++index1)
+            foreach (KeyValuePair<MetadataFormatField, string> value in MetadataFormatField.ParsePath(this._formatFields, path, depth, this._applyFormatToEnd))
             {
                 // The field numbers are those returned by MetadataFormatField.GetField; each case
                 // passes its own group type code to CheckNewGroup.
-                switch (this._formatFields[index++].Field)
+                switch (value.Key.Field)
                 {
                     case 0:
-                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, strArray[index1], 2, list.Artists);
+                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, value.Value, 2, list.Artists);
                         break;
                     case 1:
-                        this._ldm.CheckNewGroup<Album>(Album._dbList, strArray[index1], 3, list.Albums);
+                        this._ldm.CheckNewGroup<Album>(Album._dbList, value.Value, 3, list.Albums);
                         break;
                     case 2:
-                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, strArray[index1], 4, list.Genres);
+                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, value.Value, 4, list.Genres);
                         break;
                     case 3:
-                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, strArray[index1], 8, list.Composers);
+                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, value.Value, 8, list.Composers);
                         break;
                     case 4:
-                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, strArray[index1], 6, list.SourceTypes);
+                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, value.Value, 6, list.SourceTypes);
                         break;
                     case 5:
-                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, strArray[index1], 7, list.CustomGroups);
+                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, value.Value, 7, list.CustomGroups);
                         break;
                     case 6:
-                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, strArray[index1], 5, list.Keys);
+                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, value.Value, 5, list.Keys);
                         break;
                     case 7:
-                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, strArray[index1], 9, list.Signatures);
+                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, value.Value, 9, list.Signatures);
                         break;
                     // Custom and Custom2 are written straight onto the song instead of being added
                     // as groups, so a folder name here replaces the dialog's Custom value set just
                     // before.
                     case 8:
-                        song.Custom = strArray[index1];
+                        song.Custom = value.Value;
                         break;
                     case 9:
-                        song.Custom2 = strArray[index1];
+                        song.Custom2 = value.Value;
                         break;
                     case 10:
-                        this._ldm.CheckNewGroup<Year>(Year._dbList, strArray[index1], 10, list.Years);
+                        this._ldm.CheckNewGroup<Year>(Year._dbList, value.Value, 10, list.Years);
                         break;
                     case 11:
-                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, strArray[index1], 1, list.Collections);
+                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, value.Value, 1, list.Collections);
                         break;
                     case 12:
-                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, strArray[index1], 0, list.Setlists);
+                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, value.Value, 0, list.Setlists);
                         break;
                 }
             }
@@ -564,13 +550,13 @@ namespace MobileSheetsCompanion
             list.Add(this._groups);
             if (listToAdd != null)
                 list.Add(listToAdd);
-            ((SongGroup)song).Keywords = this._keywords;
+            song.Keywords = this._keywords;
             song.Custom = this._custom;
             song.Custom2 = this._custom2;
             // list was just created above, so this branch never runs.
             if (list == null)
                 list = new GroupAddList();
-            if (((SongGroup)song).IsText() && TextConfig.UseFieldsForSongs)
+            if (song.IsText() && TextConfig.UseFieldsForSongs)
             {
                 // Text songs are read from their first file, so Files must not be empty here.
                 SongFile songFile = song.Files[0];
@@ -587,7 +573,7 @@ namespace MobileSheetsCompanion
                         {
                             if (title.Length > 0)
                             {
-                                ((SongGroup)song).Title = title;
+                                song.Title = title;
                                 break;
                             }
                         }
@@ -606,7 +592,7 @@ namespace MobileSheetsCompanion
                         song.Tempos.AddRange((IEnumerable<int>)chordProSettings.Tempos);
                     }
                     if (chordProSettings.Duration >= 0)
-                        ((SongGroup)song).Duration = chordProSettings.Duration;
+                        song.Duration = chordProSettings.Duration;
                 }
             }
             // Runs after the dialog-wide keywords and custom fields are assigned, so

@@ -1,4 +1,4 @@
-using ViewUtils;
+using static MobileSheetsCompanion.ViewUtils;
 using GongSolutions.Wpf.DragDrop;
 using System;
 using System.Windows;
@@ -27,7 +27,7 @@ namespace MobileSheetsCompanion
 
             // The hidden columns are collected first. Each column lands in exactly one of the two
             // lists, according to its Visible flag.
-            foreach (ColumnData column in ViewUtils.ViewUtils.Columns)
+            foreach (ColumnData column in ViewUtils.Columns)
             {
                 if (!column.Visible)
                 {
@@ -35,7 +35,7 @@ namespace MobileSheetsCompanion
                 }
             }
 
-            foreach (ColumnData column in ViewUtils.ViewUtils.Columns)
+            foreach (ColumnData column in ViewUtils.Columns)
             {
                 if (column.Visible)
                 {
@@ -82,9 +82,9 @@ namespace MobileSheetsCompanion
 
             // This sorts after Visible and Index change, so the shared list picks up the new order
             // before it is saved and the lists are refreshed.
-            ViewUtils.ViewUtils.Columns.Sort();
-            ViewUtils.ViewUtils.UpdatePreferenceFile();
-            ViewUtils.ViewUtils.RefreshLists();
+            ViewUtils.Columns.Sort();
+            ViewUtils.UpdatePreferenceFile();
+            ViewUtils.RefreshLists();
 
             DialogResult = true;
         }

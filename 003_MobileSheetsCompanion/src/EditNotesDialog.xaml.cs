@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ViewUtils;
 using SelbeVel;
 
 namespace MobileSheetsCompanion

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Data;
+using Key = System.Windows.Input.Key;
 
 namespace MobileSheetsCompanion
 {

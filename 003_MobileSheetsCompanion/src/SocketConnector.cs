@@ -183,7 +183,7 @@ namespace MobileSheetsCompanion
             _sendPort = sendPort;
             _receivePort = recvPort;
             
-            if (Settings._syncMode == Settings.ConnectionType.WIFI)
+            if (Settings._syncMode == Settings.ConnectionType.Wifi)
             {
                 try
                 {
@@ -1277,7 +1277,7 @@ namespace MobileSheetsCompanion
 
                     _handler.OnBackupProgress(0, _receiveBuf, 0, 8);
 
-                    MobileSheetsCommonApp.Instance.Ldm.InitializeSong(song);
+                    MobileSheetsCommonApp.Instance.Ldm.InitializeSong(song, false);
                     if (_enableLogging)
                     {
                         Log("Processing song: " + song.Title + " which has " + song.Files.Count + " files and " + song.AudioFiles.Count + " audio tracks");
@@ -2138,7 +2138,7 @@ namespace MobileSheetsCompanion
                     {
                         try
                         {
-                            File.Delete(path);
+                            System.IO.File.Delete(path);
                         }
                         catch (System.Exception) { }
                     }
@@ -2188,14 +2188,14 @@ namespace MobileSheetsCompanion
 
                         // Read from a copy in the user's temp directory
                         string tempPath = Path.GetTempPath() + Path.GetRandomFileName();
-                        File.Copy(filePath, tempPath);
+                        System.IO.File.Copy(filePath, tempPath);
                         System.IO.FileStream infile = new System.IO.FileStream(tempPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                         byte[] buffer = new byte[infile.Length];
                         infile.Read(buffer, 0, (int)infile.Length);
                         infile.Close();
                         try
                         {
-                            File.Delete(tempPath);
+                            System.IO.File.Delete(tempPath);
                         }
                         catch (Exception) { }
                         string sendFileName = CommonUtils.GetFileName(filePath);
@@ -2599,7 +2599,7 @@ namespace MobileSheetsCompanion
 
                 if (c > 3 && Connecting)
                 {
-                    if (Settings._syncMode == Settings.ConnectionType.WIFI)
+                    if (Settings._syncMode == Settings.ConnectionType.Wifi)
                     {
                         MessageAndLog("Unable to connect to tablet. Please try again." + 
                         " If you cannot connect, you may have a firewall issue." +

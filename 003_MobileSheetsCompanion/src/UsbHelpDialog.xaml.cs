@@ -25,9 +25,9 @@ namespace MobileSheetsCompanion
         /// <param name="e"></param>
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
-            // On .NET Framework, ProcessStartInfo uses the shell by default, so the link opens in
-            // the default browser.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+            // On .NET (unlike .NET Framework) the shell is not used by default; it is what opens
+            // the link in the default browser.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             // Marking it handled stops the hyperlink from attempting its own navigation.
             e.Handled = true;
         }

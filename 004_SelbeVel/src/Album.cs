@@ -9,6 +9,8 @@ namespace SelbeVel
    /// </summary>
    public class Album : SongGroup, IComparable<Album>
    {
+      public const int DB_TYPE = GROUP_ID_ALBUM;
+
       public static DbColumnList _dbList = new DbColumnList("Books",
                                                       "Title",
                                                       "Id",

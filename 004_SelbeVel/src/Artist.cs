@@ -9,6 +9,8 @@ namespace SelbeVel
     /// </summary>
     public class Artist : SongGroup, IComparable<Artist>
     {
+        public const int DB_TYPE = GROUP_ID_ARTIST;
+
         private string _name;
 
         private bool _lastSortIgnoreFlag;

@@ -26,7 +26,7 @@ namespace SelbeVel {
 
         public event EventHandler DropdownClicked;
 
-        public void setDelimiters(List<string> chars, List<Key> keys) {
+        public void setDelimiters(List<string> chars, List<System.Windows.Input.Key> keys) {
             _delimitChars.Clear();
             _delimitChars.AddRange(chars);
             _delimitKeys.Clear();
@@ -212,9 +212,10 @@ namespace SelbeVel {
             List<string> list = new List<string>();
             list.AddRange(_entries);
             string text = tbInput.Text.Trim();
-            // Includes pending typed text only if it is not already known in _entryMap, which
-            // holds source-list values as well as entries.
-            if (text.Length > 0 && !_entryMap.ContainsKey(text)) {
+            // Includes pending typed text unless it is already an entry. An existing name typed
+            // without Return still counts: _entryMap also holds the source list, so checking it
+            // would drop exactly the names that match existing groups.
+            if (text.Length > 0 && !_entries.Contains(text)) {
                 list.Add(text);
             }
             return list;
@@ -297,7 +298,7 @@ namespace SelbeVel {
             get { return _delimitChars; }
         }
 
-        public List<Key> DelimitKeys {
+        public List<System.Windows.Input.Key> DelimitKeys {
             get { return _delimitKeys; }
         }
 

@@ -53,7 +53,49 @@ namespace SelbeVel
         public const int DIVISION = 0x400000;
 
         /// <summary>
-        /// Indexed by key code plus 16 for minor keys. True means that key is spelled with sharps.
+        /// Chord naming styles for the source and display locales, the same numbers as
+        /// TextConfig.CHORD_LOCALE_*: Czech and German read "B" as B flat and "H" as B, and Czech
+        /// writes minor as "mi".
+        /// </summary>
+        public const int DEFAULT_STYLE = TextConfig.CHORD_LOCALE_DEFAULT;
+        public const int CZECH_STYLE = TextConfig.CHORD_LOCALE_CZECH;
+        public const int GERMAN_STYLE = TextConfig.CHORD_LOCALE_GERMAN;
+        public const int SCANDENAVIAN_STYLE = TextConfig.CHORD_LOCALE_SCANDINAVIAN;
+
+        /// <summary>
+        /// Names for the modifier flags above, passed as the modifiers of a chord, for example
+        /// new Chord(root, Chord.Extension.Minor, ...). They are ints, not an enum, so they can be
+        /// combined and passed without casts.
+        /// </summary>
+        public static class Extension
+        {
+            public const int None = MOD_NONE;
+            public const int Major = MAJOR;
+            public const int Minor = MINOR;
+            public const int Diminished = DIMINISHED;
+            public const int FlatFifth = FLAT_FIFTH;
+            public const int DiminishedSeventh = DIMINISHED_SEVENTH;
+            public const int SharpFifth = SHARP_FIFTH;
+            public const int NumberChord = NUMBER_CHORD;
+            public const int MajorSeventh = MAJOR_SEVENTH;
+            public const int DominantSeventh = DOMINANT_SEVENTH;
+            public const int MajorNinth = MAJOR_NINTH;
+            public const int DominantNinth = DOMINANT_NINTH;
+            public const int FlatNinth = FLAT_NINTH;
+            public const int AddNinth = ADD_NINTH;
+            public const int SharpNinth = SHARP_NINTH;
+            public const int MajorEleventh = MAJOR_ELEVENTH;
+            public const int DominantEleventh = DOMINANT_ELEVENTH;
+            public const int SharpEleventh = SHARP_ELEVENTH;
+            public const int MajorThirteenth = MAJOR_THIRTEENTH;
+            public const int DominantThirteenth = DOMINANT_THIRTEENTH;
+            public const int SuspendedSecond = SUSPENDED_SECOND;
+            public const int SuspendedFourth = SUSPENDED_FOURTH;
+            public const int PowerChord = POWER_CHORD;
+        }
+
+        /// <summary>
+        /// Indexed by key code plus 17 for minor keys. True means that key is spelled with sharps.
         /// </summary>
         public static bool[] USES_SHARPS =
         {
@@ -272,7 +314,8 @@ namespace SelbeVel
             info._pos++;
             if (info._pos >= info._chars.Length)
             {
-                return chord;
+                // A lone "B" is B flat in source locales 1 and 2 as well.
+                return ((sourceLocale == 1 || sourceLocale == 2) && currentChar == 'B') ? B_FLAT : chord;
             }
             char c = info._chars[info._pos];
             if (c == '#')
@@ -788,9 +831,8 @@ namespace SelbeVel
                 index -= SHARP_LOOKUP.Length;
             }
             
-            // The key table is read with the minor flag's value (16) added to the key. So a minor
-            // key reads entries 16 to 32 of USES_SHARPS.
-            int key = transposeKey + (isMinor ? DIMINISHED_SEVENTH : 0);
+            // A minor key reads the second half of the key table: entries 17 to 33 of USES_SHARPS.
+            int key = transposeKey + (isMinor ? B + 1 : 0);
             // A nonzero offset spells upward shifts with sharps and downward ones with flats. With
             // no offset, useSharp 0 takes the spelling from the key, 1 forces sharps, and any
             // other value forces flats.

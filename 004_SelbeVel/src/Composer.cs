@@ -9,6 +9,8 @@ namespace SelbeVel
    /// </summary>
    public class Composer : SongGroup, IComparable<Composer>
    {
+      public const int DB_TYPE = GROUP_ID_COMPOSER;
+
       public static DbColumnList _dbList = new DbColumnList("Composer", 
                                                       "Name",
                                                       "Id",

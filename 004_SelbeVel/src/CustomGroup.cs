@@ -9,6 +9,8 @@ namespace SelbeVel
    /// </summary>
    public class CustomGroup : SongGroup, IComparable<CustomGroup>
    {
+      public const int DB_TYPE = GROUP_ID_CUSTOM_GROUP;
+
       public static DbColumnList _dbList = new DbColumnList("CustomGroup", 
                                                       "Name",
                                                       "Id",

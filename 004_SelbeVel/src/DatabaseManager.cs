@@ -192,7 +192,7 @@ namespace SelbeVel {
             }
             catch (Exception e) {
                 // Shows the exception to the user and reports failure instead of rethrowing.
-                System.Windows.MessageBox.Show("Error creating database: " + e.ToString());
+                WindowManager.ShowMessage("Error creating database: " + e.ToString());
                 return false;
             }
 

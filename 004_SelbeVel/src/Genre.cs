@@ -5,6 +5,8 @@ namespace SelbeVel
 {
     public class Genre : SongGroup, IComparable<Genre>
     {
+        public const int DB_TYPE = GROUP_ID_GENRE;
+
         /// <summary>
         /// Holds the genre tables and columns used to store genres and their song links.
         /// </summary>

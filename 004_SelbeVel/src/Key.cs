@@ -5,6 +5,8 @@ namespace SelbeVel
 {
     public class Key : SongGroup, IComparable<Key>
     {
+        public const int DB_TYPE = GROUP_ID_KEY;
+
         /// <summary>
         /// Sharp and flat spellings of the same pitch are kept as separate keys, each in major and
         /// minor form.

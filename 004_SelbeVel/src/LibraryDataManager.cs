@@ -198,7 +198,7 @@ namespace SelbeVel
             }
             catch (Exception e)
             {
-                MessageBox.Show("Failed to read songs from the database: " +
+                WindowManager.ShowMessage("Failed to read songs from the database: " +
                                 e.ToString());
                 return false;
             }

@@ -563,7 +563,7 @@ namespace SelbeVel
                 }
                 catch (Exception)
                 {
-                    MessageBox.Show("The database restore has failed", "Failed to restore", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    WindowManager.ShowWarning("The database restore has failed", "Failed to restore");
                 }
             }
             // The first attempt with a listener populates the library on a new thread and reports

@@ -21,6 +21,42 @@ namespace SelbeVel
         public const int COMMAND_TYPE_TIMING_CLOCK_ON = 13;
         public const int COMMAND_TYPE_TIMING_CLOCK_OFF = 14;
 
+        // Other names for the command types, used by the formatters and the command dialogs. They
+        // are aliases only; the COMMAND_TYPE_* numbers above are what the database stores.
+        public const int COMMAND_TYPE_SYSEX = COMMAND_TYPE_SYSTEM_EXCLUSIVE;
+        public const int COMMAND_TYPE_BATCH = COMMAND_TYPE_BATCH_COMMAND;
+
+        public const int TYPE_PATCH_SELECT = COMMAND_TYPE_PATCH_SELECT;
+        public const int TYPE_PATCH = COMMAND_TYPE_PATCH_SELECT;
+        public const int TYPE_CONTROL_CHANGE = COMMAND_TYPE_CONTROL_CHANGE;
+        public const int TYPE_CTRLCHNG = COMMAND_TYPE_CONTROL_CHANGE;
+        public const int TYPE_PROG_CHANGE = COMMAND_TYPE_PROGRAM_CHANGE;
+        public const int TYPE_PRGRMCHNG = COMMAND_TYPE_PROGRAM_CHANGE;
+        public const int TYPE_SYSEX = COMMAND_TYPE_SYSTEM_EXCLUSIVE;
+        // Type 4 is the Korg "number" command (its value is in CustomField).
+        public const int TYPE_KORG = COMMAND_TYPE_KORG;
+        public const int TYPE_NUMBER = COMMAND_TYPE_KORG;
+        public const int TYPE_NOTE_OFF = COMMAND_TYPE_NOTE_OFF;
+        public const int TYPE_NOTE_ON = COMMAND_TYPE_NOTE_ON;
+        public const int TYPE_BATCH = COMMAND_TYPE_BATCH_COMMAND;
+        public const int TYPE_COMMANDS = COMMAND_TYPE_BATCH_COMMAND;
+        public const int TYPE_PAUSE = COMMAND_TYPE_PAUSE;
+        public const int TYPE_SONG_SELECT = COMMAND_TYPE_SONG_SELECT;
+        public const int TYPE_START = COMMAND_TYPE_MIDI_START;
+        public const int TYPE_CONTINUE = COMMAND_TYPE_MIDI_CONTINUE;
+        public const int TYPE_STOP = COMMAND_TYPE_MIDI_STOP;
+        public const int TYPE_TIMING_CLOCK_ON = COMMAND_TYPE_TIMING_CLOCK_ON;
+        public const int TYPE_TIMING_CLOCK_OFF = COMMAND_TYPE_TIMING_CLOCK_OFF;
+
+        // Positions in the "send" command list (MidiFormatter._commandArray), which follows the
+        // command type numbers.
+        public const int MIDI_SEND_PROGRAM_CHANGE = COMMAND_TYPE_PROGRAM_CHANGE;
+        public const int MIDI_SEND_SYSEX_INDEX = COMMAND_TYPE_SYSTEM_EXCLUSIVE;
+        public const int MIDI_SEND_NUMBER_INDEX = COMMAND_TYPE_KORG;
+        public const int MIDI_SEND_NOTE_OFF_INDEX = COMMAND_TYPE_NOTE_OFF;
+        public const int MIDI_SEND_NOTE_ON_INDEX = COMMAND_TYPE_NOTE_ON;
+        public const int MIDI_SEND_PAUSE_INDEX = COMMAND_TYPE_PAUSE;
+
         private int _id = -1;
         private int _type;
         private int _cable;

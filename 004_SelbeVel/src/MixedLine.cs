@@ -50,7 +50,7 @@ namespace SelbeVel
 
 		public float RtlOffset { get; set; }
 
-		public void OffsetLine (float dx, float dy)
+		public void OffsetLine (float dx, float dy = 0)
 		{
 			for (int i = 0, ni = _words.Count; i < ni; ++i) {
 				_words[i].Offset (dx, dy);

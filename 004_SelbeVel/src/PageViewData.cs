@@ -66,7 +66,9 @@ namespace SelbeVel
         {
             Idle,
             Sizing,
-            Rendering
+            Rendering,
+            // The bitmap is rendered and can be shown.
+            Ready
         }
 
         public AnnotationLayerList Annotations

@@ -10,6 +10,8 @@ namespace SelbeVel
     /// </summary>
     public class Signature : SongGroup, IComparable<Signature>
     {
+        public const int DB_TYPE = GROUP_ID_SIGNATURE;
+
         public static string[] DEFAULT_SIGNATURES = { "2/2", "2/4", "3/4", "3/8", "4/4", "5/4", "5/8", "6/8", "7/8", "9/8", "12/8" };
         protected string _name;
         public static DbColumnList _dbList = new DbColumnList("Signature", "Name", "Id", "SignatureSongs", "SignatureId", "SongId");

@@ -23,6 +23,20 @@ namespace SelbeVel
 		public const int GROUP_ID_SIGNATURE = 9;
 		public const int GROUP_ID_YEAR = 10;
 
+		// Group type codes passed to LibraryDataManager (AddNewGroup, FindSongGroup, CheckNewGroup).
+		// They are the group ids, so a group's GroupId can be passed as its type.
+		public const int GROUP_TYPE_SETLISTS = GROUP_ID_SETLIST;
+		public const int GROUP_TYPE_COLLECTIONS = GROUP_ID_COLLECTION;
+		public const int GROUP_TYPE_ARTISTS = GROUP_ID_ARTIST;
+		public const int GROUP_TYPE_ALBUMS = GROUP_ID_ALBUM;
+		public const int GROUP_TYPE_GENRES = GROUP_ID_GENRE;
+		public const int GROUP_TYPE_KEYS = GROUP_ID_KEY;
+		public const int GROUP_TYPE_SOURCE_TYPES = GROUP_ID_SRC_TYPE;
+		public const int GROUP_TYPE_CUSTOM_GROUPS = GROUP_ID_CUSTOM_GROUP;
+		public const int GROUP_TYPE_COMPOSERS = GROUP_ID_COMPOSER;
+		public const int GROUP_TYPE_SIGNATURES = GROUP_ID_SIGNATURE;
+		public const int GROUP_TYPE_YEARS = GROUP_ID_YEAR;
+
 		public long _creationDate;
 		public long _lastModified;
 

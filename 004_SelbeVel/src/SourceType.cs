@@ -9,6 +9,8 @@ namespace SelbeVel
 	/// </summary>
 	public class SourceType : SongGroup,IComparable<SourceType>
 	{
+		public const int DB_TYPE = GROUP_ID_SRC_TYPE;
+
 		public string _type;
 
 		private SourceType(int id)

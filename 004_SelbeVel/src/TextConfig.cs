@@ -186,6 +186,16 @@ namespace SelbeVel
         public const int DETECT_KEY_BY_FIRST_CHORD = 0;
         public const int DETECT_KEY_BY_LAST_CHORD = 1;
         public const int DETECT_KEY_BY_CHORD_PROGRESSION = 2;
+
+        /// <summary>
+        /// Short names for the DETECT_KEY_BY_* values, compared with KeyDetection.
+        /// </summary>
+        public static class KeyDetectionValues
+        {
+            public const int First = DETECT_KEY_BY_FIRST_CHORD;
+            public const int Last = DETECT_KEY_BY_LAST_CHORD;
+            public const int ChordProgression = DETECT_KEY_BY_CHORD_PROGRESSION;
+        }
         
         public const int DEFAULT_TEXT_SIZE = 13;
         public const int DEFAULT_TITLE_SIZE = 20;

@@ -241,7 +241,7 @@ namespace SelbeVel
         /// </summary>
         public void GenerateTransposeKey()
         {
-            TransposeKey = DocKey.Transpose(TransposeSteps, UseSharps == USE_SHARPS_TRUE || (UseSharps == USE_SHARPS_NOT_SET && Chord.USES_SHARPS[DocKey.KeyValue]));
+            TransposeKey = DocKey.Transpose(TransposeSteps, UseSharps == USE_SHARPS_TRUE || (UseSharps == USE_SHARPS_NOT_SET && DocKey.TotalKey >= 0 && Chord.USES_SHARPS[DocKey.TotalKey]));
         }
 
 

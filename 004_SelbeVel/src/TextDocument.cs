@@ -466,6 +466,8 @@ namespace SelbeVel
         /// </summary>
         public static System.Text.Encoding GetEncoding(int encoding)
         {
+            // Code pages 1251, 1252 and 1256 come from the code-pages provider on .NET.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             switch (encoding)
             {
                 case 0:

@@ -115,10 +115,15 @@ namespace SelbeVel
 
                 for (int j = bmph - 1; j >= 0; j--)
                 {
-                    // Reverses every byte in the row, including the stride padding bytes.
-                    for (int i = stride1 - 1; i >= 0; i--)
+                    // Pixels are taken right to left, each keeping its byte order; reversing the
+                    // row's bytes would swap the red and blue bytes and move the stride padding
+                    // to the front of the row.
+                    idx = (bmph - 1 - j) * stride2;
+                    for (int i = bmpw - 1; i >= 0; i--)
                     {
-                        int m = i + j * stride1;
+                        int m = i * 3 + j * stride1;
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m++];
                         bytes2[idx++] = bytes[m];
                     }
                 }

@@ -8,6 +8,8 @@ namespace SelbeVel
     /// </summary>
     public class Year : SongGroup, IComparable<Year>
     {
+        public const int DB_TYPE = GROUP_ID_YEAR;
+
         public static DbColumnList _dbList = new DbColumnList("Years", "Name", "Id", "YearsSongs", "YearId", "SongId");
 
         public string _name;

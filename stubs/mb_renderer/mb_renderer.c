@@ -190,7 +190,7 @@ static int name_is(const char *p, const char *e, const char *name)
  * skipping stream data. Objects inside compressed object streams are not seen. */
 static void index_objects(Pdf *f)
 {
-    const char *b = f->buf, *e = f->end, *p = b;
+    const char *b = f->buf, *e = f->end, *p = b + 1;   /* "obj" needs a number before it */
     int cap = 0;
     while ((p = find(p, e, "obj")) != NULL) {
         const char *q = p - 1, *body = p + 3, *eo, *st;

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows;
 
 namespace SelbeVel.Annotations;
@@ -19,6 +20,16 @@ public abstract class Annotation {
     public const int TYPE_PDF_POLYGON = 5;
     public const int TYPE_SHAPE = 6;
     public const int TYPE_SNIPPING = 7;
+
+    /// <summary>
+    /// Names the database writer uses for the stored types. A page drawing is a pen stroke (1),
+    /// whose DrawType is a DrawAnnotation.DRAW_TYPE_*; a freehand annotation is a highlight (2),
+    /// whose DrawType is an HT_* sub-type (line, rectangle or freeform) like a shape's, and a
+    /// text box is type 0. DatabaseManager.ReadAnnotations reads these numbers back.
+    /// </summary>
+    public const int TYPE_TEXT_BOX = TYPE_TEXT;
+    public const int TYPE_PAGE_DRAW = TYPE_PEN;
+    public const int TYPE_FREEHAND = TYPE_HIGHLIGHT;
 
     public const int SHAPE_LINE = 0;
     public const int SHAPE_RECTANGLE = 1;
@@ -180,5 +191,27 @@ public abstract class Annotation {
     /// </summary>
     public virtual int Alpha {
         get { return (int)Math.Round(_opacity * 2.55005); }
+    }
+
+    /// <summary>
+    /// A copy that can be edited without changing this annotation. Value fields are copied, and
+    /// so are the mutable objects: the centre point, the bounding and selection boxes, and in
+    /// subclasses every array and NPointF field (point buffers, stamp and text positions). Other
+    /// objects (PageInfo, paints, images) stay shared. The copy keeps Id and BaseId; subclasses
+    /// with further mutable state can override this.
+    /// </summary>
+    public virtual Annotation Clone() {
+        Annotation clone = (Annotation)MemberwiseClone();
+        for(System.Type type = GetType(); type != null && type != typeof(object); type = type.BaseType) {
+            foreach(FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+                object value = field.GetValue(this);
+                if(value is Array array) {
+                    field.SetValue(clone, array.Clone());
+                } else if(value is NPointF point) {
+                    field.SetValue(clone, new NPointF(point));
+                }
+            }
+        }
+        return clone;
     }
 }

@@ -12,8 +12,10 @@ namespace SelbeVel.Annotations
     {
         private double[] _points;
         private int _selectedPoint = 0;
-        private GeometryGroup _lineGroup = null;
-        private Path _linePath = null;
+        // Left at their default (null) rather than assigned, so constructing a line touches no
+        // WPF type.
+        private GeometryGroup _lineGroup;
+        private Path _linePath;
 
         public Line(int id, int baseId, int layer, double[] points, int numPoints, int lineColor, double lineWidth, bool isHighlight, int penMode, int opacity, double zoomX, double zoomY, PageInfo info, double sourcePageWidth, double sourcePageHeight, int version)
             : base(id, baseId, layer, isHighlight ? 2 : 6, lineColor, lineWidth, isHighlight, penMode, opacity, zoomX, zoomY, info, sourcePageWidth, sourcePageHeight, version, 0)

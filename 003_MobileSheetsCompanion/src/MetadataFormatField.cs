@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+
+namespace MobileSheetsCompanion
+{
+    /// <summary>
+    /// One field of the batch import's directory format ("%ARTIST%/%ALBUM%/%GENRE%"): the folder
+    /// names of an imported file's path fill the fields in order. Field holds the code that
+    /// BatchImportDialog.PopulateListFromDirs switches on, Str the token saved in the format.
+    /// </summary>
+    public class MetadataFormatField
+    {
+        public const int FIELD_ARTIST = 0;
+        public const int FIELD_ALBUM = 1;
+        public const int FIELD_GENRE = 2;
+        public const int FIELD_COMPOSER = 3;
+        public const int FIELD_SOURCE_TYPE = 4;
+        public const int FIELD_CUSTOM_GROUP = 5;
+        public const int FIELD_KEY = 6;
+        public const int FIELD_SIGNATURE = 7;
+        public const int FIELD_CUSTOM = 8;
+        public const int FIELD_CUSTOM2 = 9;
+        public const int FIELD_YEAR = 10;
+        public const int FIELD_COLLECTION = 11;
+        public const int FIELD_SETLIST = 12;
+
+        /// <summary>
+        /// The tokens, indexed by field code.
+        /// </summary>
+        private static readonly string[] TOKENS = new string[]
+        {
+            "%ARTIST%", "%ALBUM%", "%GENRE%", "%COMPOSER%", "%SOURCE_TYPE%", "%CUSTOM_GROUP%", "%KEY%",
+            "%SIGNATURE%", "%CUSTOM%", "%CUSTOM2%", "%YEAR%", "%COLLECTION%", "%SETLIST%"
+        };
+
+        private int _field;
+
+        public MetadataFormatField(int field)
+        {
+            _field = field;
+        }
+
+        public int Field
+        {
+            get { return _field; }
+        }
+
+        public string Str
+        {
+            get { return _field >= 0 && _field < TOKENS.Length ? TOKENS[_field] : ""; }
+        }
+
+        public override string ToString()
+        {
+            return Str;
+        }
+
+        /// <summary>
+        /// The field code of a token such as "%ARTIST%" (case and surrounding spaces ignored), or
+        /// -1 when the token is unknown.
+        /// </summary>
+        public static int GetField(string token)
+        {
+            if (token == null)
+                return -1;
+            token = token.Trim();
+            for (int i = 0; i < TOKENS.Length; i++)
+            {
+                if (string.Equals(TOKENS[i], token, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// Pairs the folder names of path (a sub path of the import folder such as "\Rock\Queen",
+        /// found depth folders below it) with the fields they fill. At most depth names are used
+        /// and at most one per field, the first name filling the first field. With applyToEnd the
+        /// deepest names are used: path "\Rock\Queen\Live", depth 3 and two fields give "Queen"
+        /// for field 0 and "Live" for field 1; without it "Rock" and "Queen".
+        /// </summary>
+        public static List<KeyValuePair<MetadataFormatField, string>> ParsePath(List<MetadataFormatField> fields, string path, int depth, bool applyToEnd)
+        {
+            List<KeyValuePair<MetadataFormatField, string>> values = new List<KeyValuePair<MetadataFormatField, string>>();
+            if (fields == null || path == null)
+                return values;
+            string[] parts = path.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            // A song in the import folder itself (depth 0) gets nothing from folder names.
+            int count = Math.Min(Math.Min(fields.Count, Math.Max(depth, 0)), parts.Length);
+            int first = applyToEnd ? parts.Length - count : 0;
+            for (int i = 0; i < count; i++)
+            {
+                values.Add(new KeyValuePair<MetadataFormatField, string>(fields[i], parts[first + i]));
+            }
+            return values;
+        }
+    }
+}
