@@ -109,15 +109,16 @@ namespace MobileSheetsCompanion
         {
             _owner = owner;
             _handler = handler;
+
+            // Initialize with current custom group name
+            TAB_RESOURCES[7].Label = SelbeVel.LibraryConfig.CustomGroupName;
+
             for (int i = 0; i < _tabs.Length; i++)
             {
                 // Starts hidden with DisplayIndex -1 until saved state is read. Base and display
                 // names are copied from the label at this point.
                 _tabs[i] = new TabInfo(-1, false, TAB_RESOURCES[i]);
             }
-
-            // Initialize with current custom group name
-            TAB_RESOURCES[7].Label = SelbeVel.LibraryConfig.CustomGroupName;
 
             // Order matters: tabs must exist before their state is read, and state must be read
             // before the control is filled.

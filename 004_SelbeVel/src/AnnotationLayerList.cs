@@ -29,25 +29,6 @@ namespace SelbeVel
             get { return _layers.Count; }
         }
 
-        /// <summary>
-        /// True when at least one layer holds an annotation; empty layers don't count.
-        /// </summary>
-        public bool HasAnnotations
-        {
-            get
-            {
-                foreach (AnnotationLayer layer in _layers)
-                {
-                    if (layer.Annotations.Count > 0)
-                    {
-                        return true;
-                    }
-                }
-
-                return false;
-            }
-        }
-
         public void Add(AnnotationLayer layer)
         {
             _layers.Add(layer);
@@ -83,34 +64,6 @@ namespace SelbeVel
             }
 
             _layers[layerIndex].Annotations.Add(annotation);
-        }
-
-        /// <summary>
-        /// The layer at layerIndex, or null when the index is out of range.
-        /// </summary>
-        public AnnotationLayer GetLayer(int layerIndex)
-        {
-            if (layerIndex < 0 || layerIndex >= _layers.Count)
-            {
-                return null;
-            }
-
-            return _layers[layerIndex];
-        }
-
-        public Annotation Get(int layerIndex, int index)
-        {
-            return _layers[layerIndex].Annotations[index];
-        }
-
-        public int IndexOf(AnnotationLayer layer)
-        {
-            return _layers.IndexOf(layer);
-        }
-
-        public void Clear()
-        {
-            _layers.Clear();
         }
 
         /// <summary>

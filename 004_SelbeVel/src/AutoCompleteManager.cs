@@ -82,16 +82,6 @@ namespace SelbeVel
         /// </summary>
         public int MaxItems { get; set; } = 50;
 
-        public TextBox TextBox
-        {
-            get { return _textBox; }
-        }
-
-        public bool IsPopupOpen
-        {
-            get { return _popup.IsOpen; }
-        }
-
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (_settingText)

@@ -88,19 +88,6 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// The name shown.
-        /// </summary>
-        public string Text
-        {
-            get { return _text; }
-        }
-
-        public bool IsSelected
-        {
-            get { return _selected; }
-        }
-
-        /// <summary>
         /// Highlights the item and gives it the keyboard focus; later keys go to this listener.
         /// </summary>
         public void Select(RemovableItemListener owner)

@@ -38,11 +38,6 @@ namespace SelbeVel
             _name = name;
         }
 
-        public Collection(int id, string name) : base(id)
-        {
-            _name = name;
-        }
-
         /// <summary>
         /// Loads a stored collection. Song ids missing from songMapping are skipped, and each added
         /// song is linked back to this collection.
@@ -133,25 +128,6 @@ namespace SelbeVel
                 _sortableValue = SortableBase.GetSortableValue(tmp);
                 _lastNonSortableValue = tmp;
                 _lastSortIgnoreFlag = LibraryConfig.EnableSortIgnore;
-            }
-        }
-
-        public string SongsAsString
-        {
-            get
-            {
-                string b = "";
-                foreach (Song s in _songs)
-                {
-                    b += s.Id.ToString() + ",";
-                }
-
-                if (b.Length > 1)
-                {
-                    b = b.Remove(b.Length - 1);
-                }
-
-                return b;
             }
         }
 

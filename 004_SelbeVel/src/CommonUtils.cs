@@ -71,12 +71,12 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// The extension with its dot (".pdf"), or "" when there is none.
+        /// The extension found after the file name's last dot ("a.b.mp3" gives "mp3"), or "" when
+        /// there is none. The importer matches it against its bare audio extensions.
         /// </summary>
         public static string GetExtensionWithDot(string path)
         {
-            string ext = GetExtension(path);
-            return ext.Length > 0 ? "." + ext : "";
+            return GetExtension(path);
         }
 
         /// <summary>
@@ -361,11 +361,6 @@ namespace SelbeVel
             List<T> sorted = list.OrderBy(item => item, comparer ?? Comparer<T>.Default).ToList();
             list.Clear();
             list.AddRange(sorted);
-        }
-
-        public static void TimSort<T>(List<T> list, Comparison<T> comparison)
-        {
-            TimSort(list, Comparer<T>.Create(comparison));
         }
 
         /// <summary>

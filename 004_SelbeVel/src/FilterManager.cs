@@ -87,24 +87,6 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// Searching the title also matches the title as this formatter shows it.
-        /// </summary>
-        public SongFormatter TitleFormatter
-        {
-            get { return _titleFormatter; }
-            set { _titleFormatter = value; }
-        }
-
-        /// <summary>
-        /// Searching all fields also matches the caption as this formatter shows it.
-        /// </summary>
-        public SongFormatter CaptionFormatter
-        {
-            get { return _captionFormatter; }
-            set { _captionFormatter = value; }
-        }
-
-        /// <summary>
         /// The text searched for; set by the search box. Setting it here does not update the box
         /// or tell the listener; UpdateControls(false) shows it.
         /// </summary>

@@ -74,16 +74,6 @@ namespace SelbeVel
             set { _ldm = value; }
         }
 
-        public Action OnLyricist
-        {
-            get { return _onLyricist; }
-        }
-
-        public Action OnComposer
-        {
-            get { return _onComposer; }
-        }
-
         public MultiInputBox InputBoxSetlists { get; set; }
         public MultiInputBox InputBoxCollections { get; set; }
         public MultiInputBox InputBoxArtists { get; set; }
@@ -108,14 +98,6 @@ namespace SelbeVel
         public List<Composer> Composers { get; private set; }
         public List<Signature> Signatures { get; private set; }
         public List<Year> Years { get; private set; }
-
-        /// <summary>
-        /// The names the last GenerateItems could not create groups for.
-        /// </summary>
-        public List<string> FailedNames
-        {
-            get { return _failedNames; }
-        }
 
         #endregion
 

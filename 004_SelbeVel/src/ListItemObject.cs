@@ -33,34 +33,13 @@ namespace SelbeVel
             _hasAudio = hasAudio;
         }
 
-        /// <summary>
-        /// The text shown for the entry.
-        /// </summary>
-        public string Title
-        {
-            get { return _title; }
-        }
-
-        /// <summary>
-        /// The text the entry's own sort key is built from when no CustomTitle is set.
-        /// </summary>
-        public string SortTitle
-        {
-            get { return _sortTitle; }
-        }
-
         public Sortable Data
         {
             get { return _data; }
         }
 
-        public bool HasAudio
-        {
-            get { return _hasAudio; }
-        }
-
         /// <summary>
-        /// A title that replaces SortTitle for sorting (a song's custom sort title); "" when not
+        /// A title that replaces the sort title given to the constructor (a song's custom sort title); "" when not
         /// set.
         /// </summary>
         public string CustomTitle
@@ -74,7 +53,7 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// Makes the entry sort by its own text (CustomTitle or SortTitle) instead of its data's
+        /// Makes the entry sort by its own text (CustomTitle, else its sort title) instead of its data's
         /// sort key.
         /// </summary>
         public void SetUseSortableValue()

@@ -177,7 +177,7 @@ namespace SelbeVel
                 }
                 else
                 {
-                    return PdfLibrary.GetPdfPageCount(file);
+                    return PdfLibrary.GetPdfPageCount(documentId);
                 }
             }
             else if (file.IsImage)

@@ -36,11 +36,6 @@ namespace SelbeVel
         {
         }
 
-        public AutoCompleteMultiInputBox Box
-        {
-            get { return _box; }
-        }
-
         /// <summary>
         /// The existing names offered as suggestions.
         /// </summary>

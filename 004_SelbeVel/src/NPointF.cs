@@ -33,18 +33,6 @@ namespace SelbeVel
 
         public double Y { get; set; }
 
-        public void Set(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public void Set(NPointF other)
-        {
-            X = other.X;
-            Y = other.Y;
-        }
-
         public override string ToString()
         {
             return "NPointF(" + X + ", " + Y + ")";

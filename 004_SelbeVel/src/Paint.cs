@@ -102,10 +102,6 @@ namespace SelbeVel
             set { _fontSize = value; }
         }
 
-        public int FontFamilyIndex => _fontFamily;
-
-        public int FontStyleIndex => _fontStyle;
-
         public PaintStyle Style { get; set; } = PaintStyle.Fill;
 
         public bool UnderlineText { get; set; }

@@ -56,19 +56,6 @@ namespace Utility
             return Path.Combine(appData, DATA_FOLDER_NAME);
         }
 
-        public string Name
-        {
-            get { return _name; }
-        }
-
-        /// <summary>
-        /// The full path of the document's file.
-        /// </summary>
-        public string FilePath
-        {
-            get { return _path; }
-        }
-
         /// <summary>
         /// Makes the document ready for use. When its file exists the saved values are read again
         /// (unless changes are pending) and true is returned. When it does not exist and create is
@@ -144,23 +131,6 @@ namespace Utility
             }
         }
 
-        public bool Contains(string key)
-        {
-            lock (_lock)
-            {
-                return key != null && _values.ContainsKey(key);
-            }
-        }
-
-        public void Remove(string key)
-        {
-            lock (_lock)
-            {
-                if (key != null && _values.Remove(key))
-                    _dirty = true;
-            }
-        }
-
         public bool GetBoolean(string key, bool def)
         {
             string value = GetRaw(key);
@@ -195,15 +165,6 @@ namespace Utility
                 return 1;
             if (value.Trim().Equals("false", StringComparison.OrdinalIgnoreCase))
                 return 0;
-            return def;
-        }
-
-        public long GetLong(string key, long def)
-        {
-            string value = GetRaw(key);
-            long result;
-            if (value != null && long.TryParse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
-                return result;
             return def;
         }
 

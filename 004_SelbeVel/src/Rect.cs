@@ -54,61 +54,6 @@ namespace SelbeVel
             get { return Bottom - Top; }
         }
 
-        public int CenterX
-        {
-            get { return (Left + Right) >> 1; }
-        }
-
-        public int CenterY
-        {
-            get { return (Top + Bottom) >> 1; }
-        }
-
-        /// <summary>
-        /// True when the rectangle has no area (Left >= Right or Top >= Bottom).
-        /// </summary>
-        public bool IsEmpty
-        {
-            get { return Left >= Right || Top >= Bottom; }
-        }
-
-        public void Set(int left, int top, int right, int bottom)
-        {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
-        }
-
-        public void Set(Rect other)
-        {
-            Left = other.Left;
-            Top = other.Top;
-            Right = other.Right;
-            Bottom = other.Bottom;
-        }
-
-        public void SetEmpty()
-        {
-            Left = Top = Right = Bottom = 0;
-        }
-
-        public void Offset(int dx, int dy)
-        {
-            Left += dx;
-            Right += dx;
-            Top += dy;
-            Bottom += dy;
-        }
-
-        /// <summary>
-        /// Left and top edges are inside, right and bottom edges are not, as in Android.
-        /// </summary>
-        public bool Contains(int x, int y)
-        {
-            return Left < Right && Top < Bottom && x >= Left && x < Right && y >= Top && y < Bottom;
-        }
-
         public override bool Equals(object obj)
         {
             Rect other = obj as Rect;

@@ -280,26 +280,6 @@ namespace SelbeVel
             }
         }
 
-        public string SongsAsString
-        {
-            get
-            {
-                // Comma-separated ids in setlist order, for example "3,7,3".
-                string b = "";
-                foreach (Song s in _songs)
-                {
-                    b += s.Id.ToString() + ",";
-                }
-
-                if (b.Length > 1)
-                {
-                    b = b.Remove(b.Length - 1);
-                }
-
-                return b;
-            }
-        }
-
         /// <summary>
         /// Copies the setlist. The song lists are new lists holding the same Song objects, so the
         /// copy can be reordered (SetlistController replaces its Songs with the sorted list)

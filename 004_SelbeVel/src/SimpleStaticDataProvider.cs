@@ -17,11 +17,6 @@ namespace SelbeVel
             _source = source ?? new List<string>();
         }
 
-        public List<string> Source
-        {
-            get { return _source; }
-        }
-
         /// <summary>
         /// An empty or null pattern matches every name. Null and empty names are never offered,
         /// and a name is offered once even if the list holds it twice.

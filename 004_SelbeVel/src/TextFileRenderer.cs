@@ -108,7 +108,7 @@ namespace SelbeVel
                 bp = WriteableBitmapExt.SaveAsWriteableBitmap(canvas, bpWidth, bpHeight);
                 if (info.Rotation != 0)
                 {
-                    WriteableBitmapExt.Rotate(bp, info.Rotation);
+                    bp = WriteableBitmapExt.Rotate(bp, info.Rotation);
                 }
                 if (DisplayConfig.NightMode)
                 {

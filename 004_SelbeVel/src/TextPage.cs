@@ -206,8 +206,6 @@ namespace SelbeVel
 
         public DocumentSettings Settings { get; set; }
 
-        public int PageIndex => _pageIndex;
-
         /// <summary>
         /// Every line drawn on this page, with page coordinates.
         /// </summary>

@@ -27,11 +27,7 @@ namespace SelbeVel
 
         public float X => _x;
 
-        public float Y => _y;
-
         public string Word => _word;
-
-        public Paint Paint => _paint;
 
         /// <summary>
         /// The width of the text in its paint, measured once.

@@ -7,10 +7,6 @@ namespace SelbeVel.Annotations
     /// </summary>
     public class RectD
     {
-        public RectD()
-        {
-        }
-
         public RectD(double left, double top, double right, double bottom)
         {
             Left = left;
