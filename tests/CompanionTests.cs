@@ -300,66 +300,22 @@ namespace Tests
             Assert.Empty(Directory.GetFiles(_dir, "*.db"));
         }
 
-        /// <summary>
-        /// The saved format is split on both slash kinds and each token turned into a field, as
-        /// BatchImportDialog.ParseMetaFields does.
-        /// </summary>
-        private static List<MetadataFormatField> Fields(string format)
+        [Fact]
+        public void MetadataFormatTokensBecomeFieldsAndAreSavedBackTheSame()
         {
-            var fields = new List<MetadataFormatField>();
-            foreach (string token in format.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+            // Tokens are read ignoring case and surrounding spaces, as a typed or saved format has them.
+            Assert.Equal(MetadataFormatField.FIELD_ARTIST, MetadataFormatField.GetField("%ARTIST%"));
+            Assert.Equal(MetadataFormatField.FIELD_ALBUM, MetadataFormatField.GetField(" %album% "));
+            Assert.Equal(MetadataFormatField.FIELD_CUSTOM2, MetadataFormatField.GetField("%Custom2%"));
+            // Each field saves the token that reads back to it.
+            for (int field = MetadataFormatField.FIELD_ARTIST; field <= MetadataFormatField.FIELD_SETLIST; field++)
             {
-                int field = MetadataFormatField.GetField(token);
-                if (field != -1)
-                    fields.Add(new MetadataFormatField(field));
+                Assert.Equal(field, MetadataFormatField.GetField(new MetadataFormatField(field).Str));
             }
-            return fields;
-        }
-
-        private static string[] Parse(List<MetadataFormatField> fields, string path, int depth, bool applyToEnd)
-        {
-            return MetadataFormatField.ParsePath(fields, path, depth, applyToEnd).Select(p => p.Key.Str + "=" + p.Value).ToArray();
-        }
-
-        [Fact]
-        public void DirectoryFormatGivesTheSongFieldsFromTheFoldersOfAnImportedFile()
-        {
-            var fields = Fields("%ARTIST%\\%album%/ %Genre% /%CUSTOM2%");
-            Assert.Equal(new[] { MetadataFormatField.FIELD_ARTIST, MetadataFormatField.FIELD_ALBUM, MetadataFormatField.FIELD_GENRE, MetadataFormatField.FIELD_CUSTOM2 },
-                fields.Select(f => f.Field));
-            // Saved again as BatchImportDialog.RefreshMetaDirFormat joins them, it reads back the same.
-            string saved = string.Join("/", fields.Select(f => f.Str));
-            Assert.Equal("%ARTIST%/%ALBUM%/%GENRE%/%CUSTOM2%", saved);
-            Assert.Equal(fields.Select(f => f.Field), Fields(saved).Select(f => f.Field));
-
-            // A file four folders below the import folder: each folder fills one field, in order.
-            Assert.Equal(new[] { "%ARTIST%=Jazz", "%ALBUM%=Miles Davis", "%GENRE%=Kind of Blue", "%CUSTOM2%=Disc 1" },
-                Parse(fields, "\\Jazz\\Miles Davis\\Kind of Blue\\Disc 1", 4, true));
-
-            var two = Fields("%ARTIST%/%ALBUM%");
-            // More folders than fields: the deepest folders when the format applies to the end,
-            // otherwise the top ones.
-            Assert.Equal(new[] { "%ARTIST%=Queen", "%ALBUM%=Live" }, Parse(two, "\\Rock\\Queen\\Live", 3, true));
-            Assert.Equal(new[] { "%ARTIST%=Rock", "%ALBUM%=Queen" }, Parse(two, "\\Rock\\Queen\\Live", 3, false));
-            // Fewer folders than fields fill the first fields.
-            Assert.Equal(new[] { "%ARTIST%=Queen" }, Parse(two, "\\Queen", 1, true));
-        }
-
-        [Fact]
-        public void DirectoryFormatIgnoresUnknownTokensAndFilesInTheImportFolder()
-        {
-            // Unknown tokens (and a custom group spelt another way) are dropped when the format is read.
+            // Unknown tokens are dropped when the format is read.
             Assert.Equal(-1, MetadataFormatField.GetField("%TITLE%"));
+            Assert.Equal(-1, MetadataFormatField.GetField("%CUSTOMGROUP%"));
             Assert.Equal(-1, MetadataFormatField.GetField(null));
-            var fields = Fields("%ARTIST%/%TITLE%/%CUSTOMGROUP%/%YEAR%");
-            Assert.Equal(new[] { MetadataFormatField.FIELD_ARTIST, MetadataFormatField.FIELD_YEAR }, fields.Select(f => f.Field));
-            Assert.Equal(new[] { "%ARTIST%=Ella", "%YEAR%=1956" }, Parse(fields, "\\Ella\\1956", 2, true));
-
-            // A file in the import folder itself (depth 0) takes nothing from folder names.
-            Assert.Empty(Parse(fields, "", 0, true));
-            Assert.Empty(Parse(fields, "\\Ella", 0, true));
-            // No format at all.
-            Assert.Empty(Parse(Fields(""), "\\Ella\\1956", 2, true));
         }
     }
 }

@@ -490,55 +490,70 @@ namespace MobileSheetsCompanion
 
         protected void PopulateListFromDirs(GroupAddList list, string path, int depth, Song song)
         {
+            string[] strArray = path.Split(new char[2]
+            {
+        '/',
+        '\\'
+            }, StringSplitOptions.RemoveEmptyEntries);
+            int length = strArray.Length;
             // Depth caps how many trailing path parts are used, so a song in the top folder (depth
             // 0) gets no metadata from folder names.
-            foreach (KeyValuePair<MetadataFormatField, string> value in MetadataFormatField.ParsePath(this._formatFields, path, depth, this._applyFormatToEnd))
+            int val1_1 = Math.Min(this._formatFields.Count, depth);
+            int num1 = this._applyFormatToEnd ? length - val1_1 : 0;
+            if (num1 < 0)
+                num1 = 0;
+            int index = 0;
+            // Maps the deepest folder names onto the last format fields. Example: path
+            // "\Rock\Queen\Live" (3 parts), depth 3 and 2 fields: val1_1 = 2, num1 = 1, so "Queen"
+            // feeds field 0 and "Live" feeds field 1. Without ApplyFormatToEnd the top folders
+            // feed the fields instead: "Rock" and "Queen".
+            for (int index1 = num1; index1 < length && index < val1_1; ++index1)
             {
                 // The field numbers are those returned by MetadataFormatField.GetField; each case
                 // passes its own group type code to CheckNewGroup.
-                switch (value.Key.Field)
+                switch (this._formatFields[index++].Field)
                 {
                     case 0:
-                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, value.Value, 2, list.Artists);
+                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, strArray[index1], 2, list.Artists);
                         break;
                     case 1:
-                        this._ldm.CheckNewGroup<Album>(Album._dbList, value.Value, 3, list.Albums);
+                        this._ldm.CheckNewGroup<Album>(Album._dbList, strArray[index1], 3, list.Albums);
                         break;
                     case 2:
-                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, value.Value, 4, list.Genres);
+                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, strArray[index1], 4, list.Genres);
                         break;
                     case 3:
-                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, value.Value, 8, list.Composers);
+                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, strArray[index1], 8, list.Composers);
                         break;
                     case 4:
-                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, value.Value, 6, list.SourceTypes);
+                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, strArray[index1], 6, list.SourceTypes);
                         break;
                     case 5:
-                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, value.Value, 7, list.CustomGroups);
+                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, strArray[index1], 7, list.CustomGroups);
                         break;
                     case 6:
-                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, value.Value, 5, list.Keys);
+                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, strArray[index1], 5, list.Keys);
                         break;
                     case 7:
-                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, value.Value, 9, list.Signatures);
+                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, strArray[index1], 9, list.Signatures);
                         break;
                     // Custom and Custom2 are written straight onto the song instead of being added
                     // as groups, so a folder name here replaces the dialog's Custom value set just
                     // before.
                     case 8:
-                        song.Custom = value.Value;
+                        song.Custom = strArray[index1];
                         break;
                     case 9:
-                        song.Custom2 = value.Value;
+                        song.Custom2 = strArray[index1];
                         break;
                     case 10:
-                        this._ldm.CheckNewGroup<Year>(Year._dbList, value.Value, 10, list.Years);
+                        this._ldm.CheckNewGroup<Year>(Year._dbList, strArray[index1], 10, list.Years);
                         break;
                     case 11:
-                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, value.Value, 1, list.Collections);
+                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, strArray[index1], 1, list.Collections);
                         break;
                     case 12:
-                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, value.Value, 0, list.Setlists);
+                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, strArray[index1], 0, list.Setlists);
                         break;
                 }
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace MobileSheetsCompanion
 {
@@ -70,29 +69,6 @@ namespace MobileSheetsCompanion
                     return i;
             }
             return -1;
-        }
-
-        /// <summary>
-        /// Pairs the folder names of path (a sub path of the import folder such as "\Rock\Queen",
-        /// found depth folders below it) with the fields they fill. At most depth names are used
-        /// and at most one per field, the first name filling the first field. With applyToEnd the
-        /// deepest names are used: path "\Rock\Queen\Live", depth 3 and two fields give "Queen"
-        /// for field 0 and "Live" for field 1; without it "Rock" and "Queen".
-        /// </summary>
-        public static List<KeyValuePair<MetadataFormatField, string>> ParsePath(List<MetadataFormatField> fields, string path, int depth, bool applyToEnd)
-        {
-            List<KeyValuePair<MetadataFormatField, string>> values = new List<KeyValuePair<MetadataFormatField, string>>();
-            if (fields == null || path == null)
-                return values;
-            string[] parts = path.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            // A song in the import folder itself (depth 0) gets nothing from folder names.
-            int count = Math.Min(Math.Min(fields.Count, Math.Max(depth, 0)), parts.Length);
-            int first = applyToEnd ? parts.Length - count : 0;
-            for (int i = 0; i < count; i++)
-            {
-                values.Add(new KeyValuePair<MetadataFormatField, string>(fields[i], parts[first + i]));
-            }
-            return values;
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using Utility;
 
@@ -75,6 +76,9 @@ namespace MobileSheetsCompanion
             // documents when too many PDFs are open.
             _engine = new SongEditorDisplayEngine(MobileSheetsCommonApp.Instance);
 
+            // A loaded song's MIDI commands, bookmarks, crops and annotations are read on demand;
+            // SongManager's copy and the MIDI list need them from the start.
+            MobileSheetsCommonApp.Instance.Ldm.InitializeSong(song, false);
             _manager = new SongManager(this, song, isCopy, filesToAdd);
             _manager.Initialize();
 
@@ -261,17 +265,20 @@ namespace MobileSheetsCompanion
             var exists = takenBySong;
             if (!exists && _handler != null && _handler.IsConnected)
             {
-                // The answer comes on the connection's thread.
-                var answered = new ManualResetEvent(false);
+                // The answer is dispatched to this (the UI) thread, so the dispatcher keeps running
+                // in a nested frame while it is awaited, for at most 5 seconds.
+                var answered = new DispatcherFrame();
+                var timeout = new DispatcherTimer(TimeSpan.FromSeconds(5), DispatcherPriority.Normal, (s, a) => answered.Continue = false, Dispatcher);
                 var existsOnTablet = false;
                 if (_handler.CheckIfFileExists(path, (fileExists) =>
                 {
                     existsOnTablet = fileExists;
-                    answered.Set();
+                    answered.Continue = false;
                 }))
                 {
-                    answered.WaitOne(5000);
+                    Dispatcher.PushFrame(answered);
                 }
+                timeout.Stop();
                 exists = existsOnTablet;
             }
 

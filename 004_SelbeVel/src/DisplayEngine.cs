@@ -393,8 +393,9 @@ namespace SelbeVel
                 bitmap = RenderBitmap(data, info, viewHeight);
 
                 // The view uses the bitmap on its own thread. Bitmaps made on the dispatcher's
-                // thread (text pages) can stay as they are.
-                if (bitmap != null && !bitmap.IsFrozen && bitmap.CheckAccess() && bitmap.CanFreeze)
+                // thread (text pages) can stay as they are; CheckAccess comes first, since reading
+                // IsFrozen of such a bitmap here throws.
+                if (bitmap != null && bitmap.CheckAccess() && !bitmap.IsFrozen && bitmap.CanFreeze)
                     bitmap.Freeze();
             }
             catch (OutOfMemoryException)
