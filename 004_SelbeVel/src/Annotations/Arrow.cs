@@ -25,22 +25,6 @@ namespace SelbeVel.Annotations
 
         public override int PointCount => 4;
 
-        public override int ForeColor
-        {
-            get => _lineColor;
-            set
-            {
-                HasChanged |= _lineColor != value;
-                _lineColor = value;
-
-                if (!_nightMode)
-                {
-                    _paint.Color = _lineColor;
-                    _paint.Alpha = Alpha;
-                }
-            }
-        }
-
         /// <summary>
         /// Arrows have no fill: reads give 0 and writes are ignored.
         /// </summary>

@@ -30,22 +30,6 @@ namespace SelbeVel.Annotations
 
         public override int PointCount => 4;
 
-        public override int ForeColor
-        {
-            get => _lineColor;
-            set
-            {
-                HasChanged |= _lineColor != value;
-                _lineColor = value;
-
-                if (!_nightMode)
-                {
-                    _paint.Color = _lineColor;
-                    _paint.Alpha = Alpha;
-                }
-            }
-        }
-
         public override int FillColor { get => 0; set { } }
     }
 }

@@ -40,6 +40,25 @@ namespace SelbeVel.Annotations
 
         public int PenMode { get; protected set; }
 
+        /// <summary>
+        /// The line colour. In night mode only the stored colour changes, not the paint.
+        /// </summary>
+        public override int ForeColor
+        {
+            get => _lineColor;
+            set
+            {
+                HasChanged |= _lineColor != value;
+                _lineColor = value;
+
+                if (!_nightMode)
+                {
+                    _paint.Color = _lineColor;
+                    _paint.Alpha = Alpha;
+                }
+            }
+        }
+
         public override double LineWidth
         {
             get { return _lineWidth; }

@@ -29,22 +29,6 @@ namespace SelbeVel.Annotations
 
         public override int PointCount => 4;
 
-        public override int ForeColor
-        {
-            get => _lineColor;
-            set
-            {
-                HasChanged |= value != _lineColor;
-                _lineColor = value;
-
-                if (!_nightMode)
-                {
-                    _paint.Color = _lineColor;
-                    _paint.Alpha = Alpha;
-                }
-            }
-        }
-
         public override int FillColor
         {
             get => _fillColor;
