@@ -87,7 +87,7 @@ namespace Updater
                     string exeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     string installerPath = _dataFolder + "\\MobileSheetsProCompanion.exe";
                     string silentParam = "/v\"/passive INSTALLDIR=\\\"" + exeFolder + "\\\"\"";
-                    Process.Start(installerPath, silentParam).WaitForExit();
+                    Process.Start(new ProcessStartInfo(installerPath, silentParam) { UseShellExecute = true }).WaitForExit();
                     Process.Start(exeFolder + "\\MobileSheetsCompanion.exe");
                     Environment.Exit(0);
                 }
