@@ -244,7 +244,7 @@ namespace MobileSheetsCompanion
         /**
          * Determines the title to use, based on the provided file name, if no title is provided.
          **/
-        protected string GetTitleForFile(string fileName)
+        public string GetTitleForFile(string fileName)
         {
             if (!string.IsNullOrEmpty(_titleToUse))
             {

@@ -641,13 +641,57 @@ namespace MobileSheetsCompanion
 
                 FileImporter.ImportDataHolder holder = new FileImporter.ImportDataHolder();
                 bool completed = true;
+                // SwapOrCreateDialog's choice (0 create new, 1 replace, 2 skip), kept for the
+                // remaining files once Apply to all is ticked.
+                int swapAction = 0;
+                bool swapAutoCrop = false;
+                bool swapApplyToAll = false;
                 foreach (string path in paths)
                 {
-                    // False stops the import, e.g. at the free version's song limit.
-                    if (_importCancelled || !importer.ImportFile(new SelbeVel.File(path), holder, null))
+                    if (_importCancelled)
                     {
                         completed = false;
                         break;
+                    }
+                    // MobileSheets export (.msf) and setlist (.mss) files have their own importers,
+                    // which count and report a bad file themselves.
+                    string extension = Path.GetExtension(path).ToLowerInvariant();
+                    if (extension == ".msf")
+                        importer.ImportMobileSheetsFile(path, _importGroups);
+                    else if (extension == ".mss")
+                        importer.ImportMssFile(path);
+                    else
+                    {
+                        // A file whose title is an existing song's may replace that song's file.
+                        string name = Path.GetFileName(path);
+                        Song match = LDM.FindSongByTitle(importer.GetTitleForFile(name));
+                        if (match != null && !swapApplyToAll)
+                        {
+                            Dispatcher.Invoke(() =>
+                            {
+                                SwapOrCreateDialog dialog = new SwapOrCreateDialog(name);
+                                dialog.Owner = this;
+                                // Cancel stops the import, as the importer's own prompts do.
+                                if (dialog.ShowDialog() != true)
+                                    _importCancelled = true;
+                                swapAction = dialog.SelectedAction;
+                                swapAutoCrop = dialog.AutoCrop;
+                                swapApplyToAll = dialog.ApplyToAll;
+                            });
+                            if (_importCancelled)
+                            {
+                                completed = false;
+                                break;
+                            }
+                        }
+                        if (match != null && swapAction == 1)
+                            Dispatcher.Invoke(() => _swapFileManager.StartSwap(match, 0, path, swapAutoCrop));
+                        // False stops the import, e.g. at the free version's song limit.
+                        else if ((match == null || swapAction == 0) && !importer.ImportFile(new SelbeVel.File(path), holder, null))
+                        {
+                            completed = false;
+                            break;
+                        }
                     }
                 }
                 // Images are queued until the next file, so the last ones are added here.
