@@ -181,12 +181,14 @@ namespace MobileSheetsCompanion
         }
 
         /// <summary>
-        /// Follows OnDisconnect when the connection broke. In USB mode the connector reconnects by
-        /// itself right afterwards.
+        /// Follows OnDisconnect when the connection broke. In USB mode the connector's USB start
+        /// (adb, the device check, the loopback connect) runs again.
         /// </summary>
         public void OnConnectionLost()
         {
             SetText("Connection to tablet lost");
+            if (Settings._syncMode == Settings.ConnectionType.USB)
+                _connectionHandler.Connector.StartConnection();
         }
 
         /// <summary>
@@ -567,6 +569,7 @@ namespace MobileSheetsCompanion
         {
             bool connected = _connectionHandler.IsConnected;
             miManualConnect.IsEnabled = !connected && !_connectionHandler.Connecting;
+            miUsbMode.IsChecked = Settings._syncMode == Settings.ConnectionType.USB;
             miImportFiles.IsEnabled = IsLibraryReady && !_importRunning;
             miBatchImport.IsEnabled = IsLibraryReady;
             miBackup.IsEnabled = connected;
@@ -595,6 +598,36 @@ namespace MobileSheetsCompanion
             _tabletName = null;
             SetText("Connecting to Tablet...");
             _connectionHandler.ManualConnect(Settings._manualTabletIP);
+        }
+
+        /// <summary>
+        /// Switches between Wi-Fi and USB: the current mode ends as on closing, the chosen one is
+        /// saved for the next start (App reads it) and started as the connector starts it.
+        /// </summary>
+        private void miUsbMode_Click(object sender, RoutedEventArgs e)
+        {
+            _connectionHandler.Disconnect();
+            _connectionHandler.Connector.CloseBroadcast();
+            if (Settings._syncMode == Settings.ConnectionType.USB)
+            {
+                try
+                {
+                    SocketConnector.CloseAdb();
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            Settings._syncMode = miUsbMode.IsChecked ? Settings.ConnectionType.USB : Settings.ConnectionType.Wifi;
+            PreferenceDocument doc = new PreferenceDocument(App.CONNECTION_PREFS);
+            if (doc.Open(true))
+            {
+                doc.PutValue<int>(App.CONNECTION_TYPE_KEY, (int)Settings._syncMode);
+                doc.Commit();
+            }
+
+            _connectionHandler.Connector.StartConnection();
         }
 
         /// <summary>

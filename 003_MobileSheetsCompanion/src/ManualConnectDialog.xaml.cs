@@ -44,17 +44,20 @@ namespace MobileSheetsCompanion
          }
       }
 
-      /// <summary>
-      /// Any key, not just the period, moves focus on to the next field.
-      /// </summary>
       private void ipField2_PreviewKeyDown(object sender, KeyEventArgs e)
       {
-         ipField3.Focus();
+         if (e.Key == Key.OemPeriod)
+         {
+            ipField3.Focus();
+         }
       }
 
       private void ipField3_PreviewKeyDown(object sender, KeyEventArgs e)
       {
-         ipField4.Focus();
+         if (e.Key == Key.OemPeriod)
+         {
+            ipField4.Focus();
+         }
       }
 
       private void btnOK_Click( object sender, RoutedEventArgs e )

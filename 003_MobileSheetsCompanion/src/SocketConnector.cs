@@ -182,7 +182,15 @@ namespace MobileSheetsCompanion
             _broadcastPort = broadcastPort;
             _sendPort = sendPort;
             _receivePort = recvPort;
-            
+            StartConnection();
+        }
+
+        /// <summary>
+        /// Starts the mode in Settings._syncMode: in Wi-Fi mode listens for the tablets'
+        /// broadcasts, in USB mode forwards the port through adb and connects over loopback.
+        /// </summary>
+        public void StartConnection()
+        {
             if (Settings._syncMode == Settings.ConnectionType.Wifi)
             {
                 try
@@ -241,6 +249,7 @@ namespace MobileSheetsCompanion
                         System.Threading.Thread.Sleep(50);
                     }
                 }
+                _broadcastSockets.Clear();
             }
             catch (System.Exception)
             {
@@ -1690,18 +1699,15 @@ namespace MobileSheetsCompanion
                         }));
                         if (result == MessageBoxResult.OK)
                         {
+                            // In USB mode the handler's OnConnectionLost starts the connection again.
                             _sendRequestThread = null;
                             Disconnect();
                             _handler.OnConnectionLost();   
-                            LaunchAdb();
-                            _manualConnection = false;
-                            ConnectTo(new System.Net.IPEndPoint(IPAddress.Loopback, USB_PORT), USB_PORT);
                         }
                         else
                         {
                             _sendRequestThread = null;
                             Disconnect();
-                            _handler.OnConnectionLost();
                         }
                         return;
                     }
@@ -2928,7 +2934,7 @@ namespace MobileSheetsCompanion
             string location = Assembly.GetExecutingAssembly().Location;
             location = Path.GetDirectoryName(location);
 
-            Process.Start(location + "\\tools\\adb.exe", "--remove-all");
+            Process.Start(location + "\\tools\\adb.exe", "forward --remove-all");
         }
 
         private bool AdbFindDevice()
@@ -2989,7 +2995,6 @@ namespace MobileSheetsCompanion
                     if (_synced)
                     {
                         Disconnect();
-                        _handler.OnConnectionLost();
                     }
                     return false;
                 }
