@@ -130,12 +130,16 @@ namespace Tests
             ldm.CacheCommands = true;
             ldm.AddNewArtist("Ella Fitzgerald");
 
-            Song song = TestHome.Add(ldm, TestHome.NewSong("Blue Moon", 3), new[] { "Ella Fitzgerald" },
+            Song blueMoon = TestHome.NewSong("Blue Moon", 3);
+            blueMoon.AddBookmark(new Bookmark(-1, "Chorus", 1, 1, blueMoon));
+            Song song = TestHome.Add(ldm, blueMoon, new[] { "Ella Fitzgerald" },
                 new[] { "Swing" }, new[] { "Standards" });
             Setlist setlist = ldm.AddSetlist("Friday");
             Assert.True(ldm.AddSongToGroup(setlist, song));
 
             Assert.NotNull(song);
+            // The bookmark manager lists the new song's bookmarks from its list.
+            Assert.Equal(new[] { "Chorus" }, song.Bookmarks.Select(b => b.Name));
             Assert.Single(ldm.Artists.Where(a => a.GetNonSortableValue() == "Ella Fitzgerald"));
             var cmds = ldm.GetDatabase().CachedCommands;
             var songInsert = cmds.Single(c => c.Table == "Songs" && c.CommandType == CachedSqlCommand.SqlType.Insert);

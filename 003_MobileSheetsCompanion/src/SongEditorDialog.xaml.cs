@@ -526,6 +526,21 @@ namespace MobileSheetsCompanion
         {
             StoreFields();
 
+            // A local track is saved and sent with the tablet path it is stored at, as the
+            // importer does.
+            foreach (AudioFile audioFile in _manager.Song.AudioFiles)
+            {
+                if (!audioFile.IsFromTablet)
+                {
+                    var path = GetOutputPath(audioFile.LocalPath, false, true, null);
+                    if (path.Length == 0)
+                    {
+                        return;
+                    }
+                    audioFile.AndroidPath = path;
+                }
+            }
+
             if (_manager.CommitChanges())
             {
                 Close();
@@ -1033,7 +1048,7 @@ namespace MobileSheetsCompanion
             tbCustomSortTitle.Text = song.CustomSortTitle;
             upDownSongId.Value = song.SongId;
             cbRating.SelectedIndex = Math.Max(0, Math.Min(song.Rating, cbRating.Items.Count - 1));
-            cbDifficulty.SelectedIndex = Math.Max(0, Math.Min(song.Difficulty, cbDifficulty.Items.Count - 1));
+            upDownDifficulty.Value = song.Difficulty + 1;
             tbKeywords.Text = song.Keywords;
             tbCustom.Text = song.Custom;
             tbCustom2.Text = song.Custom2;
@@ -1051,7 +1066,7 @@ namespace MobileSheetsCompanion
             song.CustomSortTitle = tbCustomSortTitle.Text.Trim();
             song.SongId = upDownSongId.Value ?? 0;
             song.Rating = Math.Max(0, cbRating.SelectedIndex);
-            song.Difficulty = Math.Max(0, cbDifficulty.SelectedIndex);
+            song.Difficulty = (upDownDifficulty.Value ?? 1) - 1;
             song.Keywords = tbKeywords.Text.Trim();
             song.Custom = tbCustom.Text.Trim();
             song.Custom2 = tbCustom2.Text.Trim();

@@ -580,7 +580,10 @@ namespace MobileSheetsCompanion
                         {
                             PageInfo originalPageInfo = _originalSong.Pages[i + fileStart];
                             PageInfo newPageInfo = _song.Pages[i + newFileStart];
-                            if (originalPageInfo.Bookmark != null && newPageInfo.Bookmark == null)
+                            // Only a bookmark the song still lists at this page is put back; the
+                            // editor clears a page whose bookmark the user deleted or moved.
+                            if (originalPageInfo.Bookmark != null && newPageInfo.Bookmark == null && _song.Bookmarks.Contains(originalPageInfo.Bookmark)
+                                && originalPageInfo.Bookmark.PageNum == i + fileStart)
                             {
                                 newPageInfo.Bookmark = originalPageInfo.Bookmark;
                                 newPageInfo.Bookmark.PageNum = (i + newFileStart);

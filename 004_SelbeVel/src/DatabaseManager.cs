@@ -531,8 +531,10 @@ namespace SelbeVel {
                     AddSmartButton(song, newButton);
                 }
 
-                foreach (PageInfo page in pages)
+                foreach (PageInfo page in pages) {
                     AddPage(song, page, true);
+                    song.AddBookmark(page.Bookmark);
+                }
 
                 if (audioFiles.Count > 0)
                 {
