@@ -232,5 +232,46 @@ namespace Tests
             Assert.Equal("Old Song", upgraded.GetSong(song.Id).Title);
             upgraded.CloseDB();
         }
+
+        [Fact]
+        public void SongAddedToACollectionThenSavedAndDeletedKeepsOneLinkRowThenNone()
+        {
+            var ldm = TestHome.NewLibrary(out _);
+            Song song = TestHome.Add(ldm, TestHome.NewSong("Autumn Leaves", 2), new string[0], new string[0], new string[0]);
+            // The library list's "Add to collection" and a group tab both go through AddSongToGroup.
+            Assert.True(ldm.AddSongToGroup(ldm.AddCollection("Standards"), song));
+
+            // The song editor's save: a copy of the song, the groups read from the database, then the
+            // original takes the saved copy.
+            var edited = new Song();
+            edited.Clone(song, false);
+            Assert.True(ldm.UpdateSong(edited, song, ldm.GetAlbumsForSong(song), ldm.GetArtistsForSong(song),
+                ldm.GetGenresForSong(song), ldm.GetComposersForSong(song), ldm.GetCustomGroupsForSong(song),
+                ldm.GetKeysForSong(song), ldm.GetSignaturesForSong(song), ldm.GetSourceTypesForSong(song),
+                ldm.GetYearsForSong(song), ldm.GetCollectionsForSong(song), false));
+            song.Clone(edited, false);
+            Assert.Equal(1L, ldm.GetDatabase().ExecuteScalar("SELECT COUNT(*) FROM CollectionSong"));
+
+            Assert.True(ldm.RemoveSong(song, false, false, false));
+            Assert.Equal(0L, ldm.GetDatabase().ExecuteScalar("SELECT COUNT(*) FROM CollectionSong"));
+            ldm.CloseDB();
+        }
+
+        [Fact]
+        public void ClearSongsEmptiesASetlistWhoseNotesWereNeverRead()
+        {
+            var ldm = TestHome.NewLibrary(out string path);
+            Setlist setlist = ldm.AddSetlist("Sunday");
+            ldm.AddSongToGroup(setlist, TestHome.Add(ldm, TestHome.NewSong("Misty", 1), new string[0], new string[0], new string[0]));
+
+            // GroupControl's "Clear Songs" on a setlist.
+            Assert.True(ldm.ClearSetlistSongNotes(setlist, true));
+            setlist.Songs.Clear();
+            Assert.True(ldm.UpdateGroupSongs(setlist));
+
+            ldm = TestHome.Reload(ldm, path);
+            Assert.Empty(ldm.Setlists.Single(s => s.Name == "Sunday").Songs);
+            ldm.CloseDB();
+        }
     }
 }

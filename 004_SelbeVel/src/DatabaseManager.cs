@@ -1924,6 +1924,8 @@ namespace SelbeVel {
                     if (addToGroup && add)
                         group.AddSong(song); // Synchronize the library so we don't have to read new songs
 
+                    AddGroupToSong(group, song, false); // The song lists the group too, as RemoveSongFromGroup takes it off
+
                     if (updateLastModified)
                         UpdateLastModified(group, true);
 

@@ -3435,9 +3435,9 @@ namespace SelbeVel
             // The ">= 0" test means a setlist with no stored notes still reports success.
             var rv = _db.Delete("SetlistSongNotes", "SetlistId = ?",
                                new[] {setlist.Id.ToString()}) >= 0;
-            // The map is cleared only on request and must be non-null when clearMap is true.
+            // The map is cleared only on request; a map never read (null) has nothing to clear.
             if (clearMap)
-                setlist.SongNotesMap.Clear();
+                setlist.SongNotesMap?.Clear();
             return rv;
         }
 
@@ -3574,8 +3574,19 @@ namespace SelbeVel
                 return false;
             }
 
-            return RemoveGroup(collection, _collections, _collectionMapping,
+            bool rtn = RemoveGroup(collection, _collections, _collectionMapping,
                 "CollectionSong", "CollectionId", "Collections", "Id");
+
+            if (rtn)
+            {
+                foreach (Song song in collection.Songs)
+                {
+                    song.RemoveCollection(collection);
+                }
+
+                return true;
+            }
+            return false;
         }
 
         public bool DeleteArtist(Artist artist)
