@@ -187,23 +187,30 @@ namespace Tests
             string path = TestHome.NewAppDatabase();
             var ldm = TestHome.Open(path);
             Setlist setlist = ldm.AddSetlist("Gig");
-            foreach (string title in new[] { "The Zebra", "Apple", "Mango" })
+            foreach (string title in new[] { "The Zebra", "Autumn Leaves", "Mango" })
             {
                 Song s = TestHome.Add(ldm, TestHome.NewSong(title, 1), new[] { "Band" }, new string[0], new string[0]);
                 ldm.AddSongToGroup(setlist, s);
             }
             ldm.CloseDB();
             LibraryConfig.EnableSortIgnore = true;
-            LibraryConfig.SortIgnoreWords = new List<string> { "The " };
+            // The words LibraryConfig makes of the default "The, A, An".
+            LibraryConfig.SortIgnoreWords = new List<string> { "The", "A", "An" };
             var listener = new Listener();
             ldm = TestHome.LoadThroughApp(listener, listener.Finished);
             var formatter = MobileSheetsCommonApp.Instance.TitleFormatter;
 
+            Assert.Equal("Zebra", ldm.Songs.Single(s => s.Title == "The Zebra").GetSortableValue());
+            Assert.Equal("Autumn Leaves", ldm.Songs.Single(s => s.Title == "Autumn Leaves").GetSortableValue());
             Artist band = ldm.Artists.Single(a => a.GetNonSortableValue() == "Band");
-            Assert.Equal(new[] { "Apple", "Mango", "The Zebra" }, band.GetSongListCopy(formatter).Select(s => s.Title));
+            Assert.Equal(new[] { "Autumn Leaves", "Mango", "The Zebra" }, band.GetSongListCopy(formatter).Select(s => s.Title));
 
             Setlist gig = ldm.Setlists.Single(s => s.Name == "Gig");
-            Assert.Equal(new[] { "The Zebra", "Apple", "Mango" }, gig.GetSongListCopy(formatter).Select(s => s.Title));
+            Assert.Equal(new[] { "The Zebra", "Autumn Leaves", "Mango" }, gig.GetSongListCopy(formatter).Select(s => s.Title));
+
+            // A song added in this session has its sort key at once.
+            Song added = TestHome.Add(ldm, TestHome.NewSong("A Night in Tunisia", 1), new string[0], new string[0], new string[0]);
+            Assert.Equal("Night in Tunisia", added.GetSortableValue());
             ldm.CloseDB();
         }
 

@@ -539,11 +539,11 @@ namespace MobileSheetsCompanion
             // (2) upward sit one slot lower in the combo. Example: SortDateCreated (3) shows as
             // index 2, "Date Created"; SortNumerical (5) shows as index 4. A shuffled group (2)
             // maps to index 1, "Alphabetical", on display only.
-            cbSort.SelectedIndex = _curGroup.SortBy >= SortShuffled ? _curGroup.SortBy - 1 : _curGroup.SortBy;
-            // Setting IsChecked raises Checked or Unchecked. The flag stops cbAscending_Checked
-            // from saving the sort and sending it to the device just because another group was
-            // selected.
+            // Setting SelectedIndex and IsChecked raises SelectionChanged and Checked or Unchecked.
+            // The flag stops cbSort_SelectionChanged and cbAscending_Checked from saving the sort
+            // and sending it to the device just because another group was selected.
             _ignoreSelection = true;
+            cbSort.SelectedIndex = _curGroup.SortBy >= SortShuffled ? _curGroup.SortBy - 1 : _curGroup.SortBy;
             cbAscending.IsChecked = _curGroup.Ascending;
             _ignoreSelection = false;
             RefreshSongList();
@@ -823,13 +823,12 @@ namespace MobileSheetsCompanion
 
         private void cbSort_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_curGroup == null || cbSort.SelectedIndex == -1 )
+            if (_ignoreSelection || _curGroup == null || cbSort.SelectedIndex == -1 )
                 return;
 
-            // This compares the raw combo index with the stored SortBy, so picking an entry at
-            // index 2 or higher always counts as a change and re-saves, even when it matches the
-            // current sort. The same index-to-value mapping as in SelectGroup is applied below.
-            if (_curGroup.SortBy != cbSort.SelectedIndex)
+            // The combo index is compared with the stored SortBy through the same index-to-value
+            // mapping as in SelectGroup, which is applied again below.
+            if (_curGroup.SortBy != (cbSort.SelectedIndex >= SortShuffled ? cbSort.SelectedIndex + 1 : cbSort.SelectedIndex))
             {
                 int selectedValue = cbSort.SelectedIndex;
                 // Shift combo indexes at or above the missing shuffled slot back up by one.

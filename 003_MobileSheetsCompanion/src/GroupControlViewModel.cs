@@ -79,11 +79,11 @@ namespace MobileSheetsCompanion
             var draggedItems = DefaultDropHandler.ExtractData(dropInfo.Data);
 
 
-            // Songs is stored ascending; for a descending view the display index is mirrored, e.g.
-            // 5 songs, display index 1 maps to 5 - 1 - 1 = 3.
+            // Songs is stored ascending; for a descending view the display insert point is
+            // mirrored, e.g. 5 songs, inserting before display index 1 inserts at 5 - 1 = 4.
             if (!_parent.CurrentGroup.Ascending)
             {
-                insertIndex = _parent.CurrentGroup.Songs.Count - insertIndex - 1; // get the descending index
+                insertIndex = _parent.CurrentGroup.Songs.Count - insertIndex; // get the descending index
             }
 
             // A copy needs a different control plus the copy key, and never applies to tab, tree,
@@ -139,34 +139,30 @@ namespace MobileSheetsCompanion
                             // adjust destination list index if source and destination list are the same
                             if (sameList)
                             {
-                                // Removing above the drop point shifts the target up one; the
-                                // Songs index moves the opposite way when descending.
+                                // Removing above the drop point shifts the target up one. When
+                                // descending, a song shown below the drop point sits before it
+                                // in Songs, so only its removal shifts the Songs index.
                                 if (originalIndex < listInsertIndex)
                                 {
                                     listInsertIndex--;
 
                                     if (_parent.CurrentGroup.Ascending)
                                         insertIndex--;
-                                    else
-                                        insertIndex++;
                                 }
+                                else if (!_parent.CurrentGroup.Ascending)
+                                    insertIndex--;
                             }
                         }
                     }
-                }
-                else
-                {
-                    // For a descending view the mirrored insert point moves one further when items
-                    // come from another list.
-                    if (!_parent.CurrentGroup.Ascending)
-                        insertIndex++;
                 }
             }
             
             bool sortNeeded = false;
             // Dropping before the end means existing positions change, so the whole group is
-            // rewritten later instead of appending each song.
-            bool updateNeeded = insertIndex < destinationList.Count;
+            // rewritten later instead of appending each song. So is a move within the list, whose
+            // removals appending does not store, and a descending view, which inserts each song
+            // before the previous one.
+            bool updateNeeded = insertIndex < destinationList.Count || sameList || !_parent.CurrentGroup.Ascending;
 
             // insert dragged items to target
             foreach (var o in draggedItems)
@@ -180,15 +176,15 @@ namespace MobileSheetsCompanion
 
                     if (_gdm.AllowReorder && _parent.CurrentGroup.SortBy == SORT_BY_MANUAL)
                     {
-                        // Songs and the displayed list are kept in step, each advancing its own
-                        // index per item so multiple items keep their order.
+                        // Songs and the displayed list are kept in step so multiple items keep
+                        // their order: the displayed index advances per item, and so does the
+                        // Songs index when ascending. When descending, each song goes at the same
+                        // Songs index, before the previous one, as the view is mirrored.
                         _parent.CurrentGroup.AddSong(song, insertIndex);
 
                         destinationList.Insert(listInsertIndex++, o);
                         if (_parent.CurrentGroup.Ascending)
                             insertIndex++;
-                        else
-                            insertIndex--;
 
                         // When updateNeeded, saving is deferred to UpdateGroupSongs below;
                         // otherwise each song is appended to the library now.
@@ -199,12 +195,12 @@ namespace MobileSheetsCompanion
                         else
                         {
                             MessageBox.Show("Error adding song \"" + song.Title + "\" to " + _gdm.GroupType, "Error Adding Song", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                            // Undo the in-memory insert; insertIndex has already been stepped past
-                            // the song in the direction of the view.
+                            // Undo the in-memory insert; when ascending, insertIndex has already
+                            // been stepped past the song.
                             if(_parent.CurrentGroup.Ascending)
                                 _parent.CurrentGroup.Songs.RemoveAt(insertIndex - 1);
                             else
-                                _parent.CurrentGroup.Songs.RemoveAt(insertIndex + 1);
+                                _parent.CurrentGroup.Songs.RemoveAt(insertIndex);
                             destinationList.RemoveAt(listInsertIndex - 1);
                             // Remaining dragged items are abandoned after the first failure.
                             return;

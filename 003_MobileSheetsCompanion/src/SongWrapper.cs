@@ -155,6 +155,16 @@ public class SongWrapper : INotifyPropertyChanged, IComparable<SongWrapper>
     {
         get { return Song.GetDurationAsString(); }
     }
+
+    public string HasAudioText
+    {
+        get { return Song.AudioFiles.Count > 0 ? "♪" : ""; }
+    }
+
+    public string MidiNumberStr
+    {
+        get { return Song.SongId.ToString(); }
+    }
     #endregion
 
     #region BOOLEANS

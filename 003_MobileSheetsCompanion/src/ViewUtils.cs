@@ -103,15 +103,16 @@ namespace MobileSheetsCompanion {
 		private static Timer _timer;
 
 		public static void OnConfigRead() {
-			// Only the header text changes. The column is found by its Index, and failures, such
-			// as a view that is not a GridView or an index out of range, are ignored.
+			// Only the header text changes. The column is found by its grid position, which counts
+			// only the visible entries of Columns, and failures, such as a view that is not a
+			// GridView or an index out of range, are ignored.
 			if (ColumnMap.TryGetValue("CustomGroups", out ColumnData cc) && !cc.Name.Equals(LibraryConfig.CustomGroupName)) {
 				cc.Name = LibraryConfig.CustomGroupName;
 				if(cc.Visible) {
 					foreach(ListView lv in ListViews) {
 						try {
 							GridView gv = lv.View as GridView;
-							gv.Columns[cc.Index].Header = cc.Name;
+							gv.Columns[Columns.FindAll(c => c.Visible).IndexOf(cc)].Header = cc.Name;
 						} catch(Exception) { }
 					}
 				}
@@ -248,12 +249,13 @@ namespace MobileSheetsCompanion {
 				int oldIndex = e.OldStartingIndex;
 				int newIndex = e.NewStartingIndex;
 
-				// The stored indices are swapped, then the entry is moved so that the order of
-				// Columns matches the new grid order before it is saved.
-				Columns[oldIndex].Index = newIndex;
-				Columns[newIndex].Index = oldIndex;
-
-				CommonUtils.Move(Columns, oldIndex, newIndex);
+				// Grid positions count only the visible columns, so they are mapped to their entries
+				// in Columns. The entry is moved so that the order of Columns matches the new grid
+				// order, and every entry is renumbered so the saved indices keep that order.
+				List<ColumnData> visible = Columns.FindAll(c => c.Visible);
+				CommonUtils.Move(Columns, Columns.IndexOf(visible[oldIndex]), Columns.IndexOf(visible[newIndex]));
+				for (int i = 0; i < Columns.Count; i++)
+					Columns[i].Index = i;
 				UpdatePreferenceFile();
 
 				// The list view that raised the event already shows the new order, so only the

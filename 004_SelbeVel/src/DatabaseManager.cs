@@ -483,6 +483,7 @@ namespace SelbeVel {
                 song.ScrollSettings = curSong.ScrollSettings;
                 song.MetronomeSettings = curSong.MetronomeSettings;
                 song.DisplaySettings = curSong.DisplaySettings;
+                song.GenerateSortableValue();
 
                 song.Files.AddRange(files);
                 song.Pages.AddRange(pages);

@@ -353,6 +353,7 @@ namespace SelbeVel
             {
                 _audioFiles = value ?? new List<AudioFile>();
                 OnPropertyChanged("AudioFilesStr");
+                OnPropertyChanged("HasAudioText");
             }
         }
 

@@ -774,11 +774,11 @@ namespace SelbeVel
 					var length = item.Length;
 					// Prefixes are stripped only when some text would be left, and each word in
 					// the list is tried in turn on the already-shortened title, so several can be
-					// removed. No space is needed after a word, so one word can remove the start
-					// of a longer word.
-					if (title.Length > length && title.Substring(0, length).Equals(item,StringComparison.OrdinalIgnoreCase))
+					// removed. A word must be followed by a space, so it matches a whole word only,
+					// and the space is stripped with it: "The Zebra" gives "Zebra", "Autumn" stays.
+					if (title.Length > length + 1 && char.IsWhiteSpace(title[length]) && title.Substring(0, length).Equals(item,StringComparison.OrdinalIgnoreCase))
 					{
-						title = title.Substring(length);
+						title = title.Substring(length + 1);
 					}
 				}
 
