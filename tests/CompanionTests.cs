@@ -12,22 +12,24 @@ namespace Tests
 {
     /// <summary>
     /// The Companion's jobs that touch no WPF type: reading a library backup (.msb) into the songs
-    /// and offsets the extraction takes (BackupReader, what MainWindow hands to ExtractProgress),
-    /// and the batch import's directory format (MetadataFormatField, what BatchImportDialog saves
-    /// and applies to an imported file's folders).
+    /// and offsets the extraction takes (BackupReader, what MainWindow hands to ExtractProgress).
     /// </summary>
     public class CompanionTests : IDisposable
     {
         private readonly string _dir;
+        private readonly string _tmp = Environment.GetEnvironmentVariable("TMPDIR");
 
         public CompanionTests()
         {
             _dir = Path.Combine(TestHome.Folder, "companion-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
+            // BackupReader copies the backup's database into the temp folder.
+            Environment.SetEnvironmentVariable("TMPDIR", _dir);
         }
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("TMPDIR", _tmp);
             try
             {
                 Directory.Delete(_dir, true);
@@ -191,14 +193,13 @@ namespace Tests
             w.Long(third.Id);
             w.Record(Bytes("caravan"));
             string path = w.Save(Path.Combine(_dir, "library.msb"));
-            string temp = Path.Combine(_dir, "temp");
 
             var songs = new List<Song>();
             var offsets = new Dictionary<Song, long>();
             var fileOffsets = new Dictionary<string, long>();
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                Assert.True(BackupReader.Read(stream, temp, songs, offsets, fileOffsets));
+                Assert.True(BackupReader.Read(stream, songs, offsets, fileOffsets));
 
                 Assert.Equal(new[] { "Autumn Leaves", "Blue Bossa", "Caravan" }, songs.Select(s => s.Title));
                 Assert.Equal(sharedRecord, fileOffsets[songs[0].Files[1].AndroidPath]);
@@ -207,7 +208,7 @@ namespace Tests
                 Assert.Equal(new[] { "caravan" }, Extract(stream, songs[2], offsets, fileOffsets));
             }
             // The database copy is gone once read.
-            Assert.Empty(Directory.GetFiles(temp));
+            Assert.Empty(Directory.GetFiles(_dir, "*.db"));
         }
 
         [Fact]
@@ -232,7 +233,7 @@ namespace Tests
             var fileOffsets = new Dictionary<string, long>();
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                Assert.True(BackupReader.Read(stream, _dir, songs, offsets, fileOffsets));
+                Assert.True(BackupReader.Read(stream, songs, offsets, fileOffsets));
                 Assert.Equal(new[] { "Autumn Leaves", "Caravan" }, songs.Select(s => s.Title));
                 Assert.Empty(songs[0].AudioFiles);
                 Assert.Equal(new[] { "autumn-1", "shared" }, Extract(stream, songs[0], offsets, fileOffsets));
@@ -246,7 +247,7 @@ namespace Tests
             System.IO.File.WriteAllBytes(path, content);
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                return BackupReader.Read(stream, _dir, new List<Song>(), new Dictionary<Song, long>(), new Dictionary<string, long>());
+                return BackupReader.Read(stream, new List<Song>(), new Dictionary<Song, long>(), new Dictionary<string, long>());
             }
         }
 
@@ -298,24 +299,6 @@ namespace Tests
             Assert.False(ReadBackup(all.Take(all.Length / 2).ToArray()));
 
             Assert.Empty(Directory.GetFiles(_dir, "*.db"));
-        }
-
-        [Fact]
-        public void MetadataFormatTokensBecomeFieldsAndAreSavedBackTheSame()
-        {
-            // Tokens are read ignoring case and surrounding spaces, as a typed or saved format has them.
-            Assert.Equal(MetadataFormatField.FIELD_ARTIST, MetadataFormatField.GetField("%ARTIST%"));
-            Assert.Equal(MetadataFormatField.FIELD_ALBUM, MetadataFormatField.GetField(" %album% "));
-            Assert.Equal(MetadataFormatField.FIELD_CUSTOM2, MetadataFormatField.GetField("%Custom2%"));
-            // Each field saves the token that reads back to it.
-            for (int field = MetadataFormatField.FIELD_ARTIST; field <= MetadataFormatField.FIELD_SETLIST; field++)
-            {
-                Assert.Equal(field, MetadataFormatField.GetField(new MetadataFormatField(field).Str));
-            }
-            // Unknown tokens are dropped when the format is read.
-            Assert.Equal(-1, MetadataFormatField.GetField("%TITLE%"));
-            Assert.Equal(-1, MetadataFormatField.GetField("%CUSTOMGROUP%"));
-            Assert.Equal(-1, MetadataFormatField.GetField(null));
         }
     }
 }

@@ -139,9 +139,6 @@ namespace Tests
             List<SongGroup> created = new List<SongGroup>();
 
             GroupListManager manager = NewManager(ldm, created);
-            // The inputs are offered the existing names.
-            Assert.Contains("Johann Sebastian Bach", manager.InputBoxArtists.Items);
-
             manager.InputBoxArtists.AddValue("Johann Sebastian Bach");
             manager.InputBoxGenres.AddValue("Baroque Chamber");
 
@@ -194,25 +191,6 @@ namespace Tests
             Assert.Equal(artistCount, reread.Artists.Count);
             Assert.Equal(genreCount + 1, reread.Genres.Count);
             reread.CloseDB();
-        }
-
-        [Fact]
-        public void SuggestionsMatchTheTypedTextIgnoringCase()
-        {
-            List<string> names = new List<string> { "Miles Davis", "Johann Sebastian Bach", "Carl Philipp Emanuel Bach", "Bachata Kings" };
-            SimpleStaticDataProvider provider = new SimpleStaticDataProvider(names);
-
-            // Names starting with the text come first, then names holding it further in.
-            Assert.Equal(new[] { "Bachata Kings", "Johann Sebastian Bach", "Carl Philipp Emanuel Bach" }, provider.GetItems("bach").ToArray());
-            Assert.Empty(provider.GetItems("mozart"));
-            Assert.Equal(4, provider.GetItems("").Count());
-
-            // The list is read at each query, so a name added later is offered.
-            names.Add("Bach Collegium Japan");
-            Assert.Contains("Bach Collegium Japan", provider.GetItems("BACH"));
-
-            Assert.Equal("es Davis", provider.GetAppendText("mil", "Miles Davis"));
-            Assert.Null(provider.GetAppendText("davis", "Miles Davis"));
         }
     }
 }

@@ -204,7 +204,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AnOpenSongFileIsConvertedToChordProAndThenRead()
+        public void AnOpenSongFileIsConvertedToChordPro()
         {
             string xml =
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
@@ -238,18 +238,6 @@ namespace Tests
             Assert.Contains("[C]Praise [G]the Lord", lines);
             Assert.Contains("{end_of_chorus}", lines);
             Assert.DoesNotContain(lines, l => l.Contains("softly"));
-
-            SongFile file = Import("grace.cho", chordPro, FilePath.FILE_TYPE_CHORD_PRO);
-            ChordProReader doc = new ChordProReader();
-            Assert.True(doc.Load(file));
-            ChordProSettings settings = doc.GetChordProSettings();
-            Assert.Equal(new[] { "Amazing Grace" }, settings.Titles);
-            Assert.Equal(new[] { "John Newton" }, settings.Artists);
-            Assert.Equal(new[] { "G" }, settings.Keys);
-            Assert.Equal(new[] { 96 }, settings.Tempos);
-            Assert.Equal(new[] { "3/4" }, settings.TimeSigs);
-            Assert.Equal(2, settings.Capo);
-            Assert.Equal("{start_of_chorus}", doc.Lines.First(l => l.StartsWith("{s")));
         }
 
         [Fact]

@@ -35,11 +35,11 @@ namespace MobileSheetsCompanion
         /// and fileOffsets with the position of the record that carries each file's bytes, by its
         /// tablet path. A song's Files list only the files that have a record (blank pages have
         /// none), and its AudioFiles are emptied when the backup holds no audio bytes. The database
-        /// is copied into tempDir while it is read and deleted afterwards. Returns false when the
+        /// is copied to the temp folder while read and deleted afterwards. Returns false when the
         /// version is not one the Companion writes, the file ends early, a song does not start with
         /// MAGIC_KEY, a song id is not in the database, or the records do not match the songs.
         /// </summary>
-        public static bool Read(FileStream stream, string tempDir, List<Song> songs, Dictionary<Song, long> offsets, Dictionary<string, long> fileOffsets)
+        public static bool Read(FileStream stream, List<Song> songs, Dictionary<Song, long> offsets, Dictionary<string, long> fileOffsets)
         {
             string dbPath = null;
             LibraryDataManager ldm = null;
@@ -79,10 +79,7 @@ namespace MobileSheetsCompanion
                 long dbLen = ReadLong(stream);
                 if (dbLen <= 0 || dbLen > stream.Length - stream.Position)
                     return false;
-                if (string.IsNullOrEmpty(tempDir))
-                    tempDir = Path.GetTempPath();
-                Directory.CreateDirectory(tempDir);
-                dbPath = Path.Combine(tempDir, "backup_" + Guid.NewGuid().ToString("N") + ".db");
+                dbPath = Path.Combine(Path.GetTempPath(), "backup_" + Guid.NewGuid().ToString("N") + ".db");
                 using (FileStream db = new FileStream(dbPath, FileMode.Create, FileAccess.Write))
                 {
                     CopyBytes(stream, db, dbLen);

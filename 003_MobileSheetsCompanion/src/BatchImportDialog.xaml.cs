@@ -496,8 +496,8 @@ namespace MobileSheetsCompanion
         '\\'
             }, StringSplitOptions.RemoveEmptyEntries);
             int length = strArray.Length;
-            // Depth caps how many trailing path parts are used, so a song in the top folder (depth
-            // 0) gets no metadata from folder names.
+            // Depth caps how many path parts are used, the trailing ones with ApplyFormatToEnd and
+            // the leading ones without, so a song in the top folder (depth 0) gets no folder metadata.
             int val1_1 = Math.Min(this._formatFields.Count, depth);
             int num1 = this._applyFormatToEnd ? length - val1_1 : 0;
             if (num1 < 0)

@@ -827,7 +827,7 @@ namespace MobileSheetsCompanion
                 try
                 {
                     stream = new FileStream(backupPath, FileMode.Open, FileAccess.Read);
-                    read = BackupReader.Read(stream, null, songs, offsets, fileOffsets);
+                    read = BackupReader.Read(stream, songs, offsets, fileOffsets);
                 }
                 catch (Exception)
                 {

@@ -9,20 +9,6 @@ namespace MobileSheetsCompanion
     /// </summary>
     public class MetadataFormatField
     {
-        public const int FIELD_ARTIST = 0;
-        public const int FIELD_ALBUM = 1;
-        public const int FIELD_GENRE = 2;
-        public const int FIELD_COMPOSER = 3;
-        public const int FIELD_SOURCE_TYPE = 4;
-        public const int FIELD_CUSTOM_GROUP = 5;
-        public const int FIELD_KEY = 6;
-        public const int FIELD_SIGNATURE = 7;
-        public const int FIELD_CUSTOM = 8;
-        public const int FIELD_CUSTOM2 = 9;
-        public const int FIELD_YEAR = 10;
-        public const int FIELD_COLLECTION = 11;
-        public const int FIELD_SETLIST = 12;
-
         /// <summary>
         /// The tokens, indexed by field code.
         /// </summary>

@@ -21,8 +21,7 @@ namespace SelbeVel
             Delete = 2,
 
             INSERT = Insert,
-            UPDATE = Update,
-            DELETE = Delete
+            UPDATE = Update
         }
 
         public CachedSqlCommand(SqlType type)

@@ -64,34 +64,11 @@ namespace SelbeVel
 
         /// <summary>
         /// Names for the modifier flags above, passed as the modifiers of a chord, for example
-        /// new Chord(root, Chord.Extension.Minor, ...). They are ints, not an enum, so they can be
-        /// combined and passed without casts.
+        /// new Chord(root, Chord.Extension.Minor, ...).
         /// </summary>
         public static class Extension
         {
-            public const int None = MOD_NONE;
-            public const int Major = MAJOR;
             public const int Minor = MINOR;
-            public const int Diminished = DIMINISHED;
-            public const int FlatFifth = FLAT_FIFTH;
-            public const int DiminishedSeventh = DIMINISHED_SEVENTH;
-            public const int SharpFifth = SHARP_FIFTH;
-            public const int NumberChord = NUMBER_CHORD;
-            public const int MajorSeventh = MAJOR_SEVENTH;
-            public const int DominantSeventh = DOMINANT_SEVENTH;
-            public const int MajorNinth = MAJOR_NINTH;
-            public const int DominantNinth = DOMINANT_NINTH;
-            public const int FlatNinth = FLAT_NINTH;
-            public const int AddNinth = ADD_NINTH;
-            public const int SharpNinth = SHARP_NINTH;
-            public const int MajorEleventh = MAJOR_ELEVENTH;
-            public const int DominantEleventh = DOMINANT_ELEVENTH;
-            public const int SharpEleventh = SHARP_ELEVENTH;
-            public const int MajorThirteenth = MAJOR_THIRTEENTH;
-            public const int DominantThirteenth = DOMINANT_THIRTEENTH;
-            public const int SuspendedSecond = SUSPENDED_SECOND;
-            public const int SuspendedFourth = SUSPENDED_FOURTH;
-            public const int PowerChord = POWER_CHORD;
         }
 
         /// <summary>

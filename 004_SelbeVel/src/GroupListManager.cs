@@ -16,8 +16,6 @@ namespace SelbeVel
     public class GroupListManager
     {
         private readonly Action<SongGroup> _onGroupCreated;
-        private readonly Action _onLyricist;
-        private readonly Action _onComposer;
         private readonly Window _owner;
         private readonly bool _hasOwner;
         private LibraryDataManager _ldm;
@@ -25,14 +23,12 @@ namespace SelbeVel
 
         /// <param name="onGroupCreated">Told of each group GenerateItems creates (the dialogs send
         /// it to the tablet).</param>
-        /// <param name="onLyricist">Kept for the song editor; no input here calls it.</param>
-        /// <param name="onComposer">Kept for the song editor; no input here calls it.</param>
+        /// <param name="onLyricist">Not used; no input here calls it.</param>
+        /// <param name="onComposer">Not used; no input here calls it.</param>
         /// <param name="owner">The window that owns the messages shown.</param>
         public GroupListManager(Action<SongGroup> onGroupCreated, Action onLyricist, Action onComposer, Window owner)
         {
             _onGroupCreated = onGroupCreated;
-            _onLyricist = onLyricist;
-            _onComposer = onComposer;
             _owner = owner;
             _hasOwner = owner != null;
             InitLists();

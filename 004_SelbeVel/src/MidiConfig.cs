@@ -10,7 +10,6 @@ namespace SelbeVel
         /// </summary>
         public const int MD_TYPE_GENERIC = 0;
         public const int MD_TYPE_KORG = 1;
-        public const int MD_TYPE_GENOS = 2;
 
         /// <summary>
         /// The kind of MIDI device the tablet is set up for (MD_TYPE_*).

@@ -37,14 +37,6 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// The existing names offered as suggestions.
-        /// </summary>
-        public List<string> Items
-        {
-            get { return _items; }
-        }
-
-        /// <summary>
         /// The chosen names, with a name still being typed in the box.
         /// </summary>
         public List<string> GetValues()

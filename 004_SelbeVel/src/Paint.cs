@@ -18,12 +18,10 @@ namespace SelbeVel
         public enum PaintStyle
         {
             Fill,
-            Stroke,
             FillAndStroke
         }
 
         // Font styles, the numbers of android.graphics.Typeface (and of the ChordStyle setting).
-        public const int FONT_STYLE_NORMAL = 0;
         public const int FONT_STYLE_BOLD = 1;
         public const int FONT_STYLE_ITALIC = 2;
         public const int FONT_STYLE_BOLD_ITALIC = 3;
@@ -134,7 +132,7 @@ namespace SelbeVel
 
         /// <summary>
         /// Picks the font: fontFamily one of FONT_FAMILY_* (others fall back to sans serif),
-        /// fontStyle one of FONT_STYLE_*.
+        /// fontStyle 0 (normal) or one of FONT_STYLE_*.
         /// </summary>
         public void SetFont(int fontFamily, int fontStyle)
         {

@@ -194,7 +194,6 @@ namespace SelbeVel
         {
             public const int First = DETECT_KEY_BY_FIRST_CHORD;
             public const int Last = DETECT_KEY_BY_LAST_CHORD;
-            public const int ChordProgression = DETECT_KEY_BY_CHORD_PROGRESSION;
         }
         
         public const int DEFAULT_TEXT_SIZE = 13;

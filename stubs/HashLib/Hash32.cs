@@ -23,28 +23,16 @@ namespace HashLib
             }
 
             /// <summary>
-            /// Hashes the stream from its current position: length bytes, or up to the end when
-            /// length is negative.
+            /// Hashes the stream from its current position up to the end, as the program asks with
+            /// a negative length; a given length is not read.
             /// </summary>
             public HashResult ComputeStream(Stream stream, long length)
             {
-                if (length < 0)
+                if (length >= 0)
                 {
-                    return new HashResult(unchecked((int)HashDepot.MurmurHash3.Hash32(stream, Seed)));
+                    throw new NotSupportedException("Only a negative length (to the end of the stream) is read.");
                 }
-
-                byte[] buffer = new byte[length];
-                int total = 0;
-                int read;
-                while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
-                {
-                    total += read;
-                }
-                if (total < buffer.Length)
-                {
-                    throw new EndOfStreamException("The stream ended before " + length + " bytes were read.");
-                }
-                return new HashResult(ComputeBytesFast(buffer));
+                return new HashResult(unchecked((int)HashDepot.MurmurHash3.Hash32(stream, Seed)));
             }
         }
     }

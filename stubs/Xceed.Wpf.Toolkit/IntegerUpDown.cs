@@ -6,7 +6,7 @@ using System.Globalization;
 namespace Xceed.Wpf.Toolkit
 {
     /// <summary>
-    /// Spinner for an int? value; the whole int range and a step of 1 unless set otherwise.
+    /// Spinner for an int? value; the whole int range unless set otherwise, and a step of 1.
     /// </summary>
     public class IntegerUpDown : UpDownBase<int>
     {

@@ -6,8 +6,8 @@ using System.Globalization;
 namespace Xceed.Wpf.Toolkit
 {
     /// <summary>
-    /// Spinner for a TimeSpan? value written as h:mm:ss; steps by one second unless Increment is
-    /// set, and does not go below zero unless Minimum is set lower.
+    /// Spinner for a TimeSpan? value written as h:mm:ss; steps by one second, and does not go
+    /// below zero unless Minimum is set lower.
     /// </summary>
     public class TimeSpanUpDown : UpDownBase<TimeSpan>
     {

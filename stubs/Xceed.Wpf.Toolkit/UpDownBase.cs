@@ -28,20 +28,18 @@ namespace Xceed.Wpf.Toolkit
         public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register(
             "Maximum", typeof(T?), typeof(UpDownBase<T>), new PropertyMetadata(null, OnRangeChanged));
 
-        public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(
-            "Increment", typeof(T?), typeof(UpDownBase<T>), new PropertyMetadata(null));
-
         public static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent(
             "ValueChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<object>), typeof(UpDownBase<T>));
 
         private readonly TextBox _text = new TextBox { VerticalContentAlignment = VerticalAlignment.Center };
+        private readonly T _increment;
         private bool _settingText;
 
         protected UpDownBase(T minimum, T maximum, T increment)
         {
             Minimum = minimum;
             Maximum = maximum;
-            Increment = increment;
+            _increment = increment;
             Focusable = true;
             IsTabStop = false;
 
@@ -86,12 +84,6 @@ namespace Xceed.Wpf.Toolkit
             set => SetValue(MaximumProperty, value);
         }
 
-        public T? Increment
-        {
-            get => (T?)GetValue(IncrementProperty);
-            set => SetValue(IncrementProperty, value);
-        }
-
         protected abstract string Format(T value);
 
         protected abstract bool TryParse(string text, out T value);
@@ -121,7 +113,7 @@ namespace Xceed.Wpf.Toolkit
             try
             {
                 // An empty box starts from zero, brought into range.
-                Value = Value.HasValue ? Add(Value.Value, Increment ?? default(T), step) : Limit(default(T));
+                Value = Value.HasValue ? Add(Value.Value, _increment, step) : Limit(default(T));
             }
             catch (OverflowException)
             {

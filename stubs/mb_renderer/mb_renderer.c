@@ -35,7 +35,6 @@ typedef struct { int used, forced, npages; Page *pages; } Doc;
 
 static Doc docs[MAX_DOCS];
 static int max_files = 6;    /* FileManager.DEFAULT_MAX_FILES_TO_LOAD */
-static int max_memory, night_mode;
 
 /* ---------------------------------------------------------------- lexing */
 
@@ -281,15 +280,6 @@ static void walk(const Pdf *f, const char *node, Page inh, int depth, PageList *
     }
 }
 
-/* Fallback: counts "/Type /Page" (not /Pages) anywhere in the file. */
-static int count_page_objects(const Pdf *f)
-{
-    int count = 0;
-    for (const char *p = f->buf; (p = find(p, f->end, "/Type")) != NULL; p += 5)
-        if (name_is(skip_ws(p + 5, f->end), f->end, "Page")) count++;
-    return count;
-}
-
 /* Reads the file and its page list. Returns the page count, or -1. */
 static int read_pdf(const char *path, const char *password, int *need_password, Page **pages)
 {
@@ -323,17 +313,8 @@ static int read_pdf(const char *path, const char *password, int *need_password, 
         if (object(&f, n) && name_is(dict_get(object(&f, n), e, "Type"), e, "Catalog")) root = object(&f, n);
     root = resolve(&f, dict_get(root, e, "Pages"));
     walk(&f, root, def, 0, &out);
-
-    if (out.n == 0) {                                   /* pages not reachable (e.g. object streams) */
-        double count = 0;
-        const char *c = resolve(&f, dict_get(root, e, "Count"));   /* the tree's own count */
-        for (int n = 0; !c && n < f.nobj; n++)                    /* or linearization's /N */
-            if (dict_get(object(&f, n), e, "Linearized")) c = dict_get(object(&f, n), e, "N");
-        if (!c || !parse_num(c, e, &count) || count < 1) count = count_page_objects(&f);
-        for (int i = 0; i < (int)count && i < MAX_PAGES; i++) add_page(&out, def);
-    }
     free(f.obj); free(buf);
-    if (out.n == 0) { free(out.v); return -1; }
+    if (out.n == 0) { free(out.v); return -1; }        /* pages not reachable (e.g. object streams) */
     *pages = out.v;
     return out.n;
 }
@@ -441,8 +422,8 @@ EXPORT int CALL SetMaxFilesToLoad(int filesToLoad)
     return max_files;
 }
 
-EXPORT int CALL SetMaxMemory(int maxMemory) { return max_memory = maxMemory; }   /* kept, unused */
-EXPORT void CALL SetNightMode(int nightMode) { night_mode = nightMode != 0; }    /* kept, pages stay white */
+EXPORT int CALL SetMaxMemory(int maxMemory) { return maxMemory; }   /* kept, unused */
+EXPORT void CALL SetNightMode(int nightMode) { (void)nightMode; }    /* kept, pages stay white */
 
 /* Links are not read: no list, no entries. */
 EXPORT int CALL GetPdfLinks(int docId, int page) { (void)docId; (void)page; return 0; }
