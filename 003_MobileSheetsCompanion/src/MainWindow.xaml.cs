@@ -606,19 +606,7 @@ namespace MobileSheetsCompanion
         /// </summary>
         private void miUsbMode_Click(object sender, RoutedEventArgs e)
         {
-            _connectionHandler.Disconnect();
-            _connectionHandler.Connector.CloseBroadcast();
-            if (Settings._syncMode == Settings.ConnectionType.USB)
-            {
-                try
-                {
-                    SocketConnector.CloseAdb();
-                }
-                catch (Exception)
-                {
-                }
-            }
-
+            CloseConnection();
             Settings._syncMode = miUsbMode.IsChecked ? Settings.ConnectionType.USB : Settings.ConnectionType.Wifi;
             PreferenceDocument doc = new PreferenceDocument(App.CONNECTION_PREFS);
             if (doc.Open(true))
@@ -1144,14 +1132,21 @@ namespace MobileSheetsCompanion
         #endregion
 
         /// <summary>
-        /// Ends a running import, then the connection: the tablet is told, the broadcast listener
-        /// stops and, in USB mode, adb's port forwarding is removed. The program then shuts down
+        /// Ends a running import, then the connection. The program then shuts down
         /// (App.xaml: ShutdownMode OnMainWindowClose).
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             _importCancelled = true;
+            CloseConnection();
+        }
 
+        /// <summary>
+        /// Ends the connection: the tablet is told, the broadcast listener stops and, in USB mode,
+        /// adb's port forwarding is removed.
+        /// </summary>
+        private void CloseConnection()
+        {
             try
             {
                 _connectionHandler.Disconnect();
