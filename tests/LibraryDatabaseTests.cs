@@ -245,12 +245,15 @@ namespace Tests
         }
 
         [Fact]
-        public void SongAddedToACollectionThenSavedAndDeletedKeepsOneLinkRowThenNone()
+        public void SongAddedToCollectionsThenSavedAndDeletedKeepsOneLinkRowEachThenNone()
         {
             var ldm = TestHome.NewLibrary(out _);
             Song song = TestHome.Add(ldm, TestHome.NewSong("Autumn Leaves", 2), new string[0], new string[0], new string[0]);
             // The library list's "Add to collection" and a group tab both go through AddSongToGroup.
-            Assert.True(ldm.AddSongToGroup(ldm.AddCollection("Standards"), song));
+            Collection standards = ldm.AddCollection("Standards");
+            Assert.True(ldm.AddSongToGroup(standards, song));
+            // GroupControl's "Copy group".
+            Assert.True(ldm.AddSongsToGroup(ldm.AddCollection("Standards Copy"), standards.Songs));
 
             // The song editor's save: a copy of the song, the groups read from the database, then the
             // original takes the saved copy.
@@ -261,7 +264,7 @@ namespace Tests
                 ldm.GetKeysForSong(song), ldm.GetSignaturesForSong(song), ldm.GetSourceTypesForSong(song),
                 ldm.GetYearsForSong(song), ldm.GetCollectionsForSong(song), false));
             song.Clone(edited, false);
-            Assert.Equal(1L, ldm.GetDatabase().ExecuteScalar("SELECT COUNT(*) FROM CollectionSong"));
+            Assert.Equal(2L, ldm.GetDatabase().ExecuteScalar("SELECT COUNT(*) FROM CollectionSong"));
 
             Assert.True(ldm.RemoveSong(song, false, false, false));
             Assert.Equal(0L, ldm.GetDatabase().ExecuteScalar("SELECT COUNT(*) FROM CollectionSong"));

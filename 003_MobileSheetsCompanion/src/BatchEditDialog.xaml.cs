@@ -59,7 +59,7 @@ namespace MobileSheetsCompanion {
             var changes = new BatchEditChanges();
             changes.SetRating = cbSetRating.IsChecked == true;
             changes.Rating = cbRating.SelectedIndex < 0 ? 0 : cbRating.SelectedIndex;
-            // The spinner shows the difficulty from 1 as the library list does; the song keeps it
+            // The spinner shows the difficulty from 1 as the song editor does; the song keeps it
             // from 0.
             changes.SetDifficulty = cbSetDifficulty.IsChecked == true;
             changes.Difficulty = (upDownDifficulty.Value ?? 1) - 1;

@@ -604,6 +604,11 @@ namespace MobileSheetsCompanion
                                 {
                                     songs.Add(matchingSongs[0]);
                                 }
+                                else if (!CoreConfig.IsPaid && _app.Ldm.Songs.Count >= 8)
+                                {
+                                    _statusBuffer.Append(SelbeVel.Properties.Resources.FreeSongLimitReached);
+                                    _statusBuffer.Append("\r\n");
+                                }
                                 else
                                 {
                                     // There is a song in the requested setlist that isn't in the database.

@@ -358,6 +358,7 @@ namespace MobileSheetsCompanion
                 foreach (Song song in _curGroup.Songs)
                 {
                     _dataManager.SetIsColored(song, false);
+                    Ldm.RemoveGroupFromSong(_curGroup, song, false);
                 }
 
                 foreach (var songWrapper in _viewModel.GroupSongs)

@@ -190,7 +190,9 @@ namespace MobileSheetsCompanion
                         // otherwise each song is appended to the library now.
                         if (updateNeeded || MobileSheetsCommonApp.Instance.Ldm.AddSongToGroup(_parent.CurrentGroup, song, false, true))
                         {
-                            
+                            // A song from another list lists the group too, as AddSongToGroup does.
+                            if (updateNeeded && !sameList)
+                                MobileSheetsCommonApp.Instance.Ldm.AddGroupToSong(_parent.CurrentGroup, song, false);
                         }
                         else
                         {

@@ -570,6 +570,7 @@ namespace MobileSheetsCompanion
             bool connected = _connectionHandler.IsConnected;
             miManualConnect.IsEnabled = !connected && !_connectionHandler.Connecting;
             miUsbMode.IsChecked = Settings._syncMode == Settings.ConnectionType.USB;
+            miUsbMode.IsEnabled = connected || !_connectionHandler.Connecting;
             miImportFiles.IsEnabled = IsLibraryReady && !_importRunning;
             miBatchImport.IsEnabled = IsLibraryReady;
             miBackup.IsEnabled = connected;

@@ -643,6 +643,16 @@ namespace MobileSheetsCompanion
                 return;
             }
 
+            // The dialog edits bookmarks in place, so it gets copies that reach the library's
+            // song only on saving.
+            for (int i = 0; i < song.Pages.Count; i++)
+            {
+                if (song.Pages[i].Bookmark != null)
+                {
+                    CopyPage(i);
+                }
+            }
+
             var dlg = new BookmarkManagerDlg(MobileSheetsCommonApp.Instance.Ldm, song);
             dlg.Owner = this;
             dlg.ShowDialog();

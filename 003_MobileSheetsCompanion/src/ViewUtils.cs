@@ -137,7 +137,9 @@ namespace MobileSheetsCompanion {
 
 		public static void SetupListView(ListView listView, bool useLargeSize) {
 			GridView gv = listView.View as GridView;
-			ListViews.Add(listView);
+			// Loaded runs again each time a tab is shown; a list view is kept once, with one handler.
+			if (!ListViews.Contains(listView))
+				ListViews.Add(listView);
 			// Registration comes before refreshing, because RefreshList looks up the size mode in
 			// UseLargeSizeMap and would throw if the list view had no entry.
 			UseLargeSizeMap[listView] = useLargeSize;
@@ -148,7 +150,12 @@ namespace MobileSheetsCompanion {
 				readColumns();
 			
 			RefreshList(listView);
-			gv.Columns.CollectionChanged += (object s, NotifyCollectionChangedEventArgs e) => HandleColumnReorder(s, listView, e);
+			gv.Columns.CollectionChanged -= OnColumnsChanged;
+			gv.Columns.CollectionChanged += OnColumnsChanged;
+		}
+
+		private static void OnColumnsChanged(object s, NotifyCollectionChangedEventArgs e) {
+			HandleColumnReorder(s, ListViews.Find(lv => (lv.View as GridView)?.Columns == s), e);
 		}
 
 		public static bool IsMidiNumberShown() {

@@ -1876,6 +1876,8 @@ namespace SelbeVel {
 
                 if (success) {
                     group.Songs.AddRange(songs);
+                    foreach (Song song in songs)
+                        AddGroupToSong(group, song, false);
 
                     _db.SetTransactionSuccessful();
                     _db.EndTransaction();
