@@ -572,44 +572,7 @@ namespace MobileSheetsCompanion
             if (list == null)
                 list = new GroupAddList();
             if (song.IsText() && TextConfig.UseFieldsForSongs)
-            {
-                // Text songs are read from their first file, so Files must not be empty here.
-                SongFile songFile = song.Files[0];
-                ChordProDocument chordProDocument = doc as ChordProDocument;
-                ChordProDocument.AddMetadata((DocumentSettings)doc.Settings, this._app.Ldm, song, list, songFile);
-                if (chordProDocument != null)
-                {
-                    ChordProSettings chordProSettings = chordProDocument.GetChordProSettings();
-                    if (((DocumentSettings)chordProSettings).Titles.Count > 0)
-                    {
-                        // The first non-empty ChordPro title replaces the title chosen by the
-                        // importer.
-                        foreach (string title in ((DocumentSettings)chordProSettings).Titles)
-                        {
-                            if (title.Length > 0)
-                            {
-                                song.Title = title;
-                                break;
-                            }
-                        }
-                    }
-                    TextDisplaySettings textDisplaySettings = songFile.TextDisplaySettings;
-                    if (chordProSettings.Structure != null)
-                        textDisplaySettings.Structure = chordProSettings.Structure;
-                    // Negative capo and duration mean not set; existing values are kept.
-                    if (chordProSettings.Capo >= 0)
-                        textDisplaySettings.Capo = chordProSettings.Capo;
-                    if (chordProSettings.Tempos.Count > 0)
-                    {
-                        // Tempos from the file replace the song's tempos instead of adding to
-                        // them.
-                        song.Tempos.Clear();
-                        song.Tempos.AddRange((IEnumerable<int>)chordProSettings.Tempos);
-                    }
-                    if (chordProSettings.Duration >= 0)
-                        song.Duration = chordProSettings.Duration;
-                }
-            }
+                ApplyTextFields(this._app.Ldm, song, doc, list);
             // Runs after the dialog-wide keywords and custom fields are assigned, so
             // folder-derived Custom values win over them.
             if (this._populateMeta)
@@ -624,6 +587,50 @@ namespace MobileSheetsCompanion
                     ((DatabaseManager)this._app.Ldm).AddSongToGroup((SongGroup)setlist, song1);
             }
             return song1;
+        }
+
+        /// <summary>
+        /// A text song takes its title, structure, capo, tempos and duration from its ChordPro
+        /// metadata, and the groups it names go into list. The main window's import does the same.
+        /// </summary>
+        public static void ApplyTextFields(LibraryDataManager ldm, Song song, TextDocument doc, GroupAddList list)
+        {
+            // Text songs are read from their first file, so Files must not be empty here.
+            SongFile songFile = song.Files[0];
+            ChordProDocument chordProDocument = doc as ChordProDocument;
+            ChordProDocument.AddMetadata((DocumentSettings)doc.Settings, ldm, song, list, songFile);
+            if (chordProDocument != null)
+            {
+                ChordProSettings chordProSettings = chordProDocument.GetChordProSettings();
+                if (((DocumentSettings)chordProSettings).Titles.Count > 0)
+                {
+                    // The first non-empty ChordPro title replaces the title chosen by the
+                    // importer.
+                    foreach (string title in ((DocumentSettings)chordProSettings).Titles)
+                    {
+                        if (title.Length > 0)
+                        {
+                            song.Title = title;
+                            break;
+                        }
+                    }
+                }
+                TextDisplaySettings textDisplaySettings = songFile.TextDisplaySettings;
+                if (chordProSettings.Structure != null)
+                    textDisplaySettings.Structure = chordProSettings.Structure;
+                // Negative capo and duration mean not set; existing values are kept.
+                if (chordProSettings.Capo >= 0)
+                    textDisplaySettings.Capo = chordProSettings.Capo;
+                if (chordProSettings.Tempos.Count > 0)
+                {
+                    // Tempos from the file replace the song's tempos instead of adding to
+                    // them.
+                    song.Tempos.Clear();
+                    song.Tempos.AddRange((IEnumerable<int>)chordProSettings.Tempos);
+                }
+                if (chordProSettings.Duration >= 0)
+                    song.Duration = chordProSettings.Duration;
+            }
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e) => this.Cancel();

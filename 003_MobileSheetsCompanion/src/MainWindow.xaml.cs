@@ -778,36 +778,7 @@ namespace MobileSheetsCompanion
                 list.Add(listToAdd);
 
             if (doc != null && song.IsText() && TextConfig.UseFieldsForSongs)
-            {
-                SongFile songFile = song.Files[0];
-                ChordProDocument chordProDocument = doc as ChordProDocument;
-                ChordProDocument.AddMetadata(doc.Settings, app.Ldm, song, list, songFile);
-                if (chordProDocument != null)
-                {
-                    ChordProSettings chordProSettings = chordProDocument.GetChordProSettings();
-                    // The first non-empty ChordPro title replaces the title chosen by the importer.
-                    foreach (string title in chordProSettings.Titles)
-                    {
-                        if (title.Length > 0)
-                        {
-                            song.Title = title;
-                            break;
-                        }
-                    }
-                    TextDisplaySettings textDisplaySettings = songFile.TextDisplaySettings;
-                    if (chordProSettings.Structure != null)
-                        textDisplaySettings.Structure = chordProSettings.Structure;
-                    if (chordProSettings.Capo >= 0)
-                        textDisplaySettings.Capo = chordProSettings.Capo;
-                    if (chordProSettings.Tempos.Count > 0)
-                    {
-                        song.Tempos.Clear();
-                        song.Tempos.AddRange(chordProSettings.Tempos);
-                    }
-                    if (chordProSettings.Duration >= 0)
-                        song.Duration = chordProSettings.Duration;
-                }
-            }
+                BatchImportDialog.ApplyTextFields(app.Ldm, song, doc, list);
 
             Song added = app.Ldm.AddSong(list.Albums, list.Artists, list.Genres, list.SourceTypes, list.Composers, list.CustomGroups, song.Files, song.AudioFiles, song.Pages, list.Keys, list.Signatures, list.Years, list.Collections, song);
             if (added != null)
