@@ -62,6 +62,12 @@ namespace Updater
         {
             if (!_cancelled)
             {
+                if (e.Error != null || e.Cancelled)
+                {
+                    MessageBox.Show(this, "Unable to download update.");
+                    Close();
+                    return;
+                }
                 string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\MobileSheetsProCompanion\\";
                 try
                 {
