@@ -280,6 +280,17 @@ namespace MobileSheetsCompanion
                 // If the stream opened but the request failed, the flag is cleared here and later
                 // callbacks are ignored.
                 _isTransferInProgress = false;
+                if (_fs != null && _fs.CanWrite)
+                {
+                    _fs.Close();
+                    try
+                    {
+                        System.IO.File.Delete(_filePath);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
                 btnStart.IsEnabled = true;
                 MessageBox.Show(this, "Failed to initialize backup due to: " + ex.ToString());
             }
@@ -297,12 +308,13 @@ namespace MobileSheetsCompanion
             {
                 if (MessageBox.Show(this, "Are you sure you want to cancel the backup?", "Confirm Cancellation", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
+                    _isTransferInProgress = false;
                     _bw.Close();
                     _fs.Close();
                     _bw.Dispose();
                     _fs.Dispose();
                     // Streams are closed before the handler is told to stop; the flag is cleared
-                    // after, so a chunk arriving in between can still reach the writer.
+                    // first, so later chunks are ignored rather than written.
                     _handler.CancelBackup();
                     
                     _isTransferInProgress = false;
