@@ -502,12 +502,12 @@ namespace MobileSheetsCompanion
             int num1 = this._applyFormatToEnd ? length - val1_1 : 0;
             if (num1 < 0)
                 num1 = 0;
-            int index = 0;
-            // Maps the deepest folder names onto the last format fields. Example: path
+            int index = this._applyFormatToEnd ? this._formatFields.Count - (length - num1) : 0;
+            // With apply-to-end on, maps the deepest folder names onto the last format fields. Example: path
             // "\Rock\Queen\Live" (3 parts), depth 3 and 2 fields: val1_1 = 2, num1 = 1, so "Queen"
             // feeds field 0 and "Live" feeds field 1. Without ApplyFormatToEnd the top folders
             // feed the fields instead: "Rock" and "Queen".
-            for (int index1 = num1; index1 < length && index < val1_1; ++index1)
+            for (int index1 = num1; index1 < length && index1 < num1 + val1_1; ++index1)
             {
                 // The field numbers are those returned by MetadataFormatField.GetField; each case
                 // passes its own group type code to CheckNewGroup.
