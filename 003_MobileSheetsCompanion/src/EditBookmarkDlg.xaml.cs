@@ -70,6 +70,8 @@ namespace MobileSheetsCompanion
         {
             this.BookmarkName = this.tbName.Text.Trim();
             // Converts the one-based spinner value back to the zero-based page number.
+            if (this.upDownPage.Value == null)
+                return;
             this.Page = (int)this.upDownPage.Value - 1;
 
             this.DialogResult = true;
@@ -84,7 +86,7 @@ namespace MobileSheetsCompanion
         {
             // Compares zero-based pages; an edited bookmark may keep its own original page without
             // being flagged.
-            if (_pagesUsed.Contains((int)this.upDownPage.Value - 1) && (!_isEdit || _curPage != (int)this.upDownPage.Value - 1))
+            if (this.upDownPage.Value != null && _pagesUsed.Contains((int)this.upDownPage.Value - 1) && (!_isEdit || _curPage != (int)this.upDownPage.Value - 1))
             {
                 _pageInUse = true;
                 this.upDownPage.Background = new SolidColorBrush(Color.FromRgb(255, 0, 0));
