@@ -504,7 +504,7 @@ namespace MobileSheetsCompanion
 
                             if (song.Notes.Id >= 0)
                             {
-                                _ldm.SetSongNotesTextSize(_song, song.Notes);
+                                _ldm.SetSongNotesTextSize(song, song.Notes);
                             }
                         }
                     }
