@@ -118,6 +118,9 @@ namespace MobileSheetsCompanion
         // True if user wants to update listed setlists
         private bool _applyToAllSongs;
 
+        // The song match action chosen when applying to all songs.
+        private int _allSongsMatchAction = -1;
+
         // Holds the path to use in the event of a conflict.
         private string _chosenPath;
 
@@ -1071,7 +1074,9 @@ namespace MobileSheetsCompanion
                 {
                     if (_setlistMatchAction == SETLIST_ACTION_UPDATE && extraMatches == 0)
                         _songMatchAction = SONG_ACTION_UPDATE;
-                    else if (!_applyToAllSongs)
+                    else if (_applyToAllSongs)
+                        _songMatchAction = _allSongsMatchAction;
+                    else
                     {
                         PromptOnSongMatch(existingSong.Title);
 
@@ -1817,6 +1822,7 @@ namespace MobileSheetsCompanion
 
                 _songMatchAction = dialog.SelectedAction;
                 _applyToAllSongs = dialog.ApplyToAll;
+                _allSongsMatchAction = dialog.SelectedAction;
             });
         }
 
@@ -1909,8 +1915,9 @@ namespace MobileSheetsCompanion
             }
             else
             {
-                // Skip the file.
-                input.Skip(filesize);
+                // Skip the file unless it was already consumed by an update
+                if (_chosenAudioAction != USER_ACTION_UPDATE)
+                    input.Skip(filesize);
             }
         }
 
@@ -2646,7 +2653,10 @@ namespace MobileSheetsCompanion
                 _idBuffer[2] = _idBuffer[3];
                 try
                 {
-                    _idBuffer[3] = (byte)input.Read();
+                    int next = input.ReadByte();
+                    if (next < 0)
+                        return false;
+                    _idBuffer[3] = (byte)next;
                 }
                 catch (Exception)
                 {
@@ -3060,7 +3070,7 @@ namespace MobileSheetsCompanion
                 var audioFiles = Directory.EnumerateFiles(directory);
                 foreach (string file in audioFiles)
                 {
-                    string extNameStr = CommonUtils.GetExtensionWithDot(file);
+                    string extNameStr = CommonUtils.GetExtensionWithDot(file).TrimStart('.');
 
                     bool isValid = false;
                     if (audioFileLookup.TryGetValue(extNameStr, out isValid))

@@ -71,12 +71,13 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// The extension found after the file name's last dot ("a.b.mp3" gives "mp3"), or "" when
-        /// there is none. The importer matches it against its bare audio extensions.
+        /// The extension found after the file name's last dot, with that dot ("a.b.mp3" gives
+        /// ".mp3"), or "" when there is none.
         /// </summary>
         public static string GetExtensionWithDot(string path)
         {
-            return GetExtension(path);
+            string ext = GetExtension(path);
+            return ext.Length > 0 ? "." + ext : "";
         }
 
         /// <summary>
