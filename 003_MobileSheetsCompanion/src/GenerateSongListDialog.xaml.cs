@@ -14,12 +14,13 @@ namespace MobileSheetsCompanion {
         private FormatField        _sort;
 
         /// <summary>
-        /// Comparison delegate for List.Sort, driven by _sort and _ascending. Title has no case and
-        /// returns 0, so it only applies through Sort when descending, where it leaves the copy in
-        /// its original order.
+        /// Comparison delegate for List.Sort, driven by _sort and _ascending. Title compares the
+        /// titles, and it only applies through Sort when descending, where it reverses the title
+        /// order.
         /// </summary>
         public int CompareSongs(Song song1, Song song2) {
             switch (_sort) {
+                case FormatField.Title:      return string.Compare(song1.Title, song2.Title, StringComparison.Ordinal) * (_ascending ? 1 : -1);
                 case FormatField.Artists:    return string.Compare(song1.ArtistsStr, song2.ArtistsStr, StringComparison.Ordinal) * (_ascending ? 1 : -1);
                 case FormatField.Genres:     return string.Compare(song1.GenresStr, song2.GenresStr, StringComparison.Ordinal) * (_ascending ? 1 : -1);
                 case FormatField.Albums:     return string.Compare(song1.AlbumsStr, song2.AlbumsStr, StringComparison.Ordinal) * (_ascending ? 1 : -1);
@@ -242,7 +243,7 @@ namespace MobileSheetsCompanion {
                     songs = Sort(songs);
                 }
 
-                if (cbMidiCommands.IsChecked == true) {
+                if (cbMidiCommands.IsChecked == true || (cbFormat.IsChecked == true && tbFormat.Text.Contains("MIDI Commands"))) {
                     bool transactionStarted = false;
                     var ldm = MobileSheetsCommonApp.Instance.Ldm;
                     foreach (var song in songs) {
