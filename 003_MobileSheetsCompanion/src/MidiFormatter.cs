@@ -276,8 +276,8 @@ namespace MobileSheetsCompanion
                 reformatBytes.Add(newStr);
             }
 
-            // Sized before parsing; a pair that fails to parse is skipped without moving i, so the
-            // unused bytes at the end stay 0.
+            // Sized before parsing; a pair that fails to parse makes the whole value invalid, and
+            // null is returned.
             byte[] bytes = new byte[reformatBytes.Count];
 
             int i = 0;
@@ -290,7 +290,7 @@ namespace MobileSheetsCompanion
                 }
                 catch (Exception)
                 {
-                    // DO nothing.
+                    return null;
                 }
             }
 

@@ -198,13 +198,14 @@ namespace SelbeVel
 			byte[] bytes = new byte[split.Count];
 
 			int i = 0;
-			// Tokens that fail to parse are skipped without advancing i, so the array keeps
-			// trailing zero bytes for each bad token.
+			// A token that fails to parse makes the whole value invalid, and null is returned.
 			foreach (string s in split) {
 				try {
 					byte b = System.Byte.Parse(s, System.Globalization.NumberStyles.AllowHexSpecifier);
 					bytes [i++] = b;
-				} catch (Exception ) { }
+				} catch (Exception ) {
+					return null;
+				}
 			}
 
 			return bytes;
