@@ -205,6 +205,10 @@ namespace MobileSheetsCompanion
       private void Sort(string sortBy, ListSortDirection direction)
       {
          ICollectionView dataView = CollectionViewSource.GetDefaultView(trackList.ItemsSource);
+         if (dataView == null)
+         {
+            return;
+         }
 
          dataView.SortDescriptions.Clear();
          SortDescription sd = new SortDescription(sortBy, direction);
@@ -375,14 +379,14 @@ namespace MobileSheetsCompanion
             track.Title = tbTrackTitle.Text;
             track.Local = true;
             track.Source = "PC";
-            _audioTracks.Add(track);
 
-            // If hashing throws, the track is already in _audioTracks but not in _files, breaking
-            // their index match.
+            // Hashing runs before either list is changed, so if it throws neither list gets an
+            // entry and their index match holds.
             int hash = FileUtils.Hash(fileName);
             AudioFile af = new AudioFile(-1, track.Title, track.File, 1, 0, 0, 0, 0, 0, 0.75f, tbArtist.Text, 0, 1.0f, hash);
             af.IsFromTablet = false;
             af.LocalPath = track.File;
+            _audioTracks.Add(track);
             _files.Add(af);
 
             lvTracks.ItemsSource = _audioTracks;
