@@ -438,6 +438,12 @@ namespace MobileSheetsCompanion
                             }
                     }
                 }
+                catch (System.IO.EndOfStreamException)
+                {
+                    Log("SocketConnector::Connection closed by tablet");
+                    HandleDisconnect();
+                    return;
+                }
                 catch (System.Exception exc)
                 {
                     Log("SocketConnector::Exception encountered while receiving:\n" + exc.ToString() + "\n" + Environment.StackTrace);
@@ -731,21 +737,19 @@ namespace MobileSheetsCompanion
 
         private int ReadBufferInt(System.IO.BinaryReader reader)
         {
-            byte[] buffer = new byte[4];
-            reader.Read(buffer, 0, 4);
+            byte[] buffer = reader.ReadBytes(4);
             Array.Reverse(buffer);
             return BitConverter.ToInt32(buffer, 0);
         }
         protected string ReadBufferString(System.IO.BinaryReader reader, byte[] lenData)
         {
-            reader.Read(lenData, 0, 2);
+            lenData = reader.ReadBytes(2);
             Array.Reverse(lenData);
             int stringLength = BitConverter.ToInt16(lenData, 0);
             string str = "";
             if (stringLength > 0)
             {
-                byte[] tempBuffer = new byte[stringLength];
-                reader.Read(tempBuffer, 0, stringLength);
+                byte[] tempBuffer = reader.ReadBytes(stringLength);
                 str = Encoding.UTF8.GetString(tempBuffer);
             }
             return str;
@@ -986,6 +990,10 @@ namespace MobileSheetsCompanion
                                             _curRequest = null;
                                             return;
                                         }
+                                    }
+                                    if (read == 0)
+                                    {
+                                        throw new System.IO.EndOfStreamException();
                                     }
                                     count += read;
                                 }
@@ -1487,6 +1495,10 @@ namespace MobileSheetsCompanion
                         int percent = ((int)len - (fileLen + count)) / 1024;
                         _handler.OnBackupProgress(percent, fileBuf, count - read, read);
                     }
+                    else
+                    {
+                        throw new System.IO.EndOfStreamException();
+                    }
                 }
 
                 if (count > 0)
@@ -1606,9 +1618,13 @@ namespace MobileSheetsCompanion
             while (bytesRead < bytesToRead)
             {
                 read = _inStream.Read(buffer, bytesRead, bytesToRead - bytesRead);
-                if (read >= 0)
+                if (read > 0)
                 {
                     bytesRead += read;
+                }
+                else
+                {
+                    throw new System.IO.EndOfStreamException();
                 }
             }  
         }
