@@ -957,9 +957,12 @@ namespace MobileSheetsCompanion
                 {
                     if (!ValidateFile(inputPath, true))
                     {
-                        // A file that fails validation ends the whole batch. Files already added
-                        // stay in the song, but OnFilesAdded is never called for them.
-                        return;
+                        // A file that fails validation is skipped and the rest of the batch
+                        // is still processed.
+                        inputPaths.RemoveAt(i);
+                        outputPaths.RemoveAt(i);
+                        i--;
+                        continue;
                     }
 
                     File file = new File(inputPath);
