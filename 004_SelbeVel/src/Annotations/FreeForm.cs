@@ -108,7 +108,7 @@ namespace SelbeVel.Annotations
                 // A segment that does not fit is skipped, but later smaller ones are still tried.
                 // The return value is the number of doubles written, which can be less than
                 // PointCount.
-                if (offset + segment.NumPoints + 2 < buf.Length)
+                if (offset + segment.NumPoints + 2 <= buf.Length)
                 {
                     buf[offset++] = segment.NumPoints;
                     buf[offset++] = segment.Size;
