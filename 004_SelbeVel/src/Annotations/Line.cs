@@ -106,8 +106,8 @@ namespace SelbeVel.Annotations
             var marginX = (rectMargin * dx) / dist;
 
             var deltaX = marginX;
-            // For a vertical line the y extension uses rectMargin directly.
-            var deltaY = marginX == 0 ? rectMargin : marginY;
+            // For a vertical line the y extension uses rectMargin directly, signed by the line direction.
+            var deltaY = marginX == 0 ? (dy < 0 ? -rectMargin : rectMargin) : marginY;
 
             xa += deltaX;
             ya -= deltaY;
@@ -339,7 +339,7 @@ namespace SelbeVel.Annotations
             for (i = 0; i < nvert; ++i)
             {
                 j = i == 0 ? nvert - 1 : i - 1;
-                if (((vertices[i * 2 + 1] > testy) != (vertices[j * 2 + 1] > testy)) && (testx < ((vertices[j * 2] - vertices[i * 2]) * (testy - vertices[i * 2 + 1]) / (vertices[j * 2] - vertices[i * 2]) + vertices[i * 2])))
+                if (((vertices[i * 2 + 1] > testy) != (vertices[j * 2 + 1] > testy)) && (testx < ((vertices[j * 2] - vertices[i * 2]) * (testy - vertices[i * 2 + 1]) / (vertices[j * 2 + 1] - vertices[i * 2 + 1]) + vertices[i * 2])))
                     c = !c;
             }
             return c;
