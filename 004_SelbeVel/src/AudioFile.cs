@@ -74,6 +74,9 @@ namespace SelbeVel
          _artist = file._artist;
          _pitchShift = file.PitchShift;
          _tempoSpeed = file.TempoSpeed;
+         _fromTablet = file._fromTablet;
+         _transferComplete = file._transferComplete;
+         _localPath = file._localPath;
       }
 
       public int Hash { get; set; } = 0;
