@@ -54,7 +54,7 @@ namespace SelbeVel
 			Canvas.SetLeft (textBlock, _x + OffsetX);
 			textBlock.Measure (new System.Windows.Size (canvas.Width, canvas.Height));
 			Canvas.SetTop (textBlock, _y - textBlock.DesiredSize.Height);
-			// The rectangle is added after the text, so it is drawn over it. Its alpha comes from
+			// The rectangle is inserted before the text, so it is drawn behind it. Its alpha comes from
 			// the paint's Alpha scaled from 0..255 to an opacity of 0..1.
 			if (_highlightPaint != null) {
 				Rectangle rect = new Rectangle ();
@@ -63,7 +63,7 @@ namespace SelbeVel
 				rect.Fill = _highlightPaint.Brush;
 				rect.Opacity = _highlightPaint.Alpha / 255.0;
 				rect.Stroke = null;
-				canvas.Children.Add (rect);
+				canvas.Children.Insert (canvas.Children.IndexOf (textBlock), rect);
 				Canvas.SetLeft (rect, _x - _highlightMargin + OffsetX);
 				rect.Measure (new System.Windows.Size (canvas.Width, canvas.Height));
 				Canvas.SetTop (rect, _y - textBlock.DesiredSize.Height - _highlightMargin);
