@@ -38,7 +38,7 @@ namespace SelbeVel {
                 foreach (TextWord word in _sections) {
                     float wordWidth;
                     float wordHeight;
-                    _paint.MeasureSize(_word, out wordWidth, out wordHeight);
+                    _paint.MeasureSize(word.Word, out wordWidth, out wordHeight);
 
                     if (wordHeight > _largestHeight) {
                         _largestHeight = wordHeight;
