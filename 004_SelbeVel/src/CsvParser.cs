@@ -82,7 +82,7 @@ namespace SelbeVel
         /// Keys are lower-case because InitializeColumns lowers each header cell before the lookup.
         /// Several spellings map to one field, so "sort title", "sorttitle" and "page_order" are
         /// all accepted. Adding a key that equals one already present throws when the type is first
-        /// used, and that includes the configured custom group name.
+        /// used; the configured custom group name is added only when it is not already a key.
         /// </summary>
         private static Dictionary<string, int> _fieldMap = new Dictionary<string, int>()
         {
@@ -95,7 +95,6 @@ namespace SelbeVel
             { "sourcetypes", COLUMN_SOURCE_TYPES },
             { COLUMN_CUSTOM_GROUPS_NAME, COLUMN_CUSTOM_GROUPS },
             { "customgroups", COLUMN_CUSTOM_GROUPS },
-            { LibraryConfig.CustomGroupName.ToLower(), COLUMN_CUSTOM_GROUPS},
             { COLUMN_KEYS_NAME, COLUMN_KEYS },
             { COLUMN_SIGNATURES_NAME, COLUMN_SIGNATURES },
             { COLUMN_CUSTOM_NAME, COLUMN_CUSTOM },
@@ -117,6 +116,13 @@ namespace SelbeVel
             { "source_types", COLUMN_SOURCE_TYPES },
             { "custom_groups", COLUMN_CUSTOM_GROUPS }
         };
+
+        static CsvParser()
+        {
+            string customGroupKey = LibraryConfig.CustomGroupName.ToLower();
+            if (!_fieldMap.ContainsKey(customGroupKey))
+                _fieldMap.Add(customGroupKey, COLUMN_CUSTOM_GROUPS);
+        }
 
         /// <summary>
         /// The PDF path is only stored here. It is hashed and counted when ReadLines runs.
@@ -339,9 +345,14 @@ namespace SelbeVel
                         else if (character == '\"')
                         {
                             // A quote only opens a quoted value at the start of a line or right
-                            // after a delimiter. Inside quotes, any quote closes the value. A
+                            // after a delimiter. Inside quotes, a doubled quote stands for one
+                            // quote and any other quote closes the value. A
                             // quote in the middle of an unquoted value is kept as text.
-                            if (inQoutes || curr == 0 || input[curr-1] == COLUMN_DELIMITER)
+                            if (inQoutes && curr + 1 < input.Length && input[curr + 1] == '\"')
+                            {
+                                curr++;
+                            }
+                            else if (inQoutes || curr == 0 || input[curr-1] == COLUMN_DELIMITER)
                             {
                                 inQoutes = !inQoutes;
                                 curr++;
