@@ -202,9 +202,8 @@ namespace SelbeVel
       /// <returns></returns>
       public bool SetPage(int index, int page, bool rebuildstring)
       {
-         // The page is expected to be 0-based, but a value of 0, which is the first page, is
-         // rejected.
-         if (index < 0 || index >= _pages.Count || page == 0)
+         // The page is expected to be 0-based, so a negative value is rejected.
+         if (index < 0 || index >= _pages.Count || page < 0)
          {
             return false;
          }
