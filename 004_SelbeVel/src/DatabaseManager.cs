@@ -1215,8 +1215,14 @@ namespace SelbeVel {
 
                 // The old MIDI rows are removed only when the original button had commands. The
                 // new set is then inserted for action 0.
-                if (originalButton.MidiCmds != null && originalButton.MidiCmds.Count > 0)
+                if (originalButton.MidiCmds != null && originalButton.MidiCmds.Count > 0) {
                     _db.Delete("SmartButtonMIDI", "ButtonId = ?", param);
+
+                    foreach (var ca in originalButton.MidiCmds) {
+                        if (ca.Type == 3)
+                            _db.Delete("SmartMidiSysex", "MidiId = ?", new string[] { ca.Id.ToString() });
+                    }
+                }
 
                 _db.Update("SmartButtons", values, "Id = ?", param);
 
