@@ -1985,9 +1985,9 @@ namespace SelbeVel
 				{
 					int id = songCursor.GetInt(0);
 					string[] idStr = new string[] { id.ToString() };
-					string album = songCursor.GetString(1);
-					string artist = songCursor.GetString(2);
-					string genre = songCursor.GetString(3);
+					string album = songCursor.GetString(1) ?? "";
+					string artist = songCursor.GetString(2) ?? "";
+					string genre = songCursor.GetString(3) ?? "";
 					int sourceType = songCursor.GetInt(4);
 					int pages = songCursor.GetInt(5);
 					int start = songCursor.GetInt(6);
