@@ -30,7 +30,8 @@ namespace SelbeVel
             List<string> paths = new List<string>();
             try
             {
-                FileStream fs = new FileStream(path, FileMode.Open);
+                using (FileStream fs = new FileStream(path, FileMode.Open))
+                {
                 fs.Seek(TITLE_OFFSET, SeekOrigin.Begin);
                 // this is the char buffer setup
                 // we could use get a better measure of TITLE_OFFSET by reading the string buffer until the proper length
@@ -102,6 +103,7 @@ namespace SelbeVel
                     }
                 }
                 return paths;
+                }
             }
             catch (Exception e)
             {
@@ -275,7 +277,8 @@ namespace SelbeVel
 
                 string file = savePath + "\\" + filename;
 
-                System.Drawing.Image.FromFile(path).Save(file, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(path))
+                    image.Save(file, System.Drawing.Imaging.ImageFormat.Png);
 
                 return file;
             }
