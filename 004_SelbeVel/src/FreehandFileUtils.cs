@@ -230,6 +230,14 @@ namespace SelbeVel {
             {
                 while (true)
                 {
+                    if (fph.Position + 3 >= fph.BytesAvailable)
+                    {
+                        AdjustBuffer(fph, true);
+                        if (fph.Position + 3 >= fph.BytesAvailable)
+                        {
+                            return false;
+                        }
+                    }
                     // PNG header started with 137 and ended with GNP
                     if (fph.Buffer[fph.Position] == 137 && fph.Buffer[fph.Position + 1] == 80 && fph.Buffer[fph.Position + 2] == 78 && fph.Buffer[fph.Position + 3] == 71)
                     {
