@@ -106,8 +106,8 @@ namespace SelbeVel
 
                         if (pi.Rotation == 90 || pi.Rotation == 270)
                         {
-                            w = (int)data.RawDocSize.X;
-                            h = (int)data.RawDocSize.Y;
+                            w = (int)data.RawDocSize.Y;
+                            h = (int)data.RawDocSize.X;
                         }
 
                         // When the view is rotated, the stored bounds are mapped into the rotated
