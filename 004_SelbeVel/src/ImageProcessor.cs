@@ -391,7 +391,7 @@ namespace SelbeVel
                 }
 
                 //only the pixel above me can be less than
-                for (int j=y-1; j >= 0; j--)
+                for (int j=y-1; j >= y-2 && j >= 0; j--)
                 {
                     //above always has another pixel because only entrance to method is inside.
                     int ind = pixels.Index(x, j);
