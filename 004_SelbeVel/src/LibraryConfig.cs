@@ -181,6 +181,7 @@ namespace SelbeVel
             // an,the" yields a, an, the. An empty string turns sort-ignore off instead.
             string articles = prefs.GetString("ignore_articles", SelbeVel.Properties.Resources.DefaultIgnoreArticles);
 
+            _sortIgnoreWords.Clear();
             if (articles.Length > 0)
             {
                 string[] split = articles.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
