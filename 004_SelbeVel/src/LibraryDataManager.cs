@@ -851,9 +851,18 @@ namespace SelbeVel
                         // Empty notes are skipped. SetSetlistSongNotes would only delete them.
                         if (notes.Notes.Length > 0)
                         {
+                            // The shared notes object keeps the source row id, so a new row is
+                            // inserted for the clone and the source id is restored afterwards.
+                            var srcNotesId = notes.Id;
+                            notes.Id = -1;
                             SetSetlistSongNotes(setlist, notes);
+                            notes.Id = srcNotesId;
                         }
                     }
+
+                    // The clone's notes are reloaded so that it holds its own objects and row ids.
+                    setlist.SongNotesMap = null;
+                    ReadSetlistNotes(setlist);
                 }
             }
             else
@@ -3558,7 +3567,7 @@ namespace SelbeVel
                     _recent.RemoveAt(i);
 
                     _db.Delete("Recent", "Song = ? AND RecentType = ?",
-                               new[] {recent.Id.ToString(), recent.Type.ToString()});
+                               new[] {setlist.Id.ToString(), recent.Type.ToString()});
                 }
             }
 
@@ -3890,7 +3899,7 @@ namespace SelbeVel
                     }
                 }
 
-                if (srcGroup.GroupId == SongGroup.GROUP_TYPE_SETLISTS)
+                if (srcGroup.GroupId == SongGroup.GROUP_TYPE_SETLISTS && ((Setlist) srcGroup).SongNotesMap != null)
                 {
                     ((Setlist) srcGroup).SongNotesMap.Clear();
                 }
@@ -4596,7 +4605,7 @@ namespace SelbeVel
             bool ret = true;
             var db = new File(GetDatabasePath());
 
-            if (db != null && db.Exists && db.Delete())
+            if (db != null && db.Exists && !db.Delete())
             {
                 ret = false;
             }
@@ -4608,7 +4617,7 @@ namespace SelbeVel
             if (StorageConfig.ExposeDb)
             {
                 db = new File(System.IO.Path.Combine(dir, "mobilesheets.db"));
-                if (db.Delete())
+                if (db.Exists && !db.Delete())
                 {
                     ret = false;
                 }
@@ -4671,7 +4680,15 @@ namespace SelbeVel
             {
                 // The current database is deleted only when a backup exists.
                 curDB.Delete();
-                return true;
+                try
+                {
+                    System.IO.File.Copy(backup.Path, curDB.Path, true);
+                    return true;
+                }
+                catch (Exception e)
+                {
+                    return false;
+                }
             }
 
             return false;
