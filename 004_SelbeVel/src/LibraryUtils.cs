@@ -32,7 +32,7 @@ namespace SelbeVel
 				smb.Owner = owner;
 				smb.ShowDialog();
 			} else {
-				SimpleMessageBox smb = SimpleMessageBox.Create("", string.Format(Properties.Resources.DeleteItemsSuccess, sb.ToString()));
+				SimpleMessageBox smb = SimpleMessageBox.Create("", string.Format(Properties.Resources.DeleteItemsFailed, sb.ToString()));
 				smb.Owner = owner;
 				smb.ShowDialog();
 			}

@@ -247,6 +247,17 @@ namespace SelbeVel.Properties
         }
 
         /// <summary>
+        /// Looks up a localized string similar to The following items could not be deleted: {0}.
+        /// </summary>
+        public static string DeleteItemsFailed
+        {
+            get
+            {
+                return ResourceManager.GetString("DeleteItemsFailed", resourceCulture);
+            }
+        }
+
+        /// <summary>
         /// Looks up a localized string similar to The selected items were deleted.
         /// </summary>
         public static string DeleteItemsSuccess
