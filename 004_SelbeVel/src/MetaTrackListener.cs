@@ -113,7 +113,10 @@ namespace SelbeVel
                     }
                     else
                     {
-                        Application.Current.Dispatcher.Invoke(new LoadPdfDelegate(LoadPdf), new object[] { file, song, needPassword, password, primaryThread, savePassword, page, documentId });
+                        object[] args = new object[] { file, song, needPassword, password, true, savePassword, page, documentId };
+                        Application.Current.Dispatcher.Invoke(new LoadPdfDelegate(LoadPdf), args);
+                        needPassword = (bool)args[2];
+                        documentId = (int)args[7];
                         return;
                     }
                 }
@@ -163,6 +166,10 @@ namespace SelbeVel
                 {
                     bool needPassword = false;
                     LoadPdf(file, song, ref needPassword, file.Password, true, false, 0, out documentId);
+                    if (documentId >= 0)
+                    {
+                        file.DocumentId = documentId;
+                    }
                 }
                 if (documentId < 0)
                 {
