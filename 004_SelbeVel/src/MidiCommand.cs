@@ -180,7 +180,7 @@ namespace SelbeVel
                                 // First check for matching MSB if needed
                                 if (SendMsb)
                                 {
-                                    if (msb == _msb)
+                                    if (msb == 0 && value == _msb)
                                     {
                                         _matchingStage++;
                                         if (!SendLsb && !SendValue)
@@ -343,9 +343,9 @@ namespace SelbeVel
 
         public bool IsMatch(byte[] bytes, string inputPort)
         {
-            // SysEx matching needs stored bytes; a batch whose own byte array is null returns
-            // false before reaching its children.
-            if ((_type != COMMAND_TYPE_SYSTEM_EXCLUSIVE && _type != COMMAND_TYPE_BATCH_COMMAND) || _sysBytes == null)
+            // SysEx matching needs stored bytes; a batch is matched through its children instead.
+            if ((_type != COMMAND_TYPE_SYSTEM_EXCLUSIVE && _type != COMMAND_TYPE_BATCH_COMMAND) ||
+                (_type == COMMAND_TYPE_SYSTEM_EXCLUSIVE && _sysBytes == null))
                 return false;
 
             if (inputPort.Length > 0 && InputPort.Length > 0 && !InputPort.Equals(inputPort))
