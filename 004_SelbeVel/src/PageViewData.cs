@@ -143,7 +143,7 @@ namespace SelbeVel
             this.RawDocSize = new NPointF(data.RawDocSize);
             this.ScaledSize = data.ScaledSize;
             this.ScaledBounds.Set(data.ScaledBounds);
-            // Zoom is not copied and keeps this instance's own value.
+            this.Zoom = data.Zoom;
             this.OffsetX = data.OffsetX;
             this.OffsetY = data.OffsetY;
             this.State = data.State;
