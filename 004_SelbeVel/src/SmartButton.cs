@@ -99,6 +99,7 @@ namespace SelbeVel
             {
                 // MIDI buttons match only when their commands are equal in the same order.
                 case BUTTON_ACTION_MIDI:
+                    if (MidiCmds == null || other.MidiCmds == null) return MidiCmds == other.MidiCmds;
                     count = MidiCmds.Count;
 
                     if (count != other.MidiCmds.Count) return false;
