@@ -177,12 +177,14 @@ namespace Tests
         public void TheKeyOfATextFileIsFoundFromItsChords()
         {
             SongFile file = Import("key.txt",
-                "Em       C        G       D\nWords over words\nEm       C        D       Em\nMore words here\n",
+                "Em       C        G       D\nWords over words\nEm       C        D       Em\nMore words here\n[Outro] la la\n",
                 FilePath.FILE_TYPE_TEXT);
             PlainTextReader doc = new PlainTextReader();
             Assert.True(doc.Load(file));
 
             Assert.Equal("Em", doc.GetFirstChord().FullText);
+            // A closing line that opens with a bracketed label holds no chord, so the search goes on up.
+            Assert.Equal("Em", doc.GetLastChord().FullText);
             List<Chord> chords = new List<Chord>();
             TextPage page = new TextPage(doc, 0) { Settings = doc.Settings };
             foreach (string line in doc.Lines)
@@ -272,6 +274,17 @@ namespace Tests
             Assert.True(doc.Load(file));
             Assert.Equal(new[] { "Песня о Родине" }, doc.Settings.Titles);
             Assert.Equal("Широка страна моя родная,", doc.Lines[0]);
+        }
+
+        [Fact]
+        public void AHebrewSongWhoseChordLinesComeFirstIsShownRightToLeft()
+        {
+            SongFile file = Import("hebrew.txt",
+                "Am   G   F   E\nAm   G   F   E\nDm   Am\nE   Am\nAm   G   F   E\n" +
+                "\u05E9\u05DC\u05D5\u05DD \u05E2\u05DC\u05D9\u05DB\u05DD\n\u05D4\u05D1\u05D0\u05E0\u05D5\n\u05E9\u05DC\u05D5\u05DD\n",
+                FilePath.FILE_TYPE_TEXT);
+
+            Assert.True(TextDocument.IsRtlFile(file.Path, file.TextDisplaySettings.Encoding));
         }
 
         [Fact]

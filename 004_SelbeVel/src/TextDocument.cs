@@ -495,7 +495,7 @@ namespace SelbeVel
         /// <summary>
         /// Treats a file as right-to-left when at least a quarter of its lines contain a character
         /// from the Hebrew or Arabic blocks (U+0590 to U+06FF). Empty lines count toward the total.
-        /// A line that starts with such a character ends the scan at once. An empty file returns
+        /// A line that starts with such a character counts without a further scan. An empty file returns
         /// true, since 0 &gt;= 0, and a read error returns false.
         /// </summary>
         public static bool IsRtlFile(string path, int encoding)
@@ -516,7 +516,6 @@ namespace SelbeVel
                             if (c >= '\u0590' && c <= '\u06FF')
                             {
                                 rtlLines++;
-                                break;
                             }
                             else
                             {
@@ -801,9 +800,9 @@ namespace SelbeVel
                             {
                                 return chord;
                             }
-                            // If left is 0, this searches from -1. The exception that raises is
-                            // caught below and ends the search.
-                            right = line.LastIndexOf(']', left - 1);
+                            // If left is 0, nothing remains to the left, so the search of this
+                            // line ends.
+                            right = (left > 0) ? line.LastIndexOf(']', left - 1) : -1;
                         }
                     }
                 }
