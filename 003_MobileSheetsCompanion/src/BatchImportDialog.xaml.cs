@@ -80,7 +80,7 @@ namespace MobileSheetsCompanion
             this._listManager = new GroupListManager((Action<SongGroup>)(group =>
             {
                 this._handler.Connector.SendCachedCommands(null, true);
-            }), (Action)(() => { }), (Action)(() => { }), (Window)this);
+            }), (Action)(() => { }), (Action)(() => { }), this);
             this._app = MobileSheetsCommonApp.Instance;
             this._ldm = ldm;
             this._handler = handler;
@@ -98,10 +98,10 @@ namespace MobileSheetsCompanion
                 this._populateMeta = this._doc.GetBoolean("PopulateMeta", this._populateMeta);
                 this._formatStr = this._doc.GetString("MetaDirFormat", this._formatStr);
                 this._applyFormatToEnd = this._doc.GetBoolean("ApplyFormatToEnd", this._applyFormatToEnd);
-                this.cbScanSubs.IsChecked = new bool?(this._recursiveScan);
-                this.cbAvoidDuplicate.IsChecked = new bool?(this._avoidDuplicates);
+                this.cbScanSubs.IsChecked = this._recursiveScan;
+                this.cbAvoidDuplicate.IsChecked = this._avoidDuplicates;
                 this.cbTitle.SelectedIndex = this._titleType;
-                this.cbPopulateMeta.IsChecked = new bool?(this._populateMeta);
+                this.cbPopulateMeta.IsChecked = this._populateMeta;
                 this.ParseMetaFields();
                 this.RefreshMetaDirFormat(false);
                 // Folder metadata needs subfolder scanning, so the option is disabled when
@@ -189,7 +189,7 @@ namespace MobileSheetsCompanion
             ((OpenDialogViewModelBase)dataContext).IsDirectoryChooser = true;
             ((OpenDialogViewModelBase)dataContext).CanSelectFiles = true;
             ((OpenDialogViewModelBase)dataContext).OpenText = "Select";
-            ((OpenDialogViewModelBase)dataContext).Owner = (Window)this;
+            ((OpenDialogViewModelBase)dataContext).Owner = this;
             ((OpenDialogViewModelBase)dataContext).StartupLocation = WindowStartupLocation.CenterOwner;
             ((OpenDialogViewModelBase)dataContext).Caption = "Select Batch Import Directory";
             string str = this.tbFilter.Text;
@@ -243,11 +243,11 @@ namespace MobileSheetsCompanion
             this._custom2 = this.tbCustom2.Text;
             // Settings are copied into fields because the worker thread must not read WPF
             // controls.
-            this._recursiveScan = this.cbScanSubs.IsChecked.GetValueOrDefault() == true & this.cbScanSubs.IsChecked.HasValue;
-            this._avoidDuplicates = this.cbAvoidDuplicate.IsChecked.GetValueOrDefault() == true & this.cbAvoidDuplicate.IsChecked.HasValue;
-            this._autoCrop = this.cbAutoCrop.IsChecked.GetValueOrDefault() == true & this.cbAutoCrop.IsChecked.HasValue;
-            this._updateOnMatch = this.cbUpdateSongs.IsChecked.GetValueOrDefault() == true & this.cbUpdateSongs.IsChecked.HasValue;
-            this._populateMeta = this.cbPopulateMeta.IsChecked.GetValueOrDefault() == true & this.cbPopulateMeta.IsChecked.HasValue;
+            this._recursiveScan = this.cbScanSubs.IsChecked == true;
+            this._avoidDuplicates = this.cbAvoidDuplicate.IsChecked == true;
+            this._autoCrop = this.cbAutoCrop.IsChecked == true;
+            this._updateOnMatch = this.cbUpdateSongs.IsChecked == true;
+            this._populateMeta = this.cbPopulateMeta.IsChecked == true;
             this._fileFilter = this.tbFilter.Text;
             if (this._fileFilter.Length == 0)
                 this._fileFilter = "*.*";
@@ -297,24 +297,24 @@ namespace MobileSheetsCompanion
                         // OnTrackPaths reads this field, so only one song's tracks may be in
                         // flight at a time.
                         this._songWithAudio = song;
-                        this._handler.SendTracks(song, song.Id, 1, remotePath, (TrackSendListener)this);
+                        this._handler.SendTracks(song, song.Id, 1, remotePath, this);
                         // Waits up to a second at a time for OnTrackPaths, so a cancel or a lost
                         // connection is noticed while a send hangs.
                         while (!this._audioWaitEvent.WaitOne(1000))
                         {
                             if (this._cancelled || !this._handler.IsConnected)
                             {
-                                this.Dispatcher.Invoke((Action)(() => this.ShowResults()));
+                                this.Dispatcher.Invoke(() => this.ShowResults());
                                 return;
                             }
                         }
                     }
                 }
-                this.Dispatcher.Invoke((Action)(() => this.ShowResults()));
+                this.Dispatcher.Invoke(() => this.ShowResults());
             }
             catch (Exception ex)
             {
-                this.Dispatcher.Invoke((Action)(() => MessageBox.Show((Window)this, "Unrecoverable error encountered during batch import: " + ex.ToString(), "Batch Import Failed", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
+                this.Dispatcher.Invoke((Action)(() => MessageBox.Show(this, "Unrecoverable error encountered during batch import: " + ex.ToString(), "Batch Import Failed", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
             }
         }
 
@@ -331,7 +331,7 @@ namespace MobileSheetsCompanion
                     this._importer.StatusBuffer.AppendLine().Append("Successfully imported ").Append(this._importer.FileCount - this._importer.ErrorCount).Append(" of ").Append(this._importer.FileCount).Append(" files").AppendLine().AppendLine();
                     new ImportResultsDialog(this._importer.StatusBuffer.ToString())
                     {
-                        Owner = (Window)this
+                        Owner = this
                     }.ShowDialog();
                 }));
             }
@@ -344,7 +344,7 @@ namespace MobileSheetsCompanion
             {
                 // Setting DialogResult throws if the window was not shown modally; that case is
                 // ignored.
-                this.DialogResult = new bool?(true);
+                this.DialogResult = true;
             }
             catch (Exception ex)
             {
@@ -354,13 +354,13 @@ namespace MobileSheetsCompanion
         public void SetText(string text)
         {
             if (this._textAction == null)
-                this._textAction = (Action<string>)(t => this.tbProgress.Text = t);
+                this._textAction = t => this.tbProgress.Text = t;
             // BeginInvoke lets the import thread post progress text without blocking on the UI
             // thread.
-            this.tbProgress.Dispatcher.BeginInvoke((Delegate)this._textAction, (object)text);
+            this.tbProgress.Dispatcher.BeginInvoke(this._textAction, text);
         }
 
-        private MessageBoxResult GetMessageBoxResult(string msg, string title) => this.Dispatcher.Invoke<MessageBoxResult>((Func<MessageBoxResult>)(() => MessageBox.Show((Window)this, msg, title, MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation)));
+        private MessageBoxResult GetMessageBoxResult(string msg, string title) => this.Dispatcher.Invoke(() => MessageBox.Show(this, msg, title, MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation));
 
         private string[] GetDirFiles(string currentDir)
         {
@@ -379,7 +379,7 @@ namespace MobileSheetsCompanion
                     if (result == MessageBoxResult.No)
                         this._showErrors = false;
                     else if (result == MessageBoxResult.Cancel)
-                        this.Dispatcher.Invoke((Delegate)(Action)(() => this.Cancel()));
+                        this.Dispatcher.Invoke(() => this.Cancel());
                 }
                 // Null tells ImportDirectory to skip this folder and its subfolders.
                 return (string[])null;
@@ -413,7 +413,7 @@ namespace MobileSheetsCompanion
             {
                 // A false result from ImportFile stops this folder and skips EndOfDirectory and
                 // any subfolders.
-                if (this._cancelled || !this._importer.ImportFile(new SelbeVel.File(fileName), dataHolder, (string)null))
+                if (this._cancelled || !this._importer.ImportFile(new SelbeVel.File(fileName), dataHolder, null))
                     return;
             }
             // EndOfDirectory is given the same holder as every file in this folder, so per-folder
@@ -449,7 +449,7 @@ namespace MobileSheetsCompanion
                                     this._showErrors = false;
                                 else if (result == MessageBoxResult.Cancel)
                                 {
-                                    this.Dispatcher.Invoke((Delegate)(Action)(() => this.Cancel()));
+                                    this.Dispatcher.Invoke(() => this.Cancel());
                                     break;
                                 }
                             }
@@ -464,7 +464,7 @@ namespace MobileSheetsCompanion
                     if (result == MessageBoxResult.No)
                         this._showErrors = false;
                     else if (result == MessageBoxResult.Cancel)
-                        this.Dispatcher.Invoke((Delegate)(Action)(() => this.Cancel()));
+                        this.Dispatcher.Invoke(() => this.Cancel());
                 }
             }
             catch (Exception ex)
@@ -475,9 +475,9 @@ namespace MobileSheetsCompanion
         private void ShowMessageBox(string msg, string title)
         {
             if (title != null)
-                this.Dispatcher.Invoke((Action)(() => MessageBox.Show((Window)this, msg, title, MessageBoxButton.OK, MessageBoxImage.Hand)));
+                this.Dispatcher.Invoke((Action)(() => MessageBox.Show(this, msg, title, MessageBoxButton.OK, MessageBoxImage.Hand)));
             else
-                this.Dispatcher.Invoke((Action)(() => MessageBox.Show((Window)this, msg)));
+                this.Dispatcher.Invoke((Action)(() => MessageBox.Show(this, msg)));
         }
 
         private void Cancel()
@@ -490,70 +490,70 @@ namespace MobileSheetsCompanion
 
         protected void PopulateListFromDirs(GroupAddList list, string path, int depth, Song song)
         {
-            string[] strArray = path.Split(new char[2]
+            string[] folders = path.Split(new char[2]
             {
         '/',
         '\\'
             }, StringSplitOptions.RemoveEmptyEntries);
-            int length = strArray.Length;
+            int length = folders.Length;
             // Depth caps how many path parts are used, the trailing ones with ApplyFormatToEnd and
             // the leading ones without, so a song in the top folder (depth 0) gets no folder metadata.
-            int val1_1 = Math.Min(this._formatFields.Count, depth);
-            int num1 = this._applyFormatToEnd ? length - val1_1 : 0;
-            if (num1 < 0)
-                num1 = 0;
-            int index = this._applyFormatToEnd ? this._formatFields.Count - (length - num1) : 0;
+            int usedCount = Math.Min(this._formatFields.Count, depth);
+            int firstFolder = this._applyFormatToEnd ? length - usedCount : 0;
+            if (firstFolder < 0)
+                firstFolder = 0;
+            int field = this._applyFormatToEnd ? this._formatFields.Count - (length - firstFolder) : 0;
             // With apply-to-end on, maps the deepest folder names onto the last format fields. Example: path
-            // "\Rock\Queen\Live" (3 parts), depth 3 and 2 fields: val1_1 = 2, num1 = 1, so "Queen"
+            // "\Rock\Queen\Live" (3 parts), depth 3 and 2 fields: usedCount = 2, firstFolder = 1, so "Queen"
             // feeds field 0 and "Live" feeds field 1. Without ApplyFormatToEnd the top folders
             // feed the fields instead: "Rock" and "Queen".
-            for (int index1 = num1; index1 < length && index1 < num1 + val1_1; ++index1)
+            for (int folder = firstFolder; folder < length && folder < firstFolder + usedCount; ++folder)
             {
                 // The field numbers are those returned by MetadataFormatField.GetField; each case
                 // passes its own group type code to CheckNewGroup.
-                switch (this._formatFields[index++].Field)
+                switch (this._formatFields[field++].Field)
                 {
                     case 0:
-                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, strArray[index1], 2, list.Artists);
+                        this._ldm.CheckNewGroup<Artist>(Artist._dbList, folders[folder], SongGroup.GROUP_TYPE_ARTISTS, list.Artists);
                         break;
                     case 1:
-                        this._ldm.CheckNewGroup<Album>(Album._dbList, strArray[index1], 3, list.Albums);
+                        this._ldm.CheckNewGroup<Album>(Album._dbList, folders[folder], SongGroup.GROUP_TYPE_ALBUMS, list.Albums);
                         break;
                     case 2:
-                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, strArray[index1], 4, list.Genres);
+                        this._ldm.CheckNewGroup<Genre>(Genre._dbList, folders[folder], SongGroup.GROUP_TYPE_GENRES, list.Genres);
                         break;
                     case 3:
-                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, strArray[index1], 8, list.Composers);
+                        this._ldm.CheckNewGroup<Composer>(Composer._dbList, folders[folder], SongGroup.GROUP_TYPE_COMPOSERS, list.Composers);
                         break;
                     case 4:
-                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, strArray[index1], 6, list.SourceTypes);
+                        this._ldm.CheckNewGroup<SourceType>(SourceType._dbList, folders[folder], SongGroup.GROUP_TYPE_SOURCE_TYPES, list.SourceTypes);
                         break;
                     case 5:
-                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, strArray[index1], 7, list.CustomGroups);
+                        this._ldm.CheckNewGroup<CustomGroup>(CustomGroup._dbList, folders[folder], SongGroup.GROUP_TYPE_CUSTOM_GROUPS, list.CustomGroups);
                         break;
                     case 6:
-                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, strArray[index1], 5, list.Keys);
+                        this._ldm.CheckNewGroup<SelbeVel.Key>(SelbeVel.Key._dbList, folders[folder], SongGroup.GROUP_TYPE_KEYS, list.Keys);
                         break;
                     case 7:
-                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, strArray[index1], 9, list.Signatures);
+                        this._ldm.CheckNewGroup<Signature>(Signature._dbList, folders[folder], SongGroup.GROUP_TYPE_SIGNATURES, list.Signatures);
                         break;
                     // Custom and Custom2 are written straight onto the song instead of being added
                     // as groups, so a folder name here replaces the dialog's Custom value set just
                     // before.
                     case 8:
-                        song.Custom = strArray[index1];
+                        song.Custom = folders[folder];
                         break;
                     case 9:
-                        song.Custom2 = strArray[index1];
+                        song.Custom2 = folders[folder];
                         break;
                     case 10:
-                        this._ldm.CheckNewGroup<Year>(Year._dbList, strArray[index1], 10, list.Years);
+                        this._ldm.CheckNewGroup<Year>(Year._dbList, folders[folder], SongGroup.GROUP_TYPE_YEARS, list.Years);
                         break;
                     case 11:
-                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, strArray[index1], 1, list.Collections);
+                        this._ldm.CheckNewGroup<Collection>(Collection._dbList, folders[folder], SongGroup.GROUP_TYPE_COLLECTIONS, list.Collections);
                         break;
                     case 12:
-                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, strArray[index1], 0, list.Setlists);
+                        this._ldm.CheckNewGroup<Setlist>(Setlist._dbList, folders[folder], SongGroup.GROUP_TYPE_SETLISTS, list.Setlists);
                         break;
                 }
             }
@@ -640,13 +640,13 @@ namespace MobileSheetsCompanion
             // Closing marks the import cancelled so a running worker thread stops, then saves
             // every option.
             this._cancelled = true;
-            this._recursiveScan = this.cbScanSubs.IsChecked.GetValueOrDefault() == true & this.cbScanSubs.IsChecked.HasValue;
-            this._avoidDuplicates = this.cbAvoidDuplicate.IsChecked.GetValueOrDefault() == true & this.cbAvoidDuplicate.IsChecked.HasValue;
-            this._autoCrop = this.cbAutoCrop.IsChecked.GetValueOrDefault() == true & this.cbAutoCrop.IsChecked.HasValue;
-            this._updateOnMatch = this.cbUpdateSongs.IsChecked.GetValueOrDefault() == true & this.cbUpdateSongs.IsChecked.HasValue;
+            this._recursiveScan = this.cbScanSubs.IsChecked == true;
+            this._avoidDuplicates = this.cbAvoidDuplicate.IsChecked == true;
+            this._autoCrop = this.cbAutoCrop.IsChecked == true;
+            this._updateOnMatch = this.cbUpdateSongs.IsChecked == true;
             this._titleType = this.cbTitle.SelectedIndex;
             this._fileFilter = this.tbFilter.Text;
-            this._populateMeta = this.cbPopulateMeta.IsChecked.GetValueOrDefault() == true & this.cbPopulateMeta.IsChecked.HasValue;
+            this._populateMeta = this.cbPopulateMeta.IsChecked == true;
             this._doc.PutValue<string>("LastPath", this._lastPath);
             this._doc.PutValue<bool>("ScanSubDirs", this._recursiveScan);
             this._doc.PutValue<bool>("AvoidDuplicates", this._avoidDuplicates);
@@ -667,19 +667,19 @@ namespace MobileSheetsCompanion
             if (LibraryConfig.CustomGroupName.Length > 0)
                 this.lblCustomGroup.Text = LibraryConfig.CustomGroupName + ":";
             this.cbTitle.SelectedIndex = this._titleType;
-            this.cbScanSubs.IsChecked = new bool?(this._recursiveScan);
-            this.cbAvoidDuplicate.IsChecked = new bool?(this._avoidDuplicates);
-            this.cbUpdateSongs.IsChecked = new bool?(this._updateOnMatch);
-            this.cbAutoCrop.IsChecked = new bool?(this._autoCrop);
+            this.cbScanSubs.IsChecked = this._recursiveScan;
+            this.cbAvoidDuplicate.IsChecked = this._avoidDuplicates;
+            this.cbUpdateSongs.IsChecked = this._updateOnMatch;
+            this.cbAutoCrop.IsChecked = this._autoCrop;
             this.tbFilter.Text = this._fileFilter;
         }
 
         protected List<string> CreateList<T>(List<T> list) where T : SelbeVel.SongGroup
         {
-            List<string> list1 = new List<string>();
+            List<string> names = new List<string>();
             foreach (T obj in list)
-                list1.Add(obj.ToString());
-            return list1;
+                names.Add(obj.ToString());
+            return names;
         }
 
         /// <summary>
@@ -699,10 +699,10 @@ namespace MobileSheetsCompanion
 
         public void OnDrop(UIElement element, object data)
         {
-            string[] strArray = (string[])data;
-            if (strArray == null || strArray.Length == 0)
+            string[] paths = (string[])data;
+            if (paths == null || paths.Length == 0)
                 return;
-            string str = strArray[0];
+            string str = paths[0];
             // Dropping a file means its parent folder; only the first dropped item is used.
             if (System.IO.File.Exists(str))
                 str = Path.GetDirectoryName(str);
@@ -715,12 +715,12 @@ namespace MobileSheetsCompanion
 
         private void cbScanSubs_Checked(object sender, RoutedEventArgs e)
         {
-            this._recursiveScan = this.cbScanSubs.IsChecked.GetValueOrDefault() == true & this.cbScanSubs.IsChecked.HasValue;
+            this._recursiveScan = this.cbScanSubs.IsChecked == true;
             this.cbPopulateMeta.IsEnabled = this._recursiveScan;
-            this.tbFormat.IsEnabled = this._recursiveScan && this.cbPopulateMeta.IsChecked.GetValueOrDefault() == true & this.cbPopulateMeta.IsChecked.HasValue;
+            this.tbFormat.IsEnabled = this._recursiveScan && this.cbPopulateMeta.IsChecked == true;
         }
 
-        private void cbPopulateMeta_Checked(object sender, RoutedEventArgs e) => this.tbFormat.IsEnabled = this._recursiveScan && this.cbPopulateMeta.IsChecked.GetValueOrDefault() == true & this.cbPopulateMeta.IsChecked.HasValue;
+        private void cbPopulateMeta_Checked(object sender, RoutedEventArgs e) => this.tbFormat.IsEnabled = this._recursiveScan && this.cbPopulateMeta.IsChecked == true;
 
         private void tbFormat_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
@@ -730,7 +730,7 @@ namespace MobileSheetsCompanion
                 this._applyFormatToEnd = applyToEnd;
                 this.RefreshMetaDirFormat(true);
             }), this._formatFields, this._applyFormatToEnd);
-            metadataFormatDialog.Owner = (Window)this;
+            metadataFormatDialog.Owner = this;
             metadataFormatDialog.ShowDialog();
         }
 
@@ -742,7 +742,7 @@ namespace MobileSheetsCompanion
 
         public void OnTrackPaths(List<string> paths)
         {
-            int num1 = 0;
+            int pathIndex = 0;
             foreach (AudioFile audioFile in this._songWithAudio.AudioFiles)
             {
                 if (!audioFile.IsFromTablet)
@@ -751,7 +751,7 @@ namespace MobileSheetsCompanion
                     audioFile.TransferComplete = true;
                     // Paths are taken in order, one per audio file not yet on the tablet, so the
                     // list must match that count and order.
-                    audioFile.AndroidPath = paths[num1++];
+                    audioFile.AndroidPath = paths[pathIndex++];
                 }
             }
             // Releases the wait loop in StartImport.
