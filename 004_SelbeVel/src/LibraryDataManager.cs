@@ -811,19 +811,19 @@ namespace SelbeVel
 
             // The clone reuses the source group's name, so it is found by that name just like the
             // original.
-            var srcGroup = AddNewGroup(group.ToString(), group.GroupId);
+            var newGroup = AddNewGroup(group.ToString(), group.GroupId);
             // Sort order and dates are copied onto the new object first, then written to its row
             // below. Creation did not store them.
-            srcGroup.SortBy = group.SortBy;
-            srcGroup.Ascending = group.Ascending;
-            srcGroup.CreationDate = group.CreationDate;
-            srcGroup.LastModified = group.LastModified;
+            newGroup.SortBy = group.SortBy;
+            newGroup.Ascending = group.Ascending;
+            newGroup.CreationDate = group.CreationDate;
+            newGroup.LastModified = group.LastModified;
 
             // Setlists keep extra columns, namely the last page and last index, that other group
             // tables do not have.
-            if (srcGroup.GroupId == SongGroup.GROUP_TYPE_SETLISTS)
+            if (newGroup.GroupId == SongGroup.GROUP_TYPE_SETLISTS)
             {
-                var setlist = (Setlist) srcGroup;
+                var setlist = (Setlist) newGroup;
                 var srcSetlist = (Setlist) group;
                 setlist.LastPage = srcSetlist.LastPage;
                 setlist.LastSong = srcSetlist.LastSong;
@@ -868,19 +868,19 @@ namespace SelbeVel
             else
             {
                 var vals = new ContentValues();
-                vals.Put("SortBy", srcGroup.SortBy);
-                vals.Put("DateCreated", srcGroup.CreationDate);
-                vals.Put("LastModified", srcGroup.LastModified);
-                vals.Put("Ascending", srcGroup.Ascending ? 1 : 0);
+                vals.Put("SortBy", newGroup.SortBy);
+                vals.Put("DateCreated", newGroup.CreationDate);
+                vals.Put("LastModified", newGroup.LastModified);
+                vals.Put("Ascending", newGroup.Ascending ? 1 : 0);
                 // The table and id column come from the source group's DbList. This is correct
                 // because the clone is of the same group type.
                 _db.Update(group.DbList.GROUP_TABLE, vals, group.DbList.GROUP_ID + " = ?",
-                           new[] {srcGroup.Id.ToString()});
+                           new[] {newGroup.Id.ToString()});
             }
 
             EndTransaction(true);
 
-            return srcGroup;
+            return newGroup;
         }
 
         public bool RemoveMidiCommands(Song song, bool inTransaction)
