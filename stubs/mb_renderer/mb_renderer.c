@@ -5,7 +5,7 @@
  * trailer has /Encrypt asks for a password and then accepts any non-empty one.
  *
  * The exports match the [DllImport]s of PdfLibrary in
- * 004_SelbeVel/src/PdfLibrary.cs (Cdecl; a C# bool is marshalled as a
+ * SelbeVel/src/PdfLibrary.cs (Cdecl; a C# bool is marshalled as a
  * 4-byte int, ref/out as pointers, strings as char*). Page numbers are 0-based.
  * Plain C99, libc only.
  */
