@@ -1,20 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
-
-using SelbeVel;
-using Microsoft.Win32;
-using System.IO;
-using System.Collections;
-using System.Windows.Controls;
-using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Runtime;
-using System.Threading;
-
 
 namespace SelbeVel
 {
