@@ -851,18 +851,19 @@ namespace SelbeVel
                         // Empty notes are skipped. SetSetlistSongNotes would only delete them.
                         if (notes.Notes.Length > 0)
                         {
-                            // The shared notes object keeps the source row id, so a new row is
-                            // inserted for the clone and the source id is restored afterwards.
-                            var srcNotesId = notes.Id;
-                            notes.Id = -1;
-                            SetSetlistSongNotes(setlist, notes);
-                            notes.Id = srcNotesId;
+                            // The clone gets its own copy, stored as a new row, so the source
+                            // setlist's notes keep their object and row.
+                            var copy = notes.Clone();
+                            copy.Id = -1;
+                            copy.SetlistId = setlist.Id;
+                            setlist.SongNotesMap[copy.SongId] = copy;
+                            SetSetlistSongNotes(setlist, copy);
+                        }
+                        else
+                        {
+                            setlist.SongNotesMap.Remove(notes.SongId);
                         }
                     }
-
-                    // The clone's notes are reloaded so that it holds its own objects and row ids.
-                    setlist.SongNotesMap = null;
-                    ReadSetlistNotes(setlist);
                 }
             }
             else
