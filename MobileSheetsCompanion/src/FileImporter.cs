@@ -3070,7 +3070,7 @@ namespace MobileSheetsCompanion
                 var audioFiles = Directory.EnumerateFiles(directory);
                 foreach (string file in audioFiles)
                 {
-                    string extNameStr = CommonUtils.GetExtensionWithDot(file).TrimStart('.');
+                    string extNameStr = CommonUtils.GetExtension(file);
 
                     bool isValid = false;
                     if (audioFileLookup.TryGetValue(extNameStr, out isValid))

@@ -71,16 +71,6 @@ namespace SelbeVel
         }
 
         /// <summary>
-        /// The extension found after the file name's last dot, with that dot ("a.b.mp3" gives
-        /// ".mp3"), or "" when there is none.
-        /// </summary>
-        public static string GetExtensionWithDot(string path)
-        {
-            string ext = GetExtension(path);
-            return ext.Length > 0 ? "." + ext : "";
-        }
-
-        /// <summary>
         /// Whether the path is absolute for either the tablet or Windows, whatever the platform
         /// this runs on: it starts with '/' or '\' (including UNC paths) or with a drive letter
         /// followed by ':' ("C:\Music", "C:").
