@@ -317,7 +317,6 @@ namespace MobileSheetsCompanion
                     // first, so later chunks are ignored rather than written.
                     _handler.CancelBackup();
                     
-                    _isTransferInProgress = false;
                     btnStart.IsEnabled = true;
                     tbMessage.Text = "Backup cancelled.";
                     // delete the file if it has been created already. 
