@@ -36,7 +36,7 @@ namespace Updater
                 var client = new WebClient();
                 client.DownloadFileCompleted += DownloadCompleted;
                 client.DownloadProgressChanged += ProgressChanged;
-                client.DownloadFileAsync(new Uri("http://www.updates.example/mobilesheets/MobileSheetsProCompanion.exe"), _dataFolder + "\\MobileSheetsProCompanion.exe");
+                client.DownloadFileAsync(new Uri("https://www.updates.example/mobilesheets/MobileSheetsProCompanion.exe"), _dataFolder + "\\MobileSheetsProCompanion.exe");
             }
             catch (Exception)
             {
