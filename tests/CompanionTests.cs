@@ -241,6 +241,20 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void AFileImportedOverALongerOneKeepsOnlyTheNewBytes()
+        {
+            string source = Path.Combine(_dir, "new.pdf");
+            string target = Path.Combine(_dir, "old.pdf");
+            System.IO.File.WriteAllBytes(source, Bytes("short"));
+            System.IO.File.WriteAllBytes(target, Bytes("a much longer old file"));
+            using (var input = new FileInputStream(source))
+            {
+                Assert.True(StorageUtils.WriteBytesToFile(new byte[4], 5, new SelbeVel.File(target), input));
+            }
+            Assert.Equal("short", System.IO.File.ReadAllText(target));
+        }
+
         private bool ReadBackup(byte[] content)
         {
             string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".msb");

@@ -3,12 +3,11 @@ using System.IO;
 namespace SelbeVel
 {
     /// <summary>
-    /// Opens for writing without truncating. When the new data is shorter than an existing file,
-    /// the old bytes after it remain.
+    /// Opens for writing, creating the file or emptying an existing one.
     /// </summary>
     public class FileOutputStream : FileStream
     {
-        public FileOutputStream(string path) : base(path, FileMode.OpenOrCreate, FileAccess.Write)
+        public FileOutputStream(string path) : base(path, FileMode.Create, FileAccess.Write)
         { 
         }
     }
