@@ -287,5 +287,14 @@ namespace Tests
             Assert.Empty(ldm.Setlists.Single(s => s.Name == "Sunday").Songs);
             ldm.CloseDB();
         }
+
+        [Fact]
+        public void ACopiedMetronomeChangesItsOwnTemposOnly()
+        {
+            MetronomeSettings source = new MetronomeSettings();
+            MetronomeSettings copy = source.Clone();
+            copy.Tempos.Add(120);
+            Assert.Equal(new[] { 10 }, source.Tempos);
+        }
     }
 }

@@ -42,9 +42,7 @@ namespace SelbeVel
             settings._autoStart = _autoStart;
             settings._countIn = _countIn;
             settings._measureCount = _measureCount;
-            // The tempo list is shared, not copied, so adding or removing a tempo on the clone
-            // also changes this instance.
-            settings._tempos = _tempos;
+            settings._tempos = new List<int>(_tempos);
             settings._autoTurn = _autoTurn;
             return settings;
         }
