@@ -202,8 +202,7 @@ namespace SelbeVel
 
         /// <summary>
         /// Copies the settings meant to apply across songs. Song-specific state (transpose, capo,
-        /// keys, UseSharps, Version, EnableTranspose, EnableCapo) is left alone. Structure is
-        /// copied here.
+        /// keys, UseSharps, Version, EnableTranspose, EnableCapo, Structure) is left alone.
         /// </summary>
         public void SetSharedSettings(TextDisplaySettings settings, bool includeRtl)
         {
@@ -231,7 +230,6 @@ namespace SelbeVel
             this._showLyrics = settings.ShowLyrics;
             this._showChords = settings.ShowChords;
             this._showTabs = settings.ShowTabs;
-            this._structure = settings.Structure;
         }
 
         /// <summary>
