@@ -133,7 +133,7 @@ namespace Tests
         // Default names: B is B, minor is "m".
         [InlineData(Chord.DEFAULT_STYLE, "Bb  Am7  F#m  C/E", "C Bm7 G#m D/F#")]
         // German: B is B flat, H is B.
-        [InlineData(Chord.GERMAN_STYLE, "B  H7  Fm  C", "C C#7 Gm D")]
+        [InlineData(Chord.GERMAN_STYLE, "Bm7  H7  Fm  C", "Cm7 C#7 Gm D")]
         // Czech: as German, and minor is written "mi".
         [InlineData(Chord.CZECH_STYLE, "Ami  H7  B  Dmi", "Hmi C#7 C Emi")]
         // Scandinavian: H is B (B is read as B too), B flat is Bb.
@@ -165,6 +165,14 @@ namespace Tests
                     chord.Transform(0, 2, 0, Chord.C, false, TextDisplaySettings.USE_SHARPS_TRUE);
                 }
                 Assert.Equal(expected, string.Join(" ", chords.Select(c => c.FullText)));
+
+                // Every amount back to zero takes each chord back to its own pitch.
+                List<int> pitches = chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]).ToList();
+                foreach (Chord chord in chords)
+                {
+                    chord.Transform(0, 0, 0, Chord.C, false, TextDisplaySettings.USE_SHARPS_NOT_SET);
+                }
+                Assert.Equal(pitches.Select(p => (p + 10) % 12), chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]));
             }
             finally
             {
@@ -285,6 +293,19 @@ namespace Tests
                 FilePath.FILE_TYPE_TEXT);
 
             Assert.True(TextDocument.IsRtlFile(file.Path, file.TextDisplaySettings.Encoding));
+        }
+
+        [Fact]
+        public void SharedDisplaySettingsLeaveTheSongsOwnStructure()
+        {
+            SongFile file = Import("structure.txt", "Title: Test\n", FilePath.FILE_TYPE_TEXT);
+            file.TextDisplaySettings.Structure = "V1 C V2 C";
+            TextDisplaySettings shared = new TextDisplaySettings(-1) { Structure = "C V1", LyricsSize = 31 };
+
+            file.ApplyTextDisplaySettings(shared, false);
+
+            Assert.Equal(31, file.TextDisplaySettings.LyricsSize);
+            Assert.Equal("V1 C V2 C", file.TextDisplaySettings.Structure);
         }
 
         [Fact]

@@ -135,13 +135,13 @@ namespace SelbeVel
             // many characters of chordStr.
             _rootStr = GetRootNoteStr(_rootNote, true, displayLocale);
             int index = _rootStr.Length;
-            if (_chordStr.Length > index)
-            {
-                _modStr = _chordStr.Substring(index);
-            }
-            else if ((sourceLocale == 1 || sourceLocale == 2) && rootChord == B_FLAT && chordStr[0] == 'B' && (chordStr.Length == 1 || chordStr[1] != 'b'))
+            if ((sourceLocale == 1 || sourceLocale == 2) && rootChord == B_FLAT && chordStr[0] == 'B' && (chordStr.Length == 1 || chordStr[1] != 'b'))
             {
                 _modStr = _chordStr.Substring(1);
+            }
+            else if (_chordStr.Length > index)
+            {
+                _modStr = _chordStr.Substring(index);
             }
             else
             {
@@ -762,7 +762,7 @@ namespace SelbeVel
          * due to the fact that even absolute chords need to transpose when the transposition changes */
         public void Transform(int transposeOffset, int transpose, int capo, int transposeKey, bool isMinor, int useSharp)
         {
-            if ((_rootNote == -1) || ((transposeOffset == 0) && (transposeKey == -1)) || (transposeOffset == 0 && transpose == 0 && capo == 0 && useSharp == 0))
+            if ((_rootNote == -1) || ((transposeOffset == 0) && (transposeKey == -1)) || (transposeOffset == 0 && transpose == 0 && capo == 0 && useSharp == 0 && _transpose == 0 && _capo == 0))
             {
                 return;
             }
