@@ -339,15 +339,15 @@ namespace MobileSheetsCompanion
         {
             // For sorted and shuffled groups, pos is a row in the sorted or shuffled list, and it
             // has to be translated into the song's position in Songs. When there are duplicates,
-            // IndexOf gives the first matching copy. Playlist order uses the row directly, which
-            // assumes the list is shown ascending.
+            // IndexOf gives the first matching copy. Playlist order uses the row directly, counted
+            // from the end when the list is shown descending.
             if (_curGroup.SortBy == SortAlphabetical || _curGroup.SortBy == SortDateCreated || 
                 _curGroup.SortBy == SortLastModified || _curGroup.SortBy == SortNumerical)
                 return _curGroup.Songs.IndexOf(_curGroup.SortedList[pos]);
             else if (_curGroup.SortBy == SortShuffled)
                 return _curGroup.Songs.IndexOf(_curGroup.ShuffledList[pos]);
             else
-                return pos;
+                return _curGroup.Ascending ? pos : _curGroup.Songs.Count - 1 - pos;
         }
 
         private void clearSongsMenuItem_Click(object sender, RoutedEventArgs e)
