@@ -2403,6 +2403,7 @@ namespace MobileSheetsCompanion
                         }
                     }
                     Flush();
+                    cmds.Clear();
                     Log("Successfully sent database changes to tablet");
                 }
                 catch (System.Exception exc)
@@ -2418,7 +2419,6 @@ namespace MobileSheetsCompanion
                 finally
                 {
                     _bytesToSend = 0;
-                    cmds.Clear();
                 }
             }
 
