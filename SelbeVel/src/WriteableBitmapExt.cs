@@ -256,7 +256,7 @@ namespace SelbeVel
             {
                 for (int i = 0; i < h; i++)
                 {
-                    int m = j * 3 + i * stride;
+                    int m = j * (bmp.Format.BitsPerPixel / 8) + i * stride;
                     bytes[m] = (byte)(255 - bytes[m]);
                     bytes[++m] = (byte)(255 - bytes[m]);
                     bytes[++m] = (byte)(255 - bytes[m]);
@@ -275,8 +275,7 @@ namespace SelbeVel
             int bmph = bmp.PixelHeight;
 
             byte[] bytes = Pixels(bmp);
-            // Stride counted in bits, while Pixels fills the buffer at the Rgb24 byte stride.
-            int stride1 = bmpw * bmp.Format.BitsPerPixel;
+            int stride1 = Rgb24.Stride(bmpw);
             int idx = 0;
             WriteableBitmap res = null;
 
@@ -284,17 +283,19 @@ namespace SelbeVel
             {
                 int w = bmph;
                 int h = bmpw;
-                int stride2 = w * bmp.Format.BitsPerPixel;
+                int stride2 = Rgb24.Stride(w);
                 res = WriteableBitmapExt.New(w, h);
                 byte[] bytes2 = new byte[stride2 * h];
 
                 for (int j = 0; j < bmpw; j++)
                 {
+                    idx = j * stride2;
                     for (int i = bmph - 1; i >= 0; i--)
                     {
                         int m = j * 3 + i * stride1;
-                        bytes2[idx] = bytes[m];
-                        idx++;
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m];
                     }
                 }
                 res.WritePixels(new Int32Rect(0, 0, w, h), bytes2, stride2, 0);
@@ -303,37 +304,43 @@ namespace SelbeVel
             {
                 int w = bmpw;
                 int h = bmph;
-                int stride2 = w * bmp.Format.BitsPerPixel;
+                int stride2 = Rgb24.Stride(w);
                 res = WriteableBitmapExt.New(w, h);
                 byte[] bytes2 = new byte[stride2 * h];
 
                 for (int j = bmph - 1; j >= 0; j--)
                 {
+                    idx = (bmph - 1 - j) * stride2;
                     for (int i = bmpw - 1; i >= 0; i--)
                     {
                         int m = i * 3 + j * stride1;
-                        bytes2[idx] = bytes[m];
-                        idx++;
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m];
                     }
                 }
+                res.WritePixels(new Int32Rect(0, 0, w, h), bytes2, stride2, 0);
             }
             else if (angle == 270)
             {
                 int w = bmph;
                 int h = bmpw;
-                int stride2 = w * bmp.Format.BitsPerPixel;
+                int stride2 = Rgb24.Stride(w);
                 res = WriteableBitmapExt.New(w, h);
                 byte[] bytes2 = new byte[stride2 * h];
 
                 for (int j = bmpw - 1; j >= 0; j--)
                 {
+                    idx = (bmpw - 1 - j) * stride2;
                     for (int i = 0; i < bmph; i++)
                     {
                         int m = j * 3 + i * stride1;
-                        bytes2[idx] = bytes[m];
-                        idx++;
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m++];
+                        bytes2[idx++] = bytes[m];
                     }
                 }
+                res.WritePixels(new Int32Rect(0, 0, w, h), bytes2, stride2, 0);
             }
             return res;
         }
