@@ -41,7 +41,7 @@ namespace SelbeVel {
 		}
 
 		private void UIElement_DragEnter(object sender, DragEventArgs e) {
-			// When the listener refuses, Effects is left as it was, but the event is still marked
+			// When the listener refuses, the drag shows no effect, and the event is still marked
 			// handled.
 			if (Listener.AllowDragStart(_element)) {
 				if (e.Data.GetDataPresent(_requiredDataType)) {
@@ -53,7 +53,8 @@ namespace SelbeVel {
 					}
 				} else
 					e.Effects = DragDropEffects.None;
-			}
+			} else
+				e.Effects = DragDropEffects.None;
 			e.Handled = true;
 		}
 
@@ -63,14 +64,15 @@ namespace SelbeVel {
 				// element, and Effects is not set here.
 				Listener.OnDragOver(_element, e.GetPosition(_element));
 			} else {
-				e.Effects = _effects;
+				e.Effects = Listener.AllowDragStart(_element) ? _effects : DragDropEffects.None;
 			}
 			e.Handled = true;
 		}
 
 		private void UIElement_Drop(object sender, DragEventArgs e) {
-			// A drop without the required format is left unhandled so other handlers can see it.
-			if (!e.Data.GetDataPresent(_requiredDataType))
+			// A drop without the required format, or one the listener refuses, is left unhandled so
+			// other handlers can see it.
+			if (!e.Data.GetDataPresent(_requiredDataType) || !Listener.AllowDragStart(_element))
 				return;
 			Listener.OnDrop(_element, e.Data.GetData(_requiredDataType));
 			e.Handled = true;
