@@ -41,18 +41,15 @@ namespace SelbeVel {
 		}
 
 		private void UIElement_DragEnter(object sender, DragEventArgs e) {
-			// When the listener refuses, the drag shows no effect, and the event is still marked
-			// handled.
-			if (Listener.AllowDragStart(_element)) {
-				if (e.Data.GetDataPresent(_requiredDataType)) {
-					e.Effects = _effects;
-					if (TriggerStart) {
-						// The effects returned by the listener are ignored; the fixed Copy value
-						// set above is used.
-						Listener.OnDragStarted(_element, e.Data.GetData(_requiredDataType));
-					}
-				} else
-					e.Effects = DragDropEffects.None;
+			// When the listener refuses, or the data lacks the required format, the drag shows no
+			// effect, and the event is still marked handled.
+			if (Listener.AllowDragStart(_element) && e.Data.GetDataPresent(_requiredDataType)) {
+				e.Effects = _effects;
+				if (TriggerStart) {
+					// The effects returned by the listener are ignored; the fixed Copy value
+					// set above is used.
+					Listener.OnDragStarted(_element, e.Data.GetData(_requiredDataType));
+				}
 			} else
 				e.Effects = DragDropEffects.None;
 			e.Handled = true;
