@@ -159,6 +159,8 @@ namespace Tests
                 Assert.False(page.PopulateChordLine(TextPage._wordRegex.Split(doc.Lines[1].Trim()).ToList(), new List<Chord>()));
                 Assert.Equal(chordLine.Replace("  ", " "), string.Join(" ", chords.Select(c => c.FullText)));
 
+                List<int> pitches = chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]).ToList();
+
                 // Up a whole tone, spelled with sharps.
                 foreach (Chord chord in chords)
                 {
@@ -167,12 +169,11 @@ namespace Tests
                 Assert.Equal(expected, string.Join(" ", chords.Select(c => c.FullText)));
 
                 // Every amount back to zero takes each chord back to its own pitch.
-                List<int> pitches = chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]).ToList();
                 foreach (Chord chord in chords)
                 {
                     chord.Transform(0, 0, 0, Chord.C, false, TextDisplaySettings.USE_SHARPS_NOT_SET);
                 }
-                Assert.Equal(pitches.Select(p => (p + 10) % 12), chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]));
+                Assert.Equal(pitches, chords.Select(c => (int)Chord.INDEX_LOOKUP[c.RootNote]));
             }
             finally
             {
